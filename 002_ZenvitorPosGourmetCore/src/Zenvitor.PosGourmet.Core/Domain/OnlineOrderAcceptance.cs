@@ -1,0 +1,6 @@
+namespace Zenvitor.PosGourmet.Core.Domain;
+
+public sealed record OnlineOrderAcceptance(
+    Account Account,
+    int ImportedLines,
+    decimal ImportedQuantity);

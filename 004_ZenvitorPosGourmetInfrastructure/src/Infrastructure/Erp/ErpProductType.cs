@@ -1,0 +1,6 @@
+namespace Zenvitor.PosGourmet.Infrastructure;
+
+public sealed record ErpProductType(
+    int Id,
+    string Name,
+    decimal VatRate);

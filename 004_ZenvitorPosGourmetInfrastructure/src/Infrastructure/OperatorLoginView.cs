@@ -1,0 +1,1 @@
+namespace Zenvitor.PosGourmet.Infrastructure;

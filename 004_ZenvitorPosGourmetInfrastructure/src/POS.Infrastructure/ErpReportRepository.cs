@@ -1,0 +1,3 @@
+namespace Zenvitor.PosGourmet.Infrastructure;
+
+public sealed record ErpReportSummary(int DocumentCount, decimal SalesTotal, int PendingAccounts, decimal PendingTotal);

@@ -1,0 +1,7 @@
+namespace Zenvitor.PosGourmet.Infrastructure;
+
+public sealed record ErpFamilyVisibilityItem(
+    int Id,
+    string Name,
+    string Description,
+    bool VisibleAtStation);
