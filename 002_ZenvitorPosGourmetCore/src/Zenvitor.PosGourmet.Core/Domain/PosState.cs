@@ -165,6 +165,13 @@ public sealed class Account
     public List<PaymentLine> Payments { get; set; } = new();
     public List<OrderLine> Lines { get; set; } = new();
     public ParticipationAllocation? Participation { get; set; }
+    public string TableName { get; set; } = string.Empty;
+    public int RecoveryTableId { get; set; }
+    public string RecoveryTableName { get; set; } = string.Empty;
+    public string RecoveryReason { get; set; } = string.Empty;
+    public int RecoveredBy { get; set; }
+    public string RecoveredByName { get; set; } = string.Empty;
+    public DateTime? RecoveryAt { get; set; }
 
     public decimal Total => Money.Round(Lines.Where(x => !x.IsRemoved).Sum(x => x.Total));
 

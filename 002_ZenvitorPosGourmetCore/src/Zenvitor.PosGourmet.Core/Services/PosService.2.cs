@@ -1,4 +1,3 @@
-using Zenvitor.PosGourmet.Core.Abstractions;
 using Zenvitor.PosGourmet.Core.Domain;
 
 namespace Zenvitor.PosGourmet.Core.Services;

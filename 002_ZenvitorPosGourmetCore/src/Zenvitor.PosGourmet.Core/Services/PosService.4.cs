@@ -241,8 +241,8 @@ public sealed partial class PosService
             (notes ?? string.Empty)
                 .Split(
                     new[] { ';', '\r', '\n' },
-                    StringSplitOptions.TrimEntries |
                     StringSplitOptions.RemoveEmptyEntries)
+                .Select(value => value.Trim())
                 .Where(value => !string.IsNullOrWhiteSpace(value))
                 .Distinct(StringComparer.CurrentCultureIgnoreCase));
         if (normalized.Length > 500)

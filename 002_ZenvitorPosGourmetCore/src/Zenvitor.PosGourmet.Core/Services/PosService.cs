@@ -9,7 +9,7 @@ public sealed partial class PosService
     private readonly PosState _state;
     private IReadOnlyList<(int Id, string Name)>? _familyIndex;
     private readonly Dictionary<int, IReadOnlyList<(int Id, string Name)>> _subFamilyIndex = new();
-    private Dictionary<int, (string Name, string Normalized)>? _productSearchIndex;
+    private Dictionary<int, (string Name, string Code)>? _productSearchIndex;
     private Dictionary<int, PosStockAvailability>? _stockProjectionCache;
     public string ActiveMenuName { get; private set; } = "Menu geral";
     private HashSet<int>? _menuProductIds;

@@ -60,7 +60,7 @@ public static class PortugueseAmountInWords
 
         return sentence.Length == 0
             ? string.Empty
-            : char.ToUpper(sentence[0], CultureInfo.GetCultureInfo("pt-AO")) + sentence[1..];
+            : char.ToUpperInvariant(sentence[0]) + sentence[1..];
     }
 
     private static string IntegerToWords(long value)
