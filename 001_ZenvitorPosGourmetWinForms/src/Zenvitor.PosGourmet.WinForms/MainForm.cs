@@ -1,6 +1,5 @@
 using Zenvitor.PosGourmet.Core.Contracts;
 using Zenvitor.PosGourmet.Core.Domain;
-using Zenvitor.PosGourmet.Core.FoodConcierge;
 using Zenvitor.PosGourmet.Core.Services;
 using Zenvitor.PosGourmet.Infrastructure;
 

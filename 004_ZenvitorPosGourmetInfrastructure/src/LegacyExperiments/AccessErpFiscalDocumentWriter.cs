@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Data.Odbc;
 using Zenvitor.PosGourmet.Core.Domain;
-using Zenvitor.PosGourmet.Core.Enums;
 
 namespace Zenvitor.PosGourmet.Infrastructure;
 

@@ -100,7 +100,7 @@ public static class PosCatalogSnapshotExporter
 /// <summary>Rebuilds an installation-specific catalogue from the shared products.</summary>
 public static class PosCatalogSnapshotFilter
 {
-    public static IReadOnlyList<Product> Apply(IReadOnlyList<Product> products, ZenvitorErpConfiguration configuration, IReadOnlySet<int>? visibleFamilies, bool canIgnoreStock)
+    public static IReadOnlyList<Product> Apply(IReadOnlyList<Product> products, ZenvitorErpConfiguration configuration, ISet<int>? visibleFamilies, bool canIgnoreStock)
     {
         var source = products.Where(p => (visibleFamilies is null || visibleFamilies.Contains(p.FamilyId)) && (!configuration.HideProductsWithoutStock || canIgnoreStock || !p.ControlsStock || p.Stock > 0)).ToList();
         var result = source.Where(p => (configuration.IncludedFamilies.Count == 0 || configuration.IncludedFamilies.Contains(p.FamilyId)) && !configuration.ExcludedFamilies.Contains(p.FamilyId) && (configuration.IncludedSubFamilies.Count == 0 || configuration.IncludedSubFamilies.Contains(p.SubFamilyId)) && !configuration.ExcludedSubFamilies.Contains(p.SubFamilyId)).Take(configuration.ProductLimit).ToList();

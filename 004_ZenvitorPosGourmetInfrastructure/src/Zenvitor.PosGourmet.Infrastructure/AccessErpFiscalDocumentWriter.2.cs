@@ -1,5 +1,4 @@
 using System.Data;
-using Zenvitor.PosGourmet.Core.Configuration;
 using Zenvitor.PosGourmet.Core.Domain;
 using System.Data.Odbc;
 using System.Globalization;

@@ -2,7 +2,6 @@ using System.Data;
 using System.Data.Common;
 using System.Data.Odbc;
 using System.Globalization;
-using Zenvitor.PosGourmet.Core.Application;
 using Zenvitor.PosGourmet.Core.Contracts;
 using Zenvitor.PosGourmet.Core.Domain;
 

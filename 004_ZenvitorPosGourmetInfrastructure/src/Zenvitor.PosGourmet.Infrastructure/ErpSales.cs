@@ -1,8 +1,3 @@
-using Zenvitor.PosGourmet.Application.Abstractions.Erp;
-using Zenvitor.PosGourmet.Application.Common;
-using Zenvitor.PosGourmet.Application.Erp.IssueCredit;
-using Zenvitor.PosGourmet.Sales;
-using Zenvitor.PosGourmet.Tax;
 
 namespace Zenvitor.PosGourmet.Infrastructure;
 

@@ -1,7 +1,6 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Zenvitor.PosGourmet.Core.Abstractions;
 using Zenvitor.PosGourmet.Core.Domain;
 
 namespace Zenvitor.PosGourmet.Infrastructure;

@@ -6,8 +6,6 @@ namespace Zenvitor.PosGourmet.Infrastructure;
 
 public sealed partial class AccessErpFiscalDocumentWriter
 {
-    private sealed record ShiftInfo(int Id, int SubUnitId, int OperatorId, string Workstation, int OriginAccount1, int OriginAccount2, int OriginAccount3);
-
     private sealed record PaymentMethodInfo(int Id, int BankAccountId, string Currency, string Name, string LedgerCode);
 
     private sealed record ReceiptSource(
@@ -28,6 +26,4 @@ public sealed partial class AccessErpFiscalDocumentWriter
         bool IsCurrentAccount);
 
     private sealed record ExistingFiscalIssue(ErpFiscalIssueResult Result, int DocumentTypeId, decimal Total);
-
-    private sealed record ProductInfo(int Id, string LegacyCode, string Name, int VatId, decimal VatRate, bool MovesStock, int BaseUnitId, int SalesUnitId, decimal SalesFactor, string Unit);
 }

@@ -1,8 +1,5 @@
 using System.Data;
 using System.Data.Odbc;
-using Zenvitor.PosGourmet.Core.Configuration;
-using Zenvitor.PosGourmet.Core.Models;
-using Zenvitor.PosGourmet.Core.Repositories;
 
 namespace Zenvitor.PosGourmet.Infrastructure;
 

@@ -1,4 +1,3 @@
-using Zenvitor.PosGourmet.Core.Application;
 using Zenvitor.PosGourmet.Core.Domain;
 using System.Data;
 using System.Data.Odbc;

@@ -1,7 +1,5 @@
 using System.Drawing;
 using System.Windows.Forms;
-using Zenvitor.PosGourmet.Core.Models;
-using Zenvitor.PosGourmet.Infrastructure.Services;
 
 namespace Zenvitor.PosGourmet.WinForms;
 

@@ -1,7 +1,6 @@
 using System.Data.Odbc;
 using System.Text;
 using Zenvitor.PosGourmet.Core;
-using Zenvitor.PosGourmet.Infrastructure.Fiscal;
 
 namespace Zenvitor.PosGourmet.Infrastructure;
 
@@ -1051,7 +1050,7 @@ public sealed class AccessErpOperationsManager
         OdbcConnection connection,
         OdbcTransaction transaction,
         string workstation,
-        IReadOnlySet<int> visible)
+        ISet<int> visible)
     {
         using (var delete = Command("DELETE FROM POSGOURMET_POSTO_SALAS WHERE POSTO=?", connection, transaction, workstation))
             delete.ExecuteNonQuery();
@@ -1073,7 +1072,7 @@ public sealed class AccessErpOperationsManager
         OdbcConnection connection,
         OdbcTransaction transaction,
         string workstation,
-        IReadOnlySet<int> visible)
+        ISet<int> visible)
     {
         using (var delete = Command("DELETE FROM POSGOURMET_POSTO_FAMILIAS WHERE POSTO=?", connection, transaction, workstation))
             delete.ExecuteNonQuery();

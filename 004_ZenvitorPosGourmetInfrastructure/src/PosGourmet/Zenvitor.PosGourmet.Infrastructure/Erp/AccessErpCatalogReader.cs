@@ -130,7 +130,7 @@ public sealed class AccessErpCatalogReader(
     {
         using var connection = OpenReadOnlyConnection();
         var imageLocator = new ProductImageLocator(configuration);
-        const IReadOnlySet<int>? allFamilies = null;
+        const ISet<int>? allFamilies = null;
         var products = ReadProducts(connection, imageLocator, allFamilies, allowOutOfStock: true);
         ReadProductsWithoutStockViewRow(connection, products, imageLocator, allFamilies, includeControlled: true);
         ReadModifierParentProducts(connection, products, imageLocator, allFamilies, allowOutOfStock: true);
@@ -288,7 +288,7 @@ SELECT M.ID, M.SALA, M.MESA, M.LUGARES, M.RESERVADA, M.BLOQUEADA
     private List<Product> ReadProducts(
         OdbcConnection connection,
         ProductImageLocator imageLocator,
-        IReadOnlySet<int>? visibleFamilyIds,
+        ISet<int>? visibleFamilyIds,
         IReadOnlyCollection<int>? productIds = null,
         bool allowOutOfStock = false)
     {
@@ -358,7 +358,7 @@ SELECT {limit}
         OdbcConnection connection,
         ICollection<Product> products,
         ProductImageLocator imageLocator,
-        IReadOnlySet<int>? visibleFamilyIds,
+        ISet<int>? visibleFamilyIds,
         bool allowOutOfStock = false)
     {
         var filters = new List<string>
@@ -410,7 +410,7 @@ SELECT
         OdbcConnection connection,
         ICollection<Product> products,
         ProductImageLocator images,
-        IReadOnlySet<int>? visibleFamilyIds,
+        ISet<int>? visibleFamilyIds,
         IReadOnlyCollection<int>? productIds = null,
         bool includeControlled = false)
     {
@@ -599,13 +599,13 @@ SELECT A.ID AS AssemblagemID, A.ArtigoPai, A.Artigo,
                 }
     }
 
-    private static void AddSetFilter(List<string> where, string field, IReadOnlySet<int> values, bool include)
+    private static void AddSetFilter(List<string> where, string field, ISet<int> values, bool include)
     {
         if (values.Count == 0) return;
         where.Add($"{field} {(include ? "IN" : "NOT IN")} ({string.Join(",", values.OrderBy(x => x))})");
     }
 
-    private static void AddStationFamilyFilter(List<string> where, string field, IReadOnlySet<int>? visibleFamilyIds)
+    private static void AddStationFamilyFilter(List<string> where, string field, ISet<int>? visibleFamilyIds)
     {
         if (visibleFamilyIds is null) return;
         where.Add(visibleFamilyIds.Count == 0
@@ -613,7 +613,7 @@ SELECT A.ID AS AssemblagemID, A.ArtigoPai, A.Artigo,
             : $"{field} IN ({string.Join(",", visibleFamilyIds.OrderBy(x => x))})");
     }
 
-    private static IReadOnlySet<int>? ReadVisibleFamilyIds(OdbcConnection connection)
+    private static ISet<int>? ReadVisibleFamilyIds(OdbcConnection connection)
     {
         try
         {

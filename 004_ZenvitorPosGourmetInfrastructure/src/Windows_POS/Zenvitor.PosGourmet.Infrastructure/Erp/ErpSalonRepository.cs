@@ -1,4 +1,3 @@
-using Zenvitor.PosGourmet.Core.Util;
 using System.Data.Odbc;
 
 namespace Zenvitor.PosGourmet.Infrastructure;
