@@ -1,5 +1,3 @@
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using QRCoder;
 using System.Drawing.Drawing2D;
 using System.Text.Json;

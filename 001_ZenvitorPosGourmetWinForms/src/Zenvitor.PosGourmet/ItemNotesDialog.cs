@@ -123,7 +123,7 @@ internal sealed class ItemNotesDialog : Form
     private void ParseExistingNotes(string notes)
     {
         var extras = new List<string>();
-        foreach (var part in notes.Split([';', '\r', '\n'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+        foreach (var part in notes.Split([';', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries).Select(entry => entry.Trim()).Where(entry => entry.Length > 0))
         {
             var known = StandardNotes.FirstOrDefault(item => string.Equals(item, part, StringComparison.CurrentCultureIgnoreCase));
             if (known is not null) _selected.Add(known); else extras.Add(part);
@@ -160,7 +160,7 @@ internal sealed class ItemNotesDialog : Form
     private void Confirm()
     {
         var all = StandardNotes.Where(_selected.Contains)
-            .Concat(_extra.Text.Split([';', '\r', '\n'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+            .Concat(_extra.Text.Split([';', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries).Select(entry => entry.Trim()).Where(entry => entry.Length > 0))
             .Where(value => !string.IsNullOrWhiteSpace(value))
             .Distinct(StringComparer.CurrentCultureIgnoreCase)
             .ToList();

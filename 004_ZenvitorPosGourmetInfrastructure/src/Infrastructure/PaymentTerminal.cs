@@ -21,7 +21,7 @@ public sealed class PaymentTerminalSetting
     public int PollIntervalMilliseconds { get; set; } = 1000;
 
     public bool Matches(PaymentMethod method) =>
-        PaymentLedgerCodes.Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        PaymentLedgerCodes.Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries).Select(entry => entry.Trim()).Where(entry => entry.Length > 0)
             .Any(code => code.Equals(method.LedgerCode, StringComparison.OrdinalIgnoreCase));
 }
 

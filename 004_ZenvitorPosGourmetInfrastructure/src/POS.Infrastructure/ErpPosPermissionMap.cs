@@ -40,7 +40,7 @@ public sealed class ErpPosPermissionMap
 
     public bool AllowsWarehouse(int warehouseId, string action) => RawKeys.Any(x =>
     {
-        var parts = x.Split(';', StringSplitOptions.TrimEntries);
+        var parts = x.Split(';').Select(entry => entry.Trim()).ToArray();
         return parts.Length >= 3 &&
                parts[0].Equals("Armazem", StringComparison.OrdinalIgnoreCase) &&
                int.TryParse(parts[1], out var id) &&
@@ -168,7 +168,7 @@ public sealed class ErpPosPermissionMap
 
     private static (string DocumentType, string Action)? ParseDocumentKey(string key)
     {
-        var parts = key.Split(';', StringSplitOptions.TrimEntries);
+        var parts = key.Split(';').Select(entry => entry.Trim()).ToArray();
         return parts.Length >= 3 &&
                parts[0].Equals("DocTipo", StringComparison.OrdinalIgnoreCase) &&
                !string.IsNullOrWhiteSpace(parts[1]) &&
@@ -179,7 +179,7 @@ public sealed class ErpPosPermissionMap
 
     private bool AllowsScoped(string root, string action) => RawKeys.Any(x =>
     {
-        var parts = x.Split(';', StringSplitOptions.TrimEntries);
+        var parts = x.Split(';').Select(entry => entry.Trim()).ToArray();
         return parts.Length >= 3 && parts[0].Equals(root, StringComparison.OrdinalIgnoreCase) && parts[2].Equals(action, StringComparison.OrdinalIgnoreCase);
     });
 }
@@ -192,7 +192,7 @@ public sealed class AccessErpPosPermissionReader
 
     public ErpPosPermissionMap Read(ErpUserSession user)
     {
-        using var connection = AccessOdbcConnectionFactory.Open(_configuration, requireExistingDatabase: true);
+        using var connection = AccessOdbcConnectionFactory.Open(_configuration, readOnly: true);
         RequireActiveUser(connection, user);
 
         using var permissions = new OdbcCommand(
@@ -219,7 +219,7 @@ public sealed class AccessErpPosPermissionReader
     public void RequireDocumentAction(int documentId, ErpUserSession user, params string[] acceptedActions)
     {
         if (acceptedActions.Length == 0) throw new ArgumentException("Indique a permissão documental.", nameof(acceptedActions));
-        using var connection = AccessOdbcConnectionFactory.Open(_configuration, requireExistingDatabase: true);
+        using var connection = AccessOdbcConnectionFactory.Open(_configuration, readOnly: true);
         RequireActiveUser(connection, user);
 
         using var type = new OdbcCommand("SELECT FT.TIPO FROM FACTURAS AS F INNER JOIN FACTURAS_TIPO AS FT ON F.Tipo_ID=FT.ID WHERE F.ID=?", connection);
@@ -240,7 +240,7 @@ public sealed class AccessErpPosPermissionReader
 
     public string ReadDocumentTypeCode(int documentTypeId)
     {
-        using var connection = AccessOdbcConnectionFactory.Open(_configuration, requireExistingDatabase: true);
+        using var connection = AccessOdbcConnectionFactory.Open(_configuration, readOnly: true);
         return ReadDocumentCode(connection, documentTypeId, string.Empty);
     }
 

@@ -24,7 +24,7 @@ public static class ErpFiscalDocumentNumber
     }
 
     private static string Clean(string? value)
-        => (value ?? string.Empty).Replace("\r", string.Empty, StringComparison.Ordinal)
-            .Replace("\n", string.Empty, StringComparison.Ordinal)
+        => (value ?? string.Empty).Replace("\r", string.Empty)
+            .Replace("\n", string.Empty)
             .Trim();
 }

@@ -23,7 +23,7 @@ public sealed partial class AccessErpFiscalDocumentWriter
         var discountValue = FiscalRoundDown(quantity * unitNet * discountPercent / 100m, 2);
         var moves = (forceMovesStock ?? product.MovesStock) && type.StockMovement != 0 && !removed;
 
-        var values = new Dictionary<string, object?>(template.Values, StringComparer.OrdinalIgnoreCase);
+        var values = template.Values.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase);
         foreach (var name in values.Keys.Where(x => x.StartsWith("TOTAL", StringComparison.OrdinalIgnoreCase)).ToList()) values[name] = 0m;
         Set(values, "FACTURA_ID", documentId);
         Set(values, "P_CODIGO", product.LegacyCode);
@@ -140,7 +140,7 @@ public sealed partial class AccessErpFiscalDocumentWriter
         foreach (var payment in payments.Where(x => x.Amount > 0))
         {
             var method = ReadPaymentMethod(connection, transaction, payment.MethodId);
-            var values = new Dictionary<string, object?>(template.Values, StringComparer.OrdinalIgnoreCase);
+            var values = template.Values.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase);
             Set(values, "DOC", 0);
             Set(values, "FACTURA_ID", documentId);
             Set(values, "DATA", now);

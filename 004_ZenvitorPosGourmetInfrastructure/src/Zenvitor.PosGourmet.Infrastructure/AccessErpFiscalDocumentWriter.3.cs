@@ -596,11 +596,11 @@ public sealed partial class AccessErpFiscalDocumentWriter
         AccessSchemaRepair.EnsureColumns(
             connection,
             "FACTURAS",
-            new AccessSchemaRepair.Column("NUMERADOR_ID", "LONG"));
+            new[] { new AccessSchemaRepair.Column("NUMERADOR_ID", "LONG") });
         AccessSchemaRepair.EnsureColumns(
             connection,
             "FACTURAS_NUMERADOR",
-            new AccessSchemaRepair.Column("POR_ARMAZEM", "BIT"));
+            new[] { new AccessSchemaRepair.Column("POR_ARMAZEM", "BIT") });
         using var scopeCommand = new OdbcCommand(
             "UPDATE FACTURAS_NUMERADOR SET POR_ARMAZEM=False WHERE POR_ARMAZEM Is Null",
             connection);

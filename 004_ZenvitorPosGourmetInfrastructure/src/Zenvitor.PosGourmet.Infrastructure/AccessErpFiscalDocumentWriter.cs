@@ -234,6 +234,7 @@ public sealed partial class AccessErpFiscalDocumentWriter
         bool commit)
     {
         var timing = Stopwatch.StartNew();
+        void Mark(string stage) { _recordTiming?.Invoke(stage, timing.ElapsedMilliseconds); timing.Restart(); }
         ArgumentNullException.ThrowIfNull(account);
         ArgumentNullException.ThrowIfNull(request);
         ArgumentNullException.ThrowIfNull(selectedType);

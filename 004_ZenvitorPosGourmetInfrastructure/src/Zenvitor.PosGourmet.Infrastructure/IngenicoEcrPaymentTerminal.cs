@@ -68,7 +68,7 @@ public sealed class IngenicoEcrPaymentTerminal : IPaymentTerminal, IDisposable
         return result.Status == TerminalPaymentStatus.Pending ? result with { Status = TerminalPaymentStatus.Cancelled } : result;
     }
 
-    private static string Path(string template, string id) => template.Replace("{id}", Uri.EscapeDataString(id), StringComparison.OrdinalIgnoreCase);
+    private static string Path(string template, string id) => System.Text.RegularExpressions.Regex.Replace(template, "{id}", Uri.EscapeDataString(id).Replace("$", "$$"), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
     private static TerminalPaymentResult Parse(string json, string fallbackId)
     {

@@ -14,8 +14,9 @@ public sealed class OnlineApiRequestException(
     HttpStatusCode? status,
     string code,
     DateTimeOffset? retryAt = null,
-    bool requestSent = true) : HttpRequestException(message, null, status)
+    bool requestSent = true) : HttpRequestException(message, null)
 {
+    public HttpStatusCode? StatusCode { get; } = status;
     public string ErrorCode { get; } = code;
     public DateTimeOffset? RetryAt { get; } = retryAt;
     public bool RequestSent { get; } = requestSent;
@@ -86,12 +87,12 @@ internal sealed class OnlineApiRequestControl
             DateTimeOffset? retryAt = null;
             lock (_sync)
             {
-                var backoff = status == HttpStatusCode.TooManyRequests ? BackoffSeconds(15)
+                var backoff = status == (HttpStatusCode)429 ? BackoffSeconds(15)
                     : (int)status >= 500 ? BackoffSeconds(5)
                     : status is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden ? 60
                     : status == HttpStatusCode.Conflict ? 30 : 0;
                 if (backoff > 0) retryAt = now.AddSeconds(backoff);
-                if (status == HttpStatusCode.TooManyRequests)
+                if (status == (HttpStatusCode)429)
                 {
                     var headerDate = response.Headers.RetryAfter?.Date
                         ?? (response.Headers.RetryAfter?.Delta is { } delta
@@ -115,7 +116,7 @@ internal sealed class OnlineApiRequestControl
 
     private static string Describe(HttpStatusCode status, string code, string operation) => status switch
     {
-        HttpStatusCode.TooManyRequests => "HTTP 429: a API limitou os pedidos. O POS suspendeu temporariamente as chamadas; não volte a gerar QR durante a espera.",
+        (HttpStatusCode)429 => "HTTP 429: a API limitou os pedidos. O POS suspendeu temporariamente as chamadas; não volte a gerar QR durante a espera.",
         HttpStatusCode.Conflict when operation == "catalog" =>
             "HTTP 409: a identidade licenciada enviada difere da empresa já confirmada online. "
             + "Verifique se a chave pertence à empresa fiscal seleccionada em Configuração > "

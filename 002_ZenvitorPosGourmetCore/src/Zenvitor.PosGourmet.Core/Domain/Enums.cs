@@ -65,7 +65,8 @@ public enum OnlineOrderStatus
 public enum OnlineSlotStatus
 {
     Active = 0,
-    Closed = 1
+    Closed = 1,
+    Pending = 2
 }
 
 public enum AccountShiftTransferReason

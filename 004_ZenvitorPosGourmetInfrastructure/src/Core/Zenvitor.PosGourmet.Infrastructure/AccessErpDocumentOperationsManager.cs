@@ -227,7 +227,7 @@ public sealed class AccessErpDocumentOperationsManager
             var deliveryId = Integer(lastReader, "idEntrega");
             var lineCount = Integer(lastReader, "Linhas");
             var units = Decimal(lastReader, "QtdTotal");
-            var when = NullableDate(lastReader, "EntregueEm") ?? document.SourceDate;
+            var when = NullableDate(lastReader, "EntregueEm") ?? document.Date;
             lastReader.Close();
             var printLines = ReadDeliveryPrintLines(connection, documentId, deliveryId);
             var pendingPrintLines = lines.Where(x => x.AvailableQuantity > 0.0001m)

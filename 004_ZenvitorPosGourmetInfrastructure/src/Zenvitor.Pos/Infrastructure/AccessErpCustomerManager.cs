@@ -184,7 +184,7 @@ public sealed class AccessErpCustomerManager
             if(!response.IsSuccessStatusCode)
                 return new ErpTaxIdResult(false,"",taxId,"","","","","","","",$"O serviço Zenvitor respondeu com o estado {(int)response.StatusCode}.");
             Stream stream=await response.Content.ReadAsStreamAsync(cancellationToken);
-            await using var _=stream;
+            using var _=stream;
             using JsonDocument document=await JsonDocument.ParseAsync(stream,default,cancellationToken);
             JsonElement json=document.RootElement;
             string name=JsonText(json,"nome"),rate=JsonText(json,"nif");
@@ -210,7 +210,7 @@ public sealed class AccessErpCustomerManager
             using var response=await Client.PostAsJsonAsync("https://ec.europa.eu/taxation_customs/vies/rest-api/check-vat-number",request,cancellationToken);
             if(!response.IsSuccessStatusCode)return Invalid(taxId,$"O VIES respondeu com o estado {(int)response.StatusCode}.");
             Stream stream=await response.Content.ReadAsStreamAsync(cancellationToken);
-            await using var _=stream;
+            using var _=stream;
             using JsonDocument document=await JsonDocument.ParseAsync(stream,default,cancellationToken);
             JsonElement json=document.RootElement;
             if(!json.TryGetProperty("valid",out var valid)||valid.ValueKind!=JsonValueKind.True)return Invalid(taxId,"O VIES não confirmou este número de IVA português.");

@@ -90,7 +90,7 @@ internal static class AccessSchemaRepair
         return Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToHashSet(StringComparer.OrdinalIgnoreCase);
     }
 
-    private static bool TableExists(OdbcConnection connection, string table)
+    internal static bool TableExists(OdbcConnection connection, string table)
     {
         try
         {

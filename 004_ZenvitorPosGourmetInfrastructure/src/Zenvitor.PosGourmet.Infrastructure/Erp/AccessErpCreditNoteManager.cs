@@ -27,7 +27,7 @@ private ErpCreditNoteDraftResult CreateDraftCore(ErpCreditNoteRequest request,bo
         var type=ReadDocumentType(connection,tx,doc.CreditNoteTypeId);
         if(type.RequiresSettlement!=doc.RequiresSettlement)throw new InvalidOperationException("O regime de liquidação da Nota de Crédito deixou de corresponder ao documento de origem.");
         var now=DateTime.Now;var cashId=FindOpenCashRegister(connection,tx,request.UserId);if(cashId<=0)cashId=Int(sourceRow.Values,"CAIXA_ID");
-        var values=new Dictionary<string,object?>(sourceRow.Values,StringComparer.OrdinalIgnoreCase);
+        var values=sourceRow.Values.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase);
         ResetHeader(values,doc,request,refundName,type,cashId,now);
         Insert(connection,tx,"FACTURAS",sourceRow.Columns,values);
         int credId=Identity(connection,tx);decimal gross=0,net=0,vat=0,ipc=0,discounts=0;int lines=0;
@@ -139,7 +139,7 @@ private static void ResetHeader(IDictionary<string,object?> header,ErpCreditNote
 private static Dictionary<string,object?> PrepareLine(IReadOnlyDictionary<string,object?> source,int documentId,int typeId,
     DocumentType type,int cashId,DateTime now,decimal quantity,decimal ratio,int sourceLineId,int parentId)
 {
-    var values=new Dictionary<string,object?>(source,StringComparer.OrdinalIgnoreCase);
+    var values=source.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase);
     Set(values,"FACTURA_ID",documentId);Set(values,"docNumero",0);Set(values,"docTipoID",typeId);Set(values,"docSerie",string.Empty);
     Set(values,"QUANT",Math.Abs(quantity));Set(values,"QuantCaixa",1m);Set(values,"QuantidadeOriginal",0m);
     Set(values,"ArtigoPaiID",parentId);Set(values,"DocOrigem_ITEM",sourceLineId);Set(values,"CaixaID",cashId);Set(values,"DataMov",now.Date);

@@ -26,7 +26,7 @@ public sealed class AccessErpWriteValidator
             var line = ReadTemplate(connection, "SELECT TOP 1 * FROM FACTURAS_ITENS ORDER BY ID DESC", "FACTURAS_ITENS");
             using (var transaction = connection.BeginTransaction())
             {
-            var v = new Dictionary<string, object?>(doc.Values, StringComparer.OrdinalIgnoreCase);
+            var v = doc.Values.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase);
             ResetTotals(v, doc.Columns);
             Set(v,"Numero",0);Set(v,"FORNECEDOR_ID",0);Set(v,"CLIENTE_ID",0);Set(v,"idFuncionario",0);Set(v,"CLIENTE_ALIAS",string.Empty);
             Set(v,"TIPO_ID",-102);Set(v,"DATA",now.Date);Set(v,"CONTRA_VALOR",false);Set(v,"DIAS_PAGAMENTO",0);Set(v,"NrIMPRESSOES",0);Set(v,"PAGAMENTO_ID",0);
@@ -44,7 +44,7 @@ public sealed class AccessErpWriteValidator
             Insert(connection, transaction, "FACTURAS", doc.Columns, v);
             documentId = Identity(connection, transaction);
 
-            var l = new Dictionary<string, object?>(line.Values, StringComparer.OrdinalIgnoreCase);
+            var l = line.Values.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase);
             ResetTotals(l, line.Columns);
             Set(l,"FACTURA_ID",documentId);ZeroLike(l,line.Columns,"docNumero","docTipoID","docSerie","NrLote","COR");
             Set(l,"P_CODIGO",product.LegacyKey);Set(l,"DESCRICAO",product.Name);Set(l,"QUANT",1m);Set(l,"UN",product.Unit);Set(l,"DESCONTO",0m);

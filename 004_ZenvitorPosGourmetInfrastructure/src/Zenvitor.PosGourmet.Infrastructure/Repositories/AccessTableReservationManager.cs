@@ -112,7 +112,7 @@ INSERT INTO KDS_RESERVAS
                 Add(insert, OdbcType.Int, table.RoomId);
                 Add(insert, OdbcType.NVarChar, table.RoomName, 80);
                 Add(insert, OdbcType.NVarChar, draft.Preferences.Trim(), 255);
-                Add(insert, OdbcType.LongVarChar, draft.Notes.Trim());
+                Add(insert, OdbcType.Text, draft.Notes.Trim());
                 Add(insert, OdbcType.NVarChar, "ERP", 20);
                 Add(insert, OdbcType.NVarChar, Guid.NewGuid().ToString("N"), 50);
                 Add(insert, OdbcType.NVarChar, "PENDING", 20);
@@ -149,7 +149,7 @@ UPDATE KDS_RESERVAS SET
                 Add(update, OdbcType.Int, table.RoomId);
                 Add(update, OdbcType.NVarChar, table.RoomName, 80);
                 Add(update, OdbcType.NVarChar, draft.Preferences.Trim(), 255);
-                Add(update, OdbcType.LongVarChar, draft.Notes.Trim());
+                Add(update, OdbcType.Text, draft.Notes.Trim());
                 Add(update, OdbcType.DateTime, now);
                 Add(update, OdbcType.Int, draft.Id);
                 AddNullableDate(update, current.UpdatedAt);

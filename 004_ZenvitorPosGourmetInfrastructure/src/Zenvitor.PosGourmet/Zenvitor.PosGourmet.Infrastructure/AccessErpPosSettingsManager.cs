@@ -299,7 +299,7 @@ public sealed class AccessErpPosSettingsManager
 
     private static ScaleSerialSetting ReadScale(RegistryKey? key)
     {
-        string[] settings = Text(key?.GetValue("Settings")).Split(',', StringSplitOptions.TrimEntries);
+        string[] settings = Text(key?.GetValue("Settings")).Split(',').Select(entry => entry.Trim()).ToArray();
         return new ScaleSerialSetting
         {
             Enabled = Int(key?.GetValue("ENABLED"), 0) != 0,

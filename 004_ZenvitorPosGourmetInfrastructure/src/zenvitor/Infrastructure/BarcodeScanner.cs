@@ -82,10 +82,9 @@ public sealed class SerialBarcodeScanner : IDisposable
         else _context.Post(_ => action(), null);
     }
 
-    internal static string Decode(string? value) => (value ?? string.Empty)
-        .Replace("\\r", "\r", StringComparison.OrdinalIgnoreCase)
-        .Replace("\\n", "\n", StringComparison.OrdinalIgnoreCase)
-        .Replace("\\t", "\t", StringComparison.OrdinalIgnoreCase);
+    internal static string Decode(string? value) => System.Text.RegularExpressions.Regex.Replace(value ?? string.Empty, @"\\[rnt]",
+        match => char.ToLowerInvariant(match.Value[1]) switch { 'r' => "\r", 'n' => "\n", _ => "\t" },
+        System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
     public void Dispose() => Stop();
 }

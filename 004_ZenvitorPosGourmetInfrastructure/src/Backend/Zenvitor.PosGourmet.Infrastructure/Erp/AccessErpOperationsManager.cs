@@ -895,8 +895,7 @@ public sealed class AccessErpOperationsManager
     {
         var numbers = new HashSet<string>(StringComparer.Ordinal);
         foreach (var candidate in (value ?? string.Empty)
-            .Split([';', ',', '/', '\r', '\n'],
-                StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            .Split([';', ',', '/', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries).Select(entry => entry.Trim()).Where(entry => entry.Length > 0))
         {
             try
             {

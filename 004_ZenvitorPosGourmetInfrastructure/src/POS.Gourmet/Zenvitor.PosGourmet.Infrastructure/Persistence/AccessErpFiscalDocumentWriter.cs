@@ -24,6 +24,7 @@ public sealed partial class AccessErpFiscalDocumentWriter
     {
         _configuration = configuration;
         _recordTiming = recordTiming;
+        ZenvitorFiscalSigner.KeyFilePath = configuration.FiscalSigningKeyPath;
     }
 
     public ErpFiscalReadinessResult ValidateReadiness()
@@ -87,9 +88,7 @@ public sealed partial class AccessErpFiscalDocumentWriter
     public ErpFiscalIssueResult? ReadCommittedIssue(Account account, SalesDocumentType selectedType)
     {
         using var connection = Open(readOnly: true);
-        var hasLinkTable = connection.GetSchema("Tables").Rows.Cast<DataRow>()
-            .Any(row => string.Equals(Convert.ToString(row["TABLE_NAME"]), LinkTable,
-                StringComparison.OrdinalIgnoreCase));
+        var hasLinkTable = AccessSchemaRepair.TableExists(connection, LinkTable);
         if (!hasLinkTable) return null;
         if (ReadExistingLink(connection, account.Id) is not { } existing)
             return null;
@@ -203,10 +202,10 @@ public sealed partial class AccessErpFiscalDocumentWriter
             var line = CreateLine(lineTemplate, receiptId, product, "Recebimento de " + source.Number + " · " + method.DisplayName,
                 1m, amount, 0m, 0m, type, source.CustomerId, shift, user, issuedAt,
                 1, 0, false, true, request.Reference, Guid.NewGuid().ToString("N"), false, null);
-            Set(line.Values, "DocOrigem_ITEM", 0);
+            Set((IDictionary<string, object?>)line.Values, "DocOrigem_ITEM", 0);
             Insert(connection, transaction, "FACTURAS_ITENS", lineTemplate.Columns, line.Values);
             var inserted = new InsertedLines();
-            inserted.Add(line.Calculation, prohibited: false);
+            inserted.Add(line.Calculation, removed: false);
             UpdateDraftTotals(connection, transaction, receiptId, inserted, type, amount, issuedAt, user);
             var payment = new PaymentLine
             {

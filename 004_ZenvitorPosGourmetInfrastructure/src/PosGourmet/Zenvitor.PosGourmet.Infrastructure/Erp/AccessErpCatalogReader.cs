@@ -549,6 +549,7 @@ SELECT ID AS ProductID, ARTIGO, ItemSKU AS Codigo,
             .GroupBy(x => x.Key, StringComparer.CurrentCultureIgnoreCase)
             .ToDictionary(x => x.Key, x => x.First().Product, StringComparer.CurrentCultureIgnoreCase);
 
+        {
             using var command = new OdbcCommand(
                 """
 SELECT A.ID AS AssemblagemID, A.ArtigoPai, A.Artigo,
@@ -597,6 +598,7 @@ SELECT A.ID AS AssemblagemID, A.ArtigoPai, A.Artigo,
                         MovesStock = Boolean(reader, "MOVIMENTA_STK") && linked.Moves
                     });
                 }
+        }
     }
 
     private static void AddSetFilter(List<string> where, string field, ISet<int> values, bool include)
@@ -764,7 +766,7 @@ SELECT ID, TIPO, DESCRICAO, LiquidacaoObrigatoria, Financeiro, ContaCorrente,
         var result = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
         while (reader.Read())
         {
-            var parts = Text(reader, "Chave").Split(';', StringSplitOptions.TrimEntries);
+            var parts = Text(reader, "Chave").Split(';').Select(entry => entry.Trim()).ToArray();
             if (parts.Length < 3 || !parts[0].Equals("DocTipo", StringComparison.OrdinalIgnoreCase)
                 || string.IsNullOrWhiteSpace(parts[1]) || string.IsNullOrWhiteSpace(parts[2])) continue;
             if (!result.TryGetValue(parts[1], out var actions)) result[parts[1]] = actions = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -352,8 +352,11 @@ public sealed class LegacyKdsRepository : ILegacyKdsRepository, ITableReservatio
         }
     }
 
+    private static readonly string[] KdsTables = { "KDS_CONFIG", "KDS_DESTINOS", "KDS_EVENTOS", "KDS_TICKETS", "KDS_TICKET_ITENS", "KDS_RESERVAS", "KDS_SYNC_MAP", "POS_KDS_DESTINOS", "POS_KDS_EVENTOS", "POS_KDS_TICKETS", "POS_KDS_TICKET_ITENS" };
+
+    // Mono's OdbcConnection.GetSchema throws for every collection: probe the tables this repository uses.
     private static HashSet<string> TableNames(OdbcConnection connection)
-        => connection.GetSchema("Tables").Rows.Cast<DataRow>().Where(row => string.Equals(Convert.ToString(row["TABLE_TYPE"]), "TABLE", StringComparison.OrdinalIgnoreCase)).Select(row => Convert.ToString(row["TABLE_NAME"]) ?? string.Empty).Where(x => !string.IsNullOrWhiteSpace(x)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        => KdsTables.Where(name => AccessSchemaRepair.TableExists(connection, name)).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
     private static void TryExecute(OdbcConnection connection, string sql)
     { try { using var command = new OdbcCommand(sql, connection); command.ExecuteNonQuery(); } catch (OdbcException) { /* Índice já existente ou indisponível no provedor. */ } }
