@@ -33,7 +33,7 @@ public sealed class OperatorLoginStore
         return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Zenvitor", "POS Login", $"empresa-{companyId}-{digest}.json");
     }
     public int RetryAfter(int userId, DateTimeOffset now)
-        => Settings.Attempts.TryGetValue(userId, out OperatorLoginAttempts? item) ? Math.Max(0, (int)Math.Ceiling((item.BlockedUntil - now).TotalSeconds)) : 0;
+        => Settings.Attempts.TryGetValue(userId, out OperatorLoginAttempts? item) ? (int)Math.Ceiling(Math.Max(0, (item.BlockedUntil - now).TotalSeconds)) : 0;
     public void Failed(int userId, DateTimeOffset now)
     {
         if (!Settings.Attempts.TryGetValue(userId, out OperatorLoginAttempts? item)) Settings.Attempts[userId] = item = new();
