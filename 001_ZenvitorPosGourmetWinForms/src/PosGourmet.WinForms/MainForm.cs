@@ -129,7 +129,7 @@ public sealed partial class MainForm : Form, IMessageFilter
         var nameHeight = Math.Max(26, priceTop - nameTop - 2);
         var codeWidth = _uiLayout.ScaleWidth(69, 50);
 
-        var card = new Panel
+        var card = new ProductTile
         {
             Name = ProductCardControlName,
             Width = cardWidth,
@@ -202,10 +202,10 @@ public sealed partial class MainForm : Form, IMessageFilter
         if (_productManager is not null)
         {
             card.AccessibleDescription = "Clique para adicionar. Botão direito ou toque contínuo para abrir a ficha.";
-            WireProductCard(card, _content, () => AddProduct(product), () => ShowProductDetailsDialog(product));
+            WireProductCard(card, _content, () => AddProductFromTile(product), () => OpenProductDetails(product));
         }
         else
-            WireProductCard(card, _content, () => AddProduct(product));
+            WireProductCard(card, _content, () => AddProductFromTile(product));
         return card;
     }
 
@@ -297,9 +297,7 @@ public sealed partial class MainForm : Form, IMessageFilter
 
     private void WireProductCard(Control card, ScrollableControl scrollHost, Action activate, Action? openDetails = null)
     {
-        card.MouseDown += (_, e) => ProductGestureMouseDown(sender: card, e, scrollHost, activate, openDetails);
-        card.MouseMove += (sender, e) => ProductGestureMouseMove(sender, e);
-        card.MouseUp += (sender, e) => ProductGestureMouseUp(sender, e);
+        new ProductGestureBinding(this, scrollHost, activate, openDetails).Attach(card);
         if (card is FamilyFilterButton)
             card.Click += (_, _) => activate();
     }

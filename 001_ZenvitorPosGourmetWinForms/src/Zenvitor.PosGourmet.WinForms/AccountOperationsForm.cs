@@ -262,7 +262,7 @@ sealed class AccountOperationsForm : Form
                 "Lista de preços", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
-        using var dialog = new AccountPriceListDialog(_service, _priceListManager, _left, _user, force: false);
+        using var dialog = new AccountPriceListDialog(_service, _priceListManager, _left, _user, supervisorAuthorized: false);
         if (ModalMask.ShowDialog(dialog, this) != DialogResult.OK || !dialog.Changed)
             return;
         SelectLeft(_service.GetAccount(_left.Id));

@@ -31,9 +31,9 @@ internal static class CommandOrderPrinter
                 setting.Printer,
                 setting.ReportFile,
                 filter,
-                directCopies: 1,
-                allowDirectPrint: account.ErpDocumentId > 0,
-                commandData: data);
+                copies: 1,
+                crystalDataAvailable: account.ErpDocumentId > 0,
+                additionalCrystalParameters: data);
         }
     }
 

@@ -94,7 +94,7 @@ public sealed class CreditNoteDialog : Form
         _lines.AutoGenerateColumns = false; _lines.RowHeadersVisible = false; _lines.SelectionMode = DataGridViewSelectionMode.FullRowSelect; _lines.MultiSelect = false;
         _lines.RowTemplate.Height = 42; _lines.ColumnHeadersHeight = 46; _lines.EnableHeadersVisualStyles = false;
         _lines.ColumnHeadersDefaultCellStyle = new() { BackColor = Theme.Navy, ForeColor = Color.White, Font = new Font("Segoe UI Semibold", 10F) };
-        _lines.DefaultCellStyle = new() { BackColor = Theme.Surface, ForeColor = Theme.Text, SelectionBackColor = Theme.Selection, SelectionForeColor = Theme.Text, Padding = new(5) };
+        _lines.DefaultCellStyle = new() { BackColor = Theme.Surface, ForeColor = Theme.Text, SelectionBackColor = Theme.Selection, SelectionForeColor = Theme.Text, Padding = new(5), Font = new Font("Segoe UI", 10F) };
         _lines.AlternatingRowsDefaultCellStyle.BackColor = Theme.AlternateRow;
         _lines.Columns.Add(new DataGridViewCheckBoxColumn { Name = "Selected", HeaderText = "NC", Width = 55 });
         _lines.Columns.Add(TextColumn("Code", "Código", 100, true));

@@ -78,7 +78,7 @@ public sealed class LoginForm : Form
         var brand = Grid(2, 1); brand.ColumnStyles[0].SizeType = SizeType.Absolute; brand.ColumnStyles[0].Width = 100;
         _logo.Dock = DockStyle.Fill; _logo.SizeMode = PictureBoxSizeMode.Zoom; _logo.Image = PosLoginBrandPanel.HeaderLogo;
         _logo.AccessibleName = "Zenvitor"; _logo.Margin = new(4); brand.Controls.Add(_logo, 0, 0);
-        brand.Controls.Add(Caption(_productName.Replace("POS ", "", StringComparison.OrdinalIgnoreCase), 14, FontStyle.Bold), 1, 0); top.Controls.Add(brand, 0, 0);
+        brand.Controls.Add(Caption(System.Text.RegularExpressions.Regex.Replace(_productName, "POS ", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase), 14, FontStyle.Bold), 1, 0); top.Controls.Add(brand, 0, 0);
         _companies.Dock = DockStyle.Fill; _companies.Margin = new(6); _companies.Font = new("Segoe UI", 12);
         _companies.DropDownStyle = ComboBoxStyle.DropDownList; _companies.DisplayMember = nameof(ZenvitorErpCompany.DisplayName);
         _companies.DrawMode = DrawMode.OwnerDrawFixed; _companies.ItemHeight = 38; _companies.IntegralHeight = false; _companies.DropDownHeight = 320; _companies.AccessibleName = "Empresa";

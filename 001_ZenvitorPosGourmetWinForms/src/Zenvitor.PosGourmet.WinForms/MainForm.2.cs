@@ -41,8 +41,9 @@ public sealed partial class MainForm : Form, IMessageFilter
         _closeButton.Location = new Point(172, 98); _closeButton.Width = 170;
         _newAccountButton.Location = new Point(0, 158); _newAccountButton.Width = 342;
         footer.Controls.Add(totalCaption); footer.Controls.Add(_totalLabel); footer.Controls.Add(_sendButton); footer.Controls.Add(_closeButton); footer.Controls.Add(_newAccountButton);
-        footer.ClientSizeChanged += (_, _) => ResizeFooterActions();
-        ResizeFooterActions();
+        var footerLayout = new OrderFooterLayout(this, footer);
+        footer.ClientSizeChanged += footerLayout.OnFooterResize;
+        footerLayout.Arrange();
         cart.Controls.Add(_cartList); cart.Controls.Add(_cartEmpty); cart.Controls.Add(footer); cart.Controls.Add(head);
         return cart;
     }
@@ -182,7 +183,7 @@ public sealed partial class MainForm : Form, IMessageFilter
         var hasOnlineAlert = _onlineTableAlertTicks.ContainsKey(status.Table.Id);
         bool restricted = status.Table.IsBlocked || status.HasRestrictedAccounts;
         var color = restricted ? Theme.Muted : status.OpenAccounts > 0 ? Theme.Orange : status.Table.IsReserved ? Theme.Blue : Theme.Green;
-        var card = new FocusablePanel {
+        var card = new TableCard {
             Name = TableCardControlName,
             Width = CalculateProductCardWidth(), Height = _uiLayout.TableCardHeight, BackColor = hasOnlineAlert ? OnlineTableAlertBackColor() : Theme.Surface,
             Margin = new Padding(_uiLayout.ScaleWidth(7, 5)), Padding = new Padding(_uiLayout.ScaleWidth(ProductCardHorizontalMargin, 10)), BorderStyle = BorderStyle.FixedSingle,

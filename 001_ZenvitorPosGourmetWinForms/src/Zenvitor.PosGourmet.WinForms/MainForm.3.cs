@@ -64,6 +64,8 @@ void EditLineNotes(OrderLine line)
     });
 }
 static void WireCartRowDoubleClick(Control root,Action action){RowDoubleClickClosure closure=new(){action=action};closure.Attach(root);}
+// Holds the row's action and hooks a double click on the row and its labels (buttons keep their own click).
+sealed class RowDoubleClickClosure{public Action action=()=>{};public void Attach(Control root)=>AttachDoubleClick(root,action);}
 void RemoveCartLine(OrderLine line)=>Execute(()=>{
     EnsureOpenShiftForSales();
     if(line.IsSent)

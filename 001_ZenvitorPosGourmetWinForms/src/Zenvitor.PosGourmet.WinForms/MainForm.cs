@@ -371,7 +371,7 @@ public sealed partial class MainForm : Form, IMessageFilter
 
     private static async Task<ErpShiftSummary?> ReadOnlineShiftAsync(AccessErpOperationsManager operations)
     {
-        var read = Task.Run(() => operations.ReadOpenShiftForSales(requireStockRegistry: true));
+        var read = Task.Run(() => operations.ReadOpenShiftForSales());
         var completed = await Task.WhenAny(read, Task.Delay(TimeSpan.FromSeconds(12)));
         if (completed != read)
         {

@@ -17,7 +17,7 @@ text, configured.Printer, configured.ReportFile,
 selectionFormula, configured.Copies,
 account.ErpDocumentId > 0, AmountInWordsParameters(issuedDocument?.Header.Total ?? account.Total), forceText: false);
 }
-internal static IReadOnlyDictionary<string, object> AmountInWordsParameters(decimal total)
+internal static Dictionary<string, object> AmountInWordsParameters(decimal total)
 => new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
 {
 ["ValorExtenso"] = PortugueseAmountInWords.Format(total, "Kwanza", "Kwanzas")

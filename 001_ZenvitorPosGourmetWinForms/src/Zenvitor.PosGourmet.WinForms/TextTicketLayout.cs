@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Text.RegularExpressions;
 using Zenvitor.PosGourmet.Core;
 using Zenvitor.PosGourmet.Core.Domain;
 using Zenvitor.PosGourmet.Infrastructure;
@@ -356,7 +357,7 @@ internal static class TextTicketLayout
 
     private static string Expand(string text, IReadOnlyDictionary<string, string> values)
     {
-        foreach (var item in values) text = text.Replace(item.Key, item.Value, StringComparison.OrdinalIgnoreCase);
+        foreach (var item in values) text = Regex.Replace(text, Regex.Escape(item.Key), _ => item.Value, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         return text;
     }
 
@@ -364,7 +365,7 @@ internal static class TextTicketLayout
     {
         return _operationalUnitLabel.Equals("Mesa", StringComparison.OrdinalIgnoreCase)
             ? text
-            : text.Replace("Mesa:", _operationalUnitLabel + ":", StringComparison.OrdinalIgnoreCase);
+            : Regex.Replace(text, "Mesa:", _ => _operationalUnitLabel + ":", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     }
 
     private static void EnsureRequired(List<TextTicketElement> elements)

@@ -17,6 +17,21 @@ internal sealed class ItemNotesDialog : Form
     private Image? _image;
     public string Notes { get; private set; } = string.Empty;
 
+    public ItemNotesDialog(OrderLine line)
+    {
+        Text = "Observações do artigo";
+        FormBorderStyle = FormBorderStyle.None;
+        StartPosition = FormStartPosition.CenterParent;
+        Size = ResponsiveLayout.DialogSize(900, 720, 24);
+        BackColor = Theme.Background;
+        Font = new Font("Segoe UI", 10f);
+        KeyPreview = true;
+        BuildLayout(line);
+        ParseExistingNotes(line.Notes ?? string.Empty);
+        KeyDown += OnKeyDown;
+        FormClosed += OnFormClosed;
+    }
+
     private void BuildLayout(OrderLine line)
     {
         var header = new Panel { Dock = DockStyle.Top, Height = 72, BackColor = Theme.Navy, Padding = new Padding(24, 10, 16, 10) };

@@ -135,7 +135,7 @@ public sealed partial class MainForm : Form, IMessageFilter
         string dataFile,
         string dataSourceLabel,
         ErpUserSession user,
-        AccessErpReportReader reportReader,
+        AccessErpReportReader? reportReader = null,
         AccessErpProductManager? productManager = null,
         AccessErpCatalogReader? catalogReader = null,
         AccessErpOperationsManager? operationsManager = null,

@@ -34,7 +34,7 @@ internal static class DashboardReportPrinter
             name,
             ticket.ToString(),
             settings.ConsultationPrinter,
-            involvesCopies: true);
+            forceText: true);
     }
 
     private static void AppendRow(FixedWidthTicket ticket, object row)

@@ -75,7 +75,7 @@ internal sealed class PosDashboardButton : Button
         _icon = PaymentEmbeddedIcon.TryGet(
             IconName,
             IconColor ?? ForeColor,
-            LogicalToDeviceUnits(16));
+            16);
         FitIcon();
         previous?.Dispose();
     }
@@ -91,7 +91,7 @@ internal sealed class PosDashboardButton : Button
         var textWidth = Text.Length == 0
             ? 0
             : TextRenderer.MeasureText(Text, Font).Width;
-        var contentWidth = textWidth + _icon.Width + LogicalToDeviceUnits(12);
+        var contentWidth = textWidth + _icon.Width + 12;
         Image = Text.Length == 0 || contentWidth <= ClientSize.Width
             ? _icon
             : null;

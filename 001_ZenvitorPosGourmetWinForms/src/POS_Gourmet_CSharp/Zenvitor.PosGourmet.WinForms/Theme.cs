@@ -29,6 +29,7 @@ internal static class Theme
     public static Color Red => _dark ? H("#FF667B") : H("#C6284A");
     public static Color Muted => H("#8F8F8F");
     public static Color Border => _dark ? H("#4A4A4B") : H("#E1E1E4");
+    public static Color BorderSoft => _dark ? H("#3C3C3D") : H("#EDEDEF");
     public static Color Selection => _dark ? H("#482F38") : H("#FBEAF0");
     public static Color AlternateRow => _dark ? H("#29292A") : H("#FAFAFA");
 

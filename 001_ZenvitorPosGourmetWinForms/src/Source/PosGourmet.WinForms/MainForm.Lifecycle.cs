@@ -353,7 +353,7 @@ public sealed partial class MainForm
             new(0, Array.Empty<int>());
     }
 
-    private sealed class FocusablePanel : Panel
+    private class FocusablePanel : Panel
     {
         public FocusablePanel()
         {

@@ -7,6 +7,22 @@ using System.Windows.Forms;
 
 namespace Zenvitor.PosGourmet.WinForms;
 
+internal enum PosUiDensityMode
+{
+    Automatic,
+    Compact,
+    Balanced,
+    Touch,
+    Custom
+}
+
+internal enum PosUiProfile
+{
+    Compact,
+    Balanced,
+    Touch
+}
+
 internal sealed class PosUiLayoutSettings
 {
     public PosUiDensityMode Mode { get; set; }
@@ -33,6 +49,22 @@ internal sealed record PosUiLayoutMetrics(
     public int ScaleWidth(int value, int minimum) => Math.Max(minimum, (int)Math.Round(value * Scale));
 
     public int ScaleHeight(int value, int minimum) => Math.Max(minimum, (int)Math.Round(value * Scale));
+
+    public int ScaleX(int value) => (int)Math.Round(value * Scale);
+
+    public int ScaleY(int value, int minimum = 0, int compensation = 0) => Math.Max(minimum, (int)Math.Round(value * Scale)) + compensation;
+
+    public PosUiProfile Profile => Scale < 0.82 ? PosUiProfile.Compact : Scale < 0.95 ? PosUiProfile.Balanced : PosUiProfile.Touch;
+
+    public int ToolbarButtonHeight => ScaleHeight(44, 36);
+
+    public int ReservationButtonWidth => Profile == PosUiProfile.Compact ? 126 : 150;
+
+    public int MaximumSearchWidth => ScaleWidth(420, 260);
+
+    public int MinimumTitleWidth => ScaleWidth(180, 140);
+
+    public int MinimumSearchLeft => MinimumTitleWidth + ScaleWidth(28, 20);
 }
 
 internal static class PosUiLayout

@@ -83,7 +83,8 @@ internal sealed class KdsForm : Form {
             _timer.Start();
             _clockTimer.Start();
         };
-        _timer.Tick += async (_, _) => await RefreshTicketsAsync();
+        // Not while a finger is down: Mono's RichTextBox keeps its selection-scroll timer running after the refresh disposes it.
+        _timer.Tick += async (_, _) => { if (Control.MouseButtons == MouseButtons.None) await RefreshTicketsAsync(); };
         _clockTimer.Tick += (_, _) => UpdateClock();
         FormClosed += (_, _) => {
             _timer.Dispose();
@@ -546,6 +547,7 @@ internal sealed class KdsForm : Form {
         var header = new TableLayoutPanel { Dock = DockStyle.Top, Height = 62, BackColor = Color.FromArgb(251, 252, 251), ColumnCount = 2, RowCount = 1, Padding = new Padding(9, 6, 7, 4), Margin = Padding.Empty };
         header.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         header.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, compact ? 110 : 112));
+        header.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         var table = string.IsNullOrWhiteSpace(ticket.Table) ? "Balcão" : ticket.Table;
         var identifier = !string.IsNullOrWhiteSpace(ticket.CommandCode) ? "#" + ticket.CommandCode : $"Pedido #{ticket.Id}";
         var title = new Label {
@@ -568,7 +570,7 @@ internal sealed class KdsForm : Form {
         if (status is "PENDENTE" or "PREPARACAO" or "PRONTO") {
             var next = KdsTheme.Button("→", KdsTheme.Soft, 29, 28);
             next.Margin = new Padding(2, 0, 0, 0);
-            next.Font = new Font("Segoe UI", 14, FontStyle.Bold);
+            next.Font = new Font("Segoe UI", 12, FontStyle.Bold);
             next.ForeColor = KdsTheme.Green;
             next.AccessibleName = NextLabel(status);
             next.Click += async (_, _) => await AdvanceAsync(ticket, next);

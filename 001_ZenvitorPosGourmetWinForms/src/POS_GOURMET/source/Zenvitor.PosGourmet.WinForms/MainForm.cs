@@ -493,11 +493,7 @@ public sealed partial class MainForm : Form, IMessageFilter
         _reservationsButton.ForeColor = Color.White;
         _reservationsButton.AccessibleName = "Reservas";
         _reservationsButton.AccessibleDescription = "Abre a gestão geral de reservas de mesas.";
-        _reservationsButton.Click += (_, _) =>
-        {
-            using var reservations = new ReservationForm(null);
-            reservations.ShowDialog(this);
-        };
+        _reservationsButton.Click += OpenReservationsFromToolbar;
 
         toolbar.Controls.AddRange(new Control[] { _pageTitle, _pageSubtitle, _openAccountsButton, _backButton, _search, _reservationsButton });
         var arrangingToolbar = false;
@@ -570,13 +566,14 @@ public sealed partial class MainForm : Form, IMessageFilter
             }
         }
 
+        var toolbarLayout = new AdaptiveToolbarLayout(this, toolbar, titleFont, compactTitleFont);
         toolbar.ClientSizeChanged += (_, _) =>
         {
-            arrangeToolbar();
+            toolbarLayout.Arrange();
         };
-        _reservationsButton.TextChanged += (_, _) => arrangeToolbar();
-        _syncWorkspaceToolbar = arrangeToolbar;
-        arrangeToolbar();
+        _reservationsButton.TextChanged += (_, _) => toolbarLayout.Arrange();
+        _syncWorkspaceToolbar = toolbarLayout.Arrange;
+        toolbarLayout.Arrange();
 
         workspace.Controls.Add(_content);
         workspace.Controls.Add(_subFamilyList);
@@ -584,4 +581,26 @@ public sealed partial class MainForm : Form, IMessageFilter
 
         return workspace;
     }
+
+    // The workspace tells its cards apart by type to fit them to the new width.
+    private sealed class ProductTile : Panel
+    {
+    }
+
+    private sealed class TableCard : FocusablePanel
+    {
+    }
+
+    private void ResizeProductTiles() => ResizeContentCards();
+
+    private void ResizeTableCards() => ResizeContentCards();
+
+    private void ResizeCategoryButtons()
+    {
+        var width = CalculateProductCardWidth();
+        foreach (var button in _content.Controls.OfType<Button>())
+            if (button.Width != width) button.Width = width;
+    }
+
+    private void ResizeParentCategoryButtons() => ResizeFamilyButtons();
 }

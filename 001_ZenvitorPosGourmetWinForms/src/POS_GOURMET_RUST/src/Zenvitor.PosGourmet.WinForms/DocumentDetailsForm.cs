@@ -187,7 +187,7 @@ public sealed class DocumentDetailsForm : Form
             using (PosWaitOverlay.Show(this, "A preparar os dados da Nota de Crédito…"))
                 preparation = _creditNoteManager.ReadPreparation(_documentId, _user);
             UseWaitCursor = false;
-            using var returnForm = new DocumentReturnForm(_creditNoteManager, preparation, _user);
+            using var returnForm = new CreditNoteDialog(_creditNoteManager, preparation, _user);
             if (ModalMask.ShowDialog(returnForm, this) != DialogResult.OK) return;
             LoadDocument();
         }

@@ -533,7 +533,6 @@ internal sealed class OnlineOrdersForm : Form
             var message = exception switch
             {
                 OnlineApiRequestException apiFailure => apiFailure.Message,
-                HttpRequestException { StatusCode: { } status } => OnlineOrderManager.DescribeQrHttpFailure((int)status),
                 InvalidOperationException => exception.Message,
                 _ => "Não foi possível concluir a comunicação/leitura necessária. Verifique a ligação e a configuração da empresa."
             };
@@ -633,7 +632,7 @@ internal sealed class OnlineOrdersForm : Form
 
     private async Task<ErpShiftSummary?> ReadOpenShiftAsync()
     {
-        var read = Task.Run(() => _operations.ReadOpenShiftForSales(refreshWaiterRoster: true));
+        var read = Task.Run(() => _operations.ReadOpenShiftForSales());
         if (await Task.WhenAny(read, Task.Delay(TimeSpan.FromSeconds(12))) != read)
         {
             _ = read.ContinueWith(task => task.Exception, TaskContinuationOptions.ExecuteSynchronously | TaskContinuationOptions.OnlyOnFaulted);

@@ -1,4 +1,6 @@
 using System.Globalization;
+using Zenvitor.PosGourmet.Core.Services;
+using Zenvitor.PosGourmet.Infrastructure;
 
 namespace Zenvitor.PosGourmet.WinForms;
 
@@ -7,7 +9,10 @@ internal static class Program
     [STAThread]
     private static void Main()
     {
-        var culture = CultureInfo.GetCultureInfo("pt-AO");
+        CultureInfo culture;
+        try { culture = CultureInfo.GetCultureInfo("pt-AO"); }
+        catch (CultureNotFoundException) // Mono: sem pt-AO; pt-PT tem os mesmos separadores e datas, com o Kwanza.
+        { culture = (CultureInfo)CultureInfo.GetCultureInfo("pt-PT").Clone(); culture.NumberFormat.CurrencySymbol = "Kz"; }
         CultureInfo.DefaultThreadCurrentCulture = culture;
         CultureInfo.DefaultThreadCurrentUICulture = culture;
 
@@ -171,7 +176,7 @@ internal static class Program
             }
         }
 
-        var demoRepository = new JsonPosRepository(demoMode: true);
+        var demoRepository = new JsonPosRepository(seedDemoData: true);
         if (!string.IsNullOrWhiteSpace(startupWarning))
         {
             PosMessageBox.Show(

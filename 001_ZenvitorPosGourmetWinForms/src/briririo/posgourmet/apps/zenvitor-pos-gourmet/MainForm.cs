@@ -161,6 +161,20 @@ namespace Zenvitor.PosGourmet.WinForms
             finally { UseWaitCursor = false; }
         }
 
+        // Only optional modifiers the stock still allows can be ticked in the selection dialog.
+        private static bool IsSelectableModifier(ProductModifier modifier) =>
+            modifier.IsOptional && !modifier.IsBlockedByStock;
+
+        private static int ToolbarButtonWidth(Button button, int minimum) => MeasureButtonWidth(button, minimum);
+
+        // Height of one text line of the label at the width it gets; the width never drops below one pixel.
+        private static int MeasureSingleLineHeight(Label label, ref int textWidth)
+        {
+            textWidth = Math.Max(1, textWidth);
+            return TextRenderer.MeasureText(label.Text, label.Font, new Size(textWidth, int.MaxValue),
+                TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis).Height + 2;
+        }
+
         private static void AttachDoubleClick(Control control, Action action)
         {
             if (control is Button) return;

@@ -1,0 +1,45 @@
+using System.Runtime.CompilerServices;
+
+namespace Zenvitor.PosGourmet.WinForms;
+
+/// <summary>
+/// net48 has no TextBox.PlaceholderText: this extension property gives the callers the same hint,
+/// a muted label inside the box shown while the box is empty and without focus.
+/// </summary>
+internal static class TextBoxPlaceholder
+{
+    private static readonly ConditionalWeakTable<TextBox, Label> Hints = new();
+
+    extension(TextBox textBox)
+    {
+        public string PlaceholderText
+        {
+            get => Hints.TryGetValue(textBox, out var hint) ? hint.Text : string.Empty;
+            set
+            {
+                if (!Hints.TryGetValue(textBox, out var hint))
+                {
+                    hint = new Label
+                    {
+                        Dock = DockStyle.Fill,
+                        AutoSize = false,
+                        BackColor = Color.Transparent,
+                        ForeColor = Theme.Muted,
+                        TextAlign = textBox.Multiline ? ContentAlignment.TopLeft : ContentAlignment.MiddleLeft,
+                        Cursor = Cursors.IBeam
+                    };
+                    var shown = hint;
+                    void Sync() => shown.Visible = textBox.TextLength == 0 && !textBox.Focused;
+                    shown.Click += (_, _) => textBox.Focus();
+                    textBox.TextChanged += (_, _) => Sync();
+                    textBox.GotFocus += (_, _) => Sync();
+                    textBox.LostFocus += (_, _) => Sync();
+                    textBox.Controls.Add(shown);
+                    Hints.Add(textBox, shown);
+                    Sync();
+                }
+                hint.Text = value;
+            }
+        }
+    }
+}
