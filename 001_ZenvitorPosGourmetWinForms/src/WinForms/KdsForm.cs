@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Zenvitor.PosGourmet.Core.Domain;
 using Zenvitor.PosGourmet.Core.Services;
+using static Zenvitor.PosGourmet.Kds.WinForms.KdsTheme;
 
 namespace Zenvitor.PosGourmet.WinForms;
 
@@ -10,19 +11,7 @@ namespace Zenvitor.PosGourmet.WinForms;
 /// </summary>
 internal sealed class KdsForm : Form
 {
-    private static readonly Color Background = Color.FromArgb(238, 242, 240);
-    private static readonly Color Surface = Color.White;
-    private static readonly Color Soft = Color.FromArgb(247, 249, 248);
-    private static readonly Color Border = Color.FromArgb(215, 223, 219);
-    private static readonly Color TextColor = Color.FromArgb(23, 32, 28);
-    private static readonly Color Muted = Color.FromArgb(106, 116, 111);
-    private static readonly Color Green = Color.FromArgb(21, 93, 70);
-    private static readonly Color Ready = Color.FromArgb(54, 163, 107);
-    private static readonly Color Orange = Color.FromArgb(240, 123, 62);
-    private static readonly Color Red = Color.FromArgb(213, 76, 63);
-    private static readonly Color Blue = Color.FromArgb(79, 136, 187);
-    private static readonly Color Pending = Color.FromArgb(152, 163, 157);
-    private static readonly Color Watch = Color.FromArgb(229, 188, 63);
+    private static readonly Color TextColor = Zenvitor.PosGourmet.Kds.WinForms.KdsTheme.Text;
 
     private readonly PosService _service;
     private readonly TableLayoutPanel _topPanel = new();
@@ -694,50 +683,6 @@ internal sealed class KdsForm : Form
         return button;
     }
 
-    private static void SetSegmentState(Button button, bool active)
-    {
-        button.BackColor = active ? Green : Background;
-        button.ForeColor = active ? Color.White : Muted;
-        button.FlatAppearance.BorderColor = active ? Green : Border;
-    }
-
-    private static void ApplyRoundedBorder(Control control, int radius)
-    {
-        void UpdateRegion()
-        {
-            if (control.Width <= 1 || control.Height <= 1)
-            {
-                return;
-            }
-
-            using var path = RoundedRectangle(new Rectangle(0, 0, control.Width, control.Height), radius);
-            control.Region?.Dispose();
-            control.Region = new Region(path);
-        }
-
-        control.Resize += (_, _) => UpdateRegion();
-        control.Paint += (_, e) =>
-        {
-            e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            using var path = RoundedRectangle(new Rectangle(0, 0, control.Width - 1, control.Height - 1), radius);
-            using var pen = new Pen(Border);
-            e.Graphics.DrawPath(pen, path);
-        };
-        UpdateRegion();
-    }
-
-    private static System.Drawing.Drawing2D.GraphicsPath RoundedRectangle(Rectangle bounds, int radius)
-    {
-        var diameter = Math.Max(2, radius * 2);
-        var path = new System.Drawing.Drawing2D.GraphicsPath();
-        path.AddArc(bounds.Left, bounds.Top, diameter, diameter, 180, 90);
-        path.AddArc(bounds.Right - diameter, bounds.Top, diameter, diameter, 270, 90);
-        path.AddArc(bounds.Right - diameter, bounds.Bottom - diameter, diameter, diameter, 0, 90);
-        path.AddArc(bounds.Left, bounds.Bottom - diameter, diameter, diameter, 90, 90);
-        path.CloseFigure();
-        return path;
-    }
-
     private static void EnableVerticalDragScroll(ScrollableControl scroller, Control root)
     {
         Point start = Point.Empty;
@@ -746,7 +691,7 @@ internal sealed class KdsForm : Form
 
         void Attach(Control control)
         {
-            if (control is Button or RichTextBox)
+            if (control is System.Windows.Forms.Button or RichTextBox)
             {
                 return;
             }
