@@ -41,7 +41,7 @@ public sealed class ZenvitorErpConfiguration
     public int CashRefundDocumentTypeId { get; set; }
     public int ReceiptDocumentTypeId { get; set; }
 
-    /// <summary>Ficheiro com a chave privada de assinatura fiscal da empresa (PEM).</summary>
+    /// <summary>Ficheiro com a chave privada de assinatura fiscal da empresa (XML RSAKeyValue).</summary>
     public string FiscalSigningKeyPath { get; set; } = string.Empty;
 
     /// <summary>Ficheiro onde o POS guarda a empresa escolhida neste posto.</summary>
