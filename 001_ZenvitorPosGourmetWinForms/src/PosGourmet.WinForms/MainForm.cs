@@ -347,7 +347,7 @@ public sealed partial class MainForm : Form, IMessageFilter
 
     private void ProductGestureMouseMove(object? sender, MouseEventArgs e)
     {
-        UpdateProductGesture(sender is Control source ? source.PointToScreen(e.Location) : MousePosition);
+        UpdateProductGesture(MousePosition); // Mono: under capture the event's point is relative to another control
     }
 
     private void UpdateProductGesture(Point current)
@@ -378,7 +378,7 @@ public sealed partial class MainForm : Form, IMessageFilter
         if (e.Button != MouseButtons.Left || !_productGesturePressed)
             return;
 
-        CompleteProductGesture(sender is Control source ? source.PointToScreen(e.Location) : MousePosition);
+        CompleteProductGesture(MousePosition);
     }
 
     private void CompleteProductGesture(Point current)
@@ -462,7 +462,7 @@ public sealed partial class MainForm : Form, IMessageFilter
         var clientPoint = new Point((int)(short)(lParam & 0xFFFF), (int)(short)((lParam >> 16) & 0xFFFF));
         return message.Msg is WmPointerUpdate or WmPointerUp
             ? clientPoint
-            : Control.FromHandle(message.HWnd)?.PointToScreen(clientPoint) ?? MousePosition;
+            : MousePosition; // the cursor itself: Mono gives a captured window's messages another control's client point
     }
     private bool TryUseCachedProductImage(PictureBox picture, string? path)
     {

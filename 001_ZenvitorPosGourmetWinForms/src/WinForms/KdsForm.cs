@@ -119,7 +119,7 @@ internal sealed class KdsForm : Form
         var actions = new FlowLayoutPanel
         {
             Dock = DockStyle.Right,
-            Width = 440,
+            Width = 510,
             FlowDirection = FlowDirection.LeftToRight,
             WrapContents = false,
             BackColor = Surface,
@@ -221,6 +221,7 @@ internal sealed class KdsForm : Form
         _workspace.Controls.Add(_tickets);
         _workspace.Controls.Add(_processColumns);
         Controls.Add(_workspace);
+        _workspace.BringToFront();
     }
 
     private void BuildFooter()
@@ -443,7 +444,7 @@ internal sealed class KdsForm : Form
             var action = HeaderButton("→", 29);
             action.Height = 28;
             action.Margin = new Padding(2, 0, 0, 0);
-            action.Font = new Font("Segoe UI", 14F, FontStyle.Bold);
+            action.Font = new Font("Segoe UI", 12F, FontStyle.Bold); // Mono draws no text that overflows the 28-pixel height
             action.ForeColor = Green;
             action.AccessibleName = NextLabel(ticket.Status);
             action.Click += (_, _) =>

@@ -184,6 +184,7 @@ internal sealed class PosSettingsForm : Form
             table.Controls.Add(label); table.Controls.Add(input);
         }
         table.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        table.RowCount = table.RowStyles.Count;
         return table;
     }
 

@@ -68,6 +68,8 @@ internal sealed class ProductDetailsForm : Form
             control.Dock = DockStyle.Fill; control.Margin = new Padding(0, 4, 0, 4);
             fields.Controls.Add(label); fields.Controls.Add(control);
         }
+        fields.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        fields.RowCount = fields.RowStyles.Count;
 
         var routing = new TableLayoutPanel { Dock = DockStyle.Top, Height = 84, ColumnCount = 4 };
         for (var i = 0; i < 4; i++) routing.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25));

@@ -76,6 +76,8 @@ internal sealed class ShiftManagementForm : Form
             control.Dock = DockStyle.Fill; control.Margin = new Padding(0, 6, 0, 6);
             left.Controls.Add(label); left.Controls.Add(control);
         }
+        left.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        left.RowCount = left.RowStyles.Count;
 
         var criteria = new TableLayoutPanel { Dock = DockStyle.Top, Height = 56, ColumnCount = 6, Padding = new Padding(0, 4, 0, 6) };
         foreach (var width in new[] { 150, 150, 130, 190 }) criteria.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, width));

@@ -4,11 +4,13 @@ namespace Zenvitor.PosGourmet.WinForms;
 
 /// <summary>
 /// net48 has no TextBox.PlaceholderText: this extension property gives the callers the same hint,
-/// a muted label inside the box shown while the box is empty and without focus.
+/// a muted label inside the box shown while the box is empty.
 /// </summary>
 internal static class TextBoxPlaceholder
 {
     private static readonly ConditionalWeakTable<TextBox, Label> Hints = new();
+    private static readonly System.Reflection.MethodInfo RaiseDoubleClick = typeof(Control).GetMethod("OnMouseDoubleClick",
+        System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
 
     extension(TextBox textBox)
     {
@@ -29,11 +31,11 @@ internal static class TextBoxPlaceholder
                         Cursor = Cursors.IBeam
                     };
                     var shown = hint;
-                    void Sync() => shown.Visible = textBox.TextLength == 0 && !textBox.Focused;
-                    shown.Click += (_, _) => textBox.Focus();
+                    void Sync() => shown.Visible = textBox.TextLength == 0;
+                    // The hint covers the box: a touch on it reaches the box (focus and the virtual keyboard's double click).
+                    shown.MouseDown += (_, _) => textBox.Focus();
+                    shown.MouseDoubleClick += (_, e) => RaiseDoubleClick.Invoke(textBox, new object[] { e });
                     textBox.TextChanged += (_, _) => Sync();
-                    textBox.GotFocus += (_, _) => Sync();
-                    textBox.LostFocus += (_, _) => Sync();
                     textBox.Controls.Add(shown);
                     Hints.Add(textBox, shown);
                     Sync();

@@ -63,8 +63,7 @@ internal sealed class RoomTableManagementForm : Form
         KeyPreview = true;
         BuildLayout();
         BindEvents();
-        LoadRooms();
-        Shown += delegate { Bounds = Owner?.Bounds ?? Screen.FromControl(this).Bounds; };
+        Shown += delegate { Bounds = Owner?.Bounds ?? Screen.FromControl(this).Bounds; LoadRooms(); };
         KeyDown += delegate(object? _, KeyEventArgs e) { if (e.KeyCode == Keys.Escape) Close(); };
     }
 
