@@ -25,7 +25,14 @@ public sealed class PosPortalLinkClient : IDisposable
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
     private sealed class LinkStartResponse { public DateTimeOffset ExpiresAt { get; set; } public string Id { get; set; } = string.Empty; public string PollSecret { get; set; } = string.Empty; public string VerificationUrl { get; set; } = string.Empty; }
     private sealed class LinkStatusResponse { public string Status { get; set; } = string.Empty; public string? Algorithm { get; set; } public string? EncryptedToken { get; set; } public int CompanyId { get; set; } public string? CompanyUid { get; set; } }
-    public PosPortalLinkClient(HttpClient? httpClient = null) { _http = httpClient ?? new() { BaseAddress = new("https://api.pos-portal.example/api/"), Timeout = TimeSpan.FromSeconds(20) }; }
+    public PosPortalLinkClient(HttpClient? httpClient = null, ZenvitorErpConfiguration? configuration = null) { _http = httpClient ?? new() { BaseAddress = new(PortalAddress(configuration)), Timeout = TimeSpan.FromSeconds(20) }; }
+    /// <summary>Portal address in the company's settings (ZenvitorERP - {company}\SERVICOS\URL_PORTAL), today's portal when unset.</summary>
+    private static string PortalAddress(ZenvitorErpConfiguration? configuration)
+    {
+        using var key = configuration is null ? null : Microsoft.Win32.Registry.CurrentUser.OpenSubKey($"Software\\VB and VBA Program Settings\\ZenvitorERP - {configuration.CompanyId}\\SERVICOS");
+        var url = Convert.ToString(key?.GetValue("URL_PORTAL"))?.Trim() ?? string.Empty;
+        return url.Length == 0 ? "https://api.pos-portal.example/api/" : url.EndsWith("/", StringComparison.Ordinal) ? url : url + "/";
+    }
     /// <summary>Creates an RSA key pair, opens the portal, and returns the authorized company token.</summary>
     public async Task<PosPortalLinkResult> LinkAsync(Guid deviceId, string deviceName, Action<Uri> openPortal, CancellationToken cancellationToken = default)
     {
@@ -47,7 +54,7 @@ public sealed class PosPortalLinkClient : IDisposable
             var status = await response.Content.ReadFromJsonAsync<LinkStatusResponse>(JsonOptions, cancellationToken).ConfigureAwait(false) ?? throw new InvalidOperationException("Resposta de ligação inválida.");
             if (!string.Equals(status.Status, "approved", StringComparison.OrdinalIgnoreCase)) continue;
             if (!string.Equals(status.Algorithm, "RSA-OAEP-256", StringComparison.Ordinal) || string.IsNullOrWhiteSpace(status.EncryptedToken)) throw new InvalidOperationException("O token autorizado não está cifrado correctamente.");
-            var plain = Encoding.UTF8.GetString(rsa.Decrypt(Convert.FromBase64String(status.EncryptedToken), RSAEncryptionPadding.OaepSHA256));
+            var plain = Encoding.UTF8.GetString(rsa.DecryptOaepSha256(Convert.FromBase64String(status.EncryptedToken)));
             var parts = plain.Split('.', StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length != 3 || parts[0] != "cpo1" || !int.TryParse(parts[1], out var tokenCompanyId) || tokenCompanyId != status.CompanyId) throw new InvalidOperationException("O token recebido não pertence à empresa autorizada.");
             return new PosPortalLinkResult(plain, status.CompanyId, status.CompanyUid ?? string.Empty);

@@ -179,7 +179,7 @@ public sealed class AccessErpCustomerManager
 
         try
         {
-            string requestUrl="https://company-lookup.example/api/get-empresa/" + Uri.EscapeDataString(taxId);
+            string requestUrl=ServiceUrl("URL_NIF","https://company-lookup.example/api/get-empresa/") + Uri.EscapeDataString(taxId);
             using HttpResponseMessage response=await Client.GetAsync(requestUrl,cancellationToken);
             if(!response.IsSuccessStatusCode)
                 return new ErpTaxIdResult(false,"",taxId,"","","","","","","",$"O serviço Zenvitor respondeu com o estado {(int)response.StatusCode}.");
@@ -198,7 +198,7 @@ public sealed class AccessErpCustomerManager
         }
     }
 
-    private static async Task<ErpTaxIdResult> ValidatePortugalAsync(string taxId,CancellationToken cancellationToken)
+    private async Task<ErpTaxIdResult> ValidatePortugalAsync(string taxId,CancellationToken cancellationToken)
     {
         string number=taxId.StartsWith("PT",StringComparison.OrdinalIgnoreCase)?taxId[2..]:taxId;
         if(!Regex.IsMatch(number,"^\\d{9}$")||!HasPortugueseNifChecksum(number))
@@ -207,7 +207,7 @@ public sealed class AccessErpCustomerManager
         var request=new { countryCode="PT",vatNumber=number };
         try
         {
-            using var response=await Client.PostAsJsonAsync("https://ec.europa.eu/taxation_customs/vies/rest-api/check-vat-number",request,cancellationToken);
+            using var response=await Client.PostAsJsonAsync(ServiceUrl("URL_VIES","https://ec.europa.eu/taxation_customs/vies/rest-api/check-vat-number"),request,cancellationToken);
             if(!response.IsSuccessStatusCode)return Invalid(taxId,$"O VIES respondeu com o estado {(int)response.StatusCode}.");
             Stream stream=await response.Content.ReadAsStreamAsync(cancellationToken);
             using var _=stream;
@@ -297,7 +297,7 @@ public sealed class AccessErpCustomerManager
         if(taxId.Length==0) return 0m;
         try
         {
-            string requestUrl="https://pontos.loyalty-portal.example/pontos/cliente/" + Uri.EscapeDataString(taxId);
+            string requestUrl=ServiceUrl("URL_PONTOS","https://pontos.loyalty-portal.example/pontos/cliente/") + Uri.EscapeDataString(taxId);
             string html=await Client.GetStringAsync(requestUrl,cancellationToken);
             var match=Regex.Match(html,"font-size\\s*:\\s*68pt[^>]*>\\s*<b>\\s*([\\d\\.,-]+)",RegexOptions.IgnoreCase);
             if(!match.Success)return 0m;
@@ -312,6 +312,15 @@ public sealed class AccessErpCustomerManager
         Decimal(reader,"Pontos"),0m);
 
     private OdbcConnection OpenConnection()=>AccessOdbcConnectionFactory.Open(_configuration,true);
+
+    // Endereços dos serviços online nas definições da empresa: ZenvitorERP - {empresa}\SERVICOS.
+    private string ServiceUrl(string name,string fallback)
+    {
+        using var key=Microsoft.Win32.Registry.CurrentUser.OpenSubKey($"Software\\VB and VBA Program Settings\\ZenvitorERP - {_configuration.CompanyId}\\SERVICOS");
+        string value=Convert.ToString(key?.GetValue(name))?.Trim()??string.Empty;
+        return value.Length>0?value:fallback;
+    }
+
     private static string NormalizeTaxId(string? value)=> Regex.Replace(value?.Trim()??string.Empty,"[\\s\\-\\./]","");
 
     internal static bool TaxIdMatches(string storedTaxId,string requestedTaxId)
