@@ -113,7 +113,7 @@ internal sealed class DashboardForm : Form
         filters.Controls.Add(_from, 0, 0); filters.Controls.Add(_to, 1, 0); filters.Controls.Add(_currentShift, 2, 0);
         filters.Controls.Add(refresh, 3, 0); filters.Controls.Add(print, 4, 0); filters.Controls.Add(_search, 5, 0);
 
-        var kpis = new TableLayoutPanel { Dock = DockStyle.Top, Height = 96, ColumnCount = 4, Padding = new Padding(18, 6, 18, 6) };
+        var kpis = new TableLayoutPanel { Dock = DockStyle.Top, Height = 106, ColumnCount = 4, Padding = new Padding(18, 6, 18, 6) };
         var cards = new[] { _sales, _documents, _pending, _removed };
         for (var i = 0; i < cards.Length; i++)
         {

@@ -152,7 +152,7 @@ internal sealed class PosSettingsForm : Form
             }
             else if (property.PropertyType == typeof(int))
             {
-                var number = new NumericUpDown { Minimum = -1000000, Maximum = 1000000, Value = (int)value!, TextAlign = HorizontalAlignment.Right };
+                var number = new NumericUpDown { Minimum = -1000000, Maximum = 1000000, Value = (int)value! };
                 number.ValueChanged += (_, _) => property.SetValue(target, (int)number.Value);
                 input = number;
             }

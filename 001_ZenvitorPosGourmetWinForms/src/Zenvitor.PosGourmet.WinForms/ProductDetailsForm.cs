@@ -283,7 +283,7 @@ internal sealed class ProductDetailsForm : Form
     private static TextBox Input() => new() { Font = new Font("Segoe UI", 12F) };
     private static ComboBox Combo() => new() { DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Segoe UI", 11F) };
     private static CheckBox Check(string text) => new() { Text = text, Dock = DockStyle.Fill, Font = new Font("Segoe UI Semibold", 10F) };
-    private static NumericUpDown Number(int decimals) => new() { DecimalPlaces = decimals, Maximum = 999999999, ThousandsSeparator = true, TextAlign = HorizontalAlignment.Right, Font = new Font("Segoe UI Semibold", 12F), Dock = DockStyle.Fill };
+    private static NumericUpDown Number(int decimals) => new() { DecimalPlaces = decimals, Maximum = 999999999, ThousandsSeparator = true, Font = new Font("Segoe UI Semibold", 12F), Dock = DockStyle.Fill };
 
     private sealed record Choice(int Id, string Name);
 }

@@ -10,7 +10,7 @@ internal sealed class ProductManagementForm : Form
     private readonly bool _canAdd;
     private readonly bool _canEdit;
     private readonly bool _canEditPrices;
-    private readonly TextBox _search = new() { Dock = DockStyle.Fill, Font = new Font("Segoe UI", 12F) };
+    private readonly TextBox _search = new() { Dock = DockStyle.Fill, Font = new Font("Segoe UI", 12F), PlaceholderText = "Pesquisar por código ou designação…" };
     private readonly ComboBox _familyFilter = Combo();
     private readonly ComboBox _subFamilyFilter = Combo();
     private readonly DataGridView _products = Grid();

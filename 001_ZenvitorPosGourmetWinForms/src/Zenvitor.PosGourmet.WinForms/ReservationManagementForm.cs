@@ -9,7 +9,7 @@ internal sealed class ReservationManagementForm : Form
     private readonly ITableReservationReader _reader;
     private readonly ITableReservationRepository? _repository;
     private readonly int? _tableId;
-    private readonly TextBox _search = new() { Dock = DockStyle.Fill, Font = new Font("Segoe UI", 12F), Margin = new Padding(0, 4, 8, 4) };
+    private readonly TextBox _search = new() { Dock = DockStyle.Fill, Font = new Font("Segoe UI", 12F), Margin = new Padding(0, 4, 8, 4), PlaceholderText = "Pesquisar cliente, telefone ou mesa…" };
     private readonly CheckBox _activeOnly = new() { Text = "Só reservas activas", Checked = true, Dock = DockStyle.Fill, Font = new Font("Segoe UI Semibold", 10F) };
     private readonly DataGridView _grid = new() { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = false, AutoGenerateColumns = false };
     private readonly Label _count = Theme.Label("", 9.5F, color: Theme.Muted);

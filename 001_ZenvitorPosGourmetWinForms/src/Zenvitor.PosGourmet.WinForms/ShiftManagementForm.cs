@@ -24,7 +24,7 @@ internal sealed class ShiftManagementForm : Form
     private readonly DateTimePicker _to = Date();
     private readonly ComboBox _status = Combo();
     private readonly ComboBox _searchRegister = Combo();
-    private readonly TextBox _search = new() { Dock = DockStyle.Fill, Font = new Font("Segoe UI", 11F) };
+    private readonly TextBox _search = new() { Dock = DockStyle.Fill, Font = new Font("Segoe UI", 11F), PlaceholderText = "Turno, caixa, operador…" };
     private readonly DataGridView _shifts = new() { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = false };
     private readonly TextBox _details = new() { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Font = new Font("Consolas", 10.5F) };
     private readonly Button _open = Theme.Button("ABRIR TURNO", Theme.Green, 52);
@@ -243,7 +243,7 @@ internal sealed class ShiftManagementForm : Form
     private static int SelectedId(ComboBox combo) => (combo.SelectedItem as Choice)?.Id ?? 0;
     private static ComboBox Combo() => new() { DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Segoe UI", 11F) };
     private static DateTimePicker Date() => new() { Format = DateTimePickerFormat.Custom, CustomFormat = "dd/MM/yyyy", Font = new Font("Segoe UI", 11F) };
-    private static NumericUpDown Money() => new() { DecimalPlaces = 2, Maximum = 999999999, ThousandsSeparator = true, TextAlign = HorizontalAlignment.Right, Font = new Font("Segoe UI Semibold", 14F) };
+    private static NumericUpDown Money() => new() { DecimalPlaces = 2, Maximum = 999999999, ThousandsSeparator = true, Font = new Font("Segoe UI Semibold", 14F) };
 
     private sealed record Choice(int Id, string Name);
 }

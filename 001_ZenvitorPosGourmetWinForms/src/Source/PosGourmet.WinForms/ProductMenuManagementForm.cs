@@ -12,10 +12,10 @@ internal sealed class ProductMenuManagementForm : Form
     private readonly IReadOnlyList<Product> _products;
     private readonly Func<Task>? _publish;
     private readonly ListBox _menus = new() { Dock = DockStyle.Fill, ItemHeight = 48, IntegralHeight = false, Font = new Font("Segoe UI", 12F) };
-    private readonly TextBox _name = new() { Dock = DockStyle.Fill, Font = new Font("Segoe UI", 12F), MaxLength = 80 };
+    private readonly TextBox _name = new() { Dock = DockStyle.Fill, Font = new Font("Segoe UI", 12F), MaxLength = 80, PlaceholderText = "Nome do menu" };
     private readonly ComboBox _kind = new() { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Segoe UI", 11F) };
     private readonly CheckBox _enabled = new() { Text = "Menu activo", Dock = DockStyle.Fill, Font = new Font("Segoe UI Semibold", 10F) };
-    private readonly TextBox _search = new() { Dock = DockStyle.Fill, Font = new Font("Segoe UI", 12F) };
+    private readonly TextBox _search = new() { Dock = DockStyle.Fill, Font = new Font("Segoe UI", 12F), PlaceholderText = "Pesquisar artigo, código ou família…" };
     private readonly CheckedListBox _items = new() { Dock = DockStyle.Fill, CheckOnClick = true, IntegralHeight = false, Font = new Font("Segoe UI", 11F) };
     private readonly Label _status = Theme.Label("", 9.5F, color: Theme.Muted);
     private readonly HashSet<int> _selectedProducts = [];
