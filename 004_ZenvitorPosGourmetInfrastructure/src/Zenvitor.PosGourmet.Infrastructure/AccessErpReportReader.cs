@@ -348,7 +348,7 @@ public sealed class AccessErpReportReader
             var documentReference = Text(reader, "NrDocumento");
             if (string.IsNullOrWhiteSpace(documentReference))
                 documentReference = $"Conta #{(linkedSaleId > 0 ? linkedSaleId : documentId)}";
-            var operatorId = FirstPositive(reader, userColumns.Append("CaixaUtilizador_ID").Append("DocumentoUtilizador_ID"));
+            var operatorId = FirstPositive(reader, userColumns.Select(x => x.Substring(3)).Append("CaixaUtilizador_ID").Append("DocumentoUtilizador_ID"));
             rows.Add(new(documentId, Date(reader, "RemovidaEm"), documentReference, Text(reader, "MESA"),
                 Text(reader, "P_CODIGO"), Text(reader, "DESCRICAO"), Math.Abs(Decimal(reader, "QUANT")), Text(reader, "UN"),
                 Math.Abs(Decimal(reader, "TotalLinha")), UserName(users, operatorId)));

@@ -193,7 +193,7 @@ public sealed class AccessErpOperationsManager
         if (name.Length == 0) throw new InvalidOperationException("Introduza o nome ou número da mesa.");
         using var c = OpenConnection(false);
         using var roomCommand = Command("SELECT SALA FROM SALAS WHERE ID=?", c, null, roomId);
-        var roomName = Convert.ToString(roomCommand.ExecuteScalar()) ?? throw new InvalidOperationException("Sala inválida.");
+        var roomName = roomCommand.ExecuteScalar() as string ?? throw new InvalidOperationException("Sala inválida.");
         using var duplicate = Command(
             "SELECT Count(*) FROM MESAS WHERE UCase(SALA)=UCase(?) AND UCase(MESA)=UCase(?) AND ID<>?", c, null, roomName, name, id);
         if (Convert.ToInt32(duplicate.ExecuteScalar()) > 0) throw new InvalidOperationException("Já existe esta mesa na sala.");
