@@ -30,11 +30,12 @@ sealed class OnlineSlotSelectionDialog : Form
         KeyPreview = true;
         _list.BindingContext = new();
         _list.DataSource = slots.Select(slot => new SlotChoice(slot)).ToList();
-        if (_list.Columns["Slot"] is { } slotColumn) slotColumn.Visible = false;
+        void Columns() { if (_list.Columns["Slot"] is { } slotColumn) slotColumn.Visible = false;
         Configure("Date", "Data / Hora", 210);
         Configure("Shift", "Turno", 150);
         Configure("State", "Estado", 140);
-        Configure("Code", "Código", 170, fill: true);
+        Configure("Code", "Código", 170, fill: true); }
+        Columns(); _list.DataBindingComplete += (_, _) => Columns(); // Mono generates the columns again when the grid is shown
         var actions = new TableLayoutPanel { Dock = DockStyle.Bottom, Height = 72, ColumnCount = 2 };
         actions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
         actions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));

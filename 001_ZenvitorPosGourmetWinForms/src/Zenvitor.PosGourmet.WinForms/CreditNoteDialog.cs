@@ -136,8 +136,9 @@ public sealed class CreditNoteDialog : Form
         if (columnIndex == _lines.Columns["Quantity"]!.Index)
         {
             var quantity = Math.Clamp(ToDecimal(row.Cells["Quantity"].Value), 0m, source.AvailableQuantity);
-            row.Cells["Quantity"].Value = quantity;
-            if (quantity > 0) row.Cells["Selected"].Value = true;
+            // Mono raises CellValueChanged for an equal value too: write only a change, or this handler recurses.
+            if (quantity != ToDecimal(row.Cells["Quantity"].Value)) row.Cells["Quantity"].Value = quantity;
+            if (quantity > 0 && !Convert.ToBoolean(row.Cells["Selected"].Value)) row.Cells["Selected"].Value = true;
         }
     }
 

@@ -19,7 +19,7 @@ internal sealed class HotelStaySelectionDialog : Form
         Font = new Font("Segoe UI", 10f); KeyPreview = true;
         _all = reader.ReadCurrentStays(DateTime.Today);
         BuildLayout();
-        Bind(_all);
+        Load += (_, _) => Bind(_all); // Mono makes the grid's columns only once it is created
         _search.TextChanged += (_, _) => ApplyFilter();
         _grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) SelectCurrent(); };
         KeyDown += (_, e) => { if (e.KeyCode == Keys.Escape) DialogResult = DialogResult.Cancel; };

@@ -315,7 +315,7 @@ public sealed partial class MainForm : Form, IMessageFilter
         _pageSubtitle.Text = $"Turno {account.ShiftId} · {account.CashRegisterTypeName} · Seleccione os artigos";
         _syncWorkspaceToolbar?.Invoke();
         _familyList.Visible = true;
-        _subFamilyList.Visible = false;
+        _subFamilyList.Visible &= preserveProductGrid;
         if (!preserveProductGrid)
         {
             RenderFamilies();

@@ -62,6 +62,14 @@ internal sealed class OperatorPinPad : UserControl, ILoginVisualControl
         return b;
     }
 
+    // Enter confirma o PIN: com o foco numa tecla do teclado (o clique no operador foca a primeira), o formulário clicaria essa tecla.
+    protected override bool ProcessDialogKey(Keys keyData)
+    {
+        if (keyData != Keys.Enter || ActiveControl is not PosLoginButton { Text.Length: 1 }) return base.ProcessDialogKey(keyData);
+        Confirm?.Invoke();
+        return true;
+    }
+
     public void Render(string? name, string mask, string message, bool busy, bool error, bool success)
     {
         _name.Text = name ?? "Escolha um operador";

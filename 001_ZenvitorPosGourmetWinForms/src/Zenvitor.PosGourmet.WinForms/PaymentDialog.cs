@@ -454,8 +454,7 @@ internal sealed class PaymentDialog : Form
         else
         {
             var selected = available.FirstOrDefault(x => x.Id == selectedId) ?? available[0];
-            SelectDocument(selected);
-            _confirm.Enabled = true;
+            SelectDocument(selected); // RefreshSummary decides whether the account can be closed
         }
         ResizeDocumentButtons();
         _documentFlow.ResumeLayout();

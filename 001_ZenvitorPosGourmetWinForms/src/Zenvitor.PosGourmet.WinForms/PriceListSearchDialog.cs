@@ -119,6 +119,7 @@ internal sealed class PriceListSearchDialog : Form
                 var button = new PosDashboardButton(item.DisplayName.ToUpperInvariant() + "\r\n" + subtitle, new DashboardVisualTheme(Theme.IsDark), DashboardButtonKind.Tab)
                 {
                     Active = SelectedItem?.Id == item.Id,
+                    Dock = DockStyle.None,
                     Height = 64
                 };
                 button.AutoSize = false;

@@ -92,6 +92,8 @@ internal sealed class ProductManagementForm : Form
         split.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50)); split.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
         split.Controls.Add(EditorPanel("FAMÍLIAS", _families, _familyName, _familyOrder, () => { _familyId = 0; _familyName.Clear(); _familyOrder.Clear(); }, SaveFamily), 0, 0);
         split.Controls.Add(EditorPanel("SUBFAMÍLIAS DA FAMÍLIA", _subFamilies, _subFamilyName, _subFamilyOrder, () => { _subFamilyId = 0; _subFamilyName.Clear(); _subFamilyOrder.Clear(); }, SaveSubFamily), 1, 0);
+        _families.DataBindingComplete += (_, _) => Configure(_families, [("Id", "ID", 60), ("Name", "Família", 200), ("SortOrder", "Descrição", 160), ("ProductCount", "Artigos", 90)]);
+        _subFamilies.DataBindingComplete += (_, _) => Configure(_subFamilies, [("Id", "ID", 60), ("Name", "Subfamília", 200), ("SortOrder", "Descrição", 160), ("ProductCount", "Artigos", 90)]);
         _families.SelectionChanged += (_, _) =>
         {
             if (_binding || _families.CurrentRow?.DataBoundItem is not ErpProductFamily family) return;
@@ -131,7 +133,6 @@ internal sealed class ProductManagementForm : Form
         _familyFilter.DataSource = new[] { new Choice(0, "TODAS AS FAMÍLIAS") }.Concat(families.Select(x => new Choice(x.Id, x.Name))).ToList();
         _familyFilter.DisplayMember = nameof(Choice.Name);
         _families.DataSource = families;
-        Configure(_families, [("Id", "ID", 60), ("Name", "Família", 200), ("SortOrder", "Descrição", 160), ("ProductCount", "Artigos", 90)]);
         _binding = false;
         LoadSubFamilyFilter();
         LoadProducts();
@@ -149,7 +150,6 @@ internal sealed class ProductManagementForm : Form
     {
         _binding = true;
         _subFamilies.DataSource = _familyId > 0 ? _manager.ReadSubFamilies(_familyId).ToList() : [];
-        Configure(_subFamilies, [("Id", "ID", 60), ("Name", "Subfamília", 200), ("SortOrder", "Descrição", 160), ("ProductCount", "Artigos", 90)]);
         _binding = false;
         _subFamilyId = 0; _subFamilyName.Clear(); _subFamilyOrder.Clear();
         foreach (DataGridViewRow row in _subFamilies.Rows)

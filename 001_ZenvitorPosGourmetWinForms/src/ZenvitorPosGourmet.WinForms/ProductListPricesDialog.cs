@@ -116,5 +116,5 @@ internal sealed class ProductListPricesDialog : Form
         var label = Theme.Label(title, 9, FontStyle.Bold, Theme.Muted); label.Dock = DockStyle.Fill; label.AutoSize = false;
         control.Margin = new Padding(0, 0, 0, 4); panel.Controls.Add(label, 0, 0); panel.Controls.Add(control, 0, 1); return panel;
     }
-    private static NumericUpDown Price() => new() { DecimalPlaces = 2, Maximum = 999999999, ThousandsSeparator = true, TextAlign = HorizontalAlignment.Right, Font = new("Segoe UI Semibold", 17), BackColor = Theme.Input };
+    private static NumericUpDown Price() => new() { DecimalPlaces = 2, Maximum = 999999999, ThousandsSeparator = true, Font = new("Segoe UI Semibold", 17), BackColor = Theme.Input };
 }

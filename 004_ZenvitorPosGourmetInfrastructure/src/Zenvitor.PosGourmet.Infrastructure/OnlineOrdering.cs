@@ -278,8 +278,9 @@ public sealed class OnlineOrderExchangeStore
                 {
                     locked = new FileStream(FilePath + ".lock", FileMode.OpenOrCreate,
                         FileAccess.ReadWrite, FileShare.None);
+                    locked.Lock(0, 1); // Mono keeps FileShare within one process: the other process meets this lock
                 }
-                catch (IOException) { Thread.Sleep(50); }
+                catch (IOException) { locked?.Dispose(); locked = null; Thread.Sleep(50); }
             }
             if (locked is null) throw new IOException("O Sincronizador está a actualizar os pedidos online. Tente novamente.");
             return action();

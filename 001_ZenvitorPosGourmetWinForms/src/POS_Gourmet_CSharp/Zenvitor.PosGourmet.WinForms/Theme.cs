@@ -147,6 +147,7 @@ internal static class Theme
                 break;
         }
         if (!_dark) return;
+        if (control is Form) control.ForeColor = Text;
         if (control is not System.Windows.Forms.Button && control.BackColor.A == 255 && Brightness(control.BackColor) > 225)
             control.BackColor = control is Form or FlowLayoutPanel or TableLayoutPanel ? Background : Surface;
         if (control is not System.Windows.Forms.Button && control.ForeColor == Color.FromArgb(18, 36, 60)) control.ForeColor = Text;

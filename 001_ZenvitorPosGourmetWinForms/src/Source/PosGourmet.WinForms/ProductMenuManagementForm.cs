@@ -154,7 +154,7 @@ internal sealed class ProductMenuManagementForm : Form
         {
             UseWaitCursor = true;
             using (PosWaitOverlay.Show(this, "A publicar o menu online…"))
-                await _store.PublishOnlineAsync(_ => _publish());
+                await _publish();
             LoadCatalog(SelectedMenuId());
             PosMessageBox.Show(this, "O menu online foi publicado.", "Menus", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }

@@ -17,8 +17,7 @@ internal sealed class RoomTableManagementForm : Form
         Maximum = 999,
         Value = 4,
         Dock = DockStyle.Fill,
-        Font = new Font("Segoe UI", 12F),
-        TextAlign = HorizontalAlignment.Right
+        Font = new Font("Segoe UI", 12F)
     };
     private readonly CheckBox _blocked = new()
     {

@@ -38,7 +38,8 @@ public sealed class SerialConsumptionCardReader : ICardReader, IAsyncDisposable
             RtsEnable = true
         };
         _port.DataReceived += PortDataReceived;
-        return Task.Run(_port.Open, cancellationToken);
+        var port = _port;
+        return Task.Run(() => { port.Open(); SerialDataPolling.Start(port, PortDataReceived); }, cancellationToken);
     }
 
     public Task StopAsync(CancellationToken cancellationToken = default)

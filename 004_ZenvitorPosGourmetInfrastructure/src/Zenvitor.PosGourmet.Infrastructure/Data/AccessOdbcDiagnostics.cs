@@ -63,7 +63,8 @@ public static class AccessOdbcDiagnostics
                 return true;
             if (current.Message.Contains("IM002", StringComparison.OrdinalIgnoreCase)
                 || current.Message.Contains("Nenhum controlador predefinido", StringComparison.OrdinalIgnoreCase)
-                || current.Message.Contains("no default driver", StringComparison.OrdinalIgnoreCase))
+                || current.Message.Contains("no default driver", StringComparison.OrdinalIgnoreCase)
+                || current.Message.Contains("Can't open lib", StringComparison.OrdinalIgnoreCase)) // unixODBC
                 return true;
         }
         return false;

@@ -27,6 +27,7 @@ public sealed class SerialBarcodeScanner : IDisposable
         _port = new SerialPort(_settings.PortName, _settings.BaudRate, _settings.Parity, _settings.DataBits, _settings.StopBits) { Handshake = _settings.Handshake };
         _port.DataReceived += DataReceived;
         _port.Open();
+        SerialDataPolling.Start(_port, DataReceived);
     }
 
     public void Stop()

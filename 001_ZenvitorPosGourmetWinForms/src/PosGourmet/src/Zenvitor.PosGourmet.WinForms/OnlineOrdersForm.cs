@@ -66,6 +66,7 @@ internal sealed class OnlineOrdersForm : Form
         BuildLayout();
         ConfigureGrids();
         PosFormVisualSystem.Apply(this);
+        Theme.Ignore(_lines); // the theme observer would make the decision check boxes read-only again
         _lines.ReadOnly = false;
         Shown += async (_, _) =>
         {
@@ -213,6 +214,7 @@ internal sealed class OnlineOrdersForm : Form
         {
             if (_lines.IsCurrentCellDirty) _lines.CommitEdit(DataGridViewDataErrorContexts.Commit);
         };
+        _lines.CellContentClick += (_, _) => _lines.EndEdit(); // Mono: the check box does not mark the cell dirty
         _lines.CellValueChanged += (_, e) => KeepDecisionExclusive(e.RowIndex, e.ColumnIndex);
     }
 
@@ -794,7 +796,7 @@ internal sealed class OnlineOrdersForm : Form
         grid.ColumnHeadersHeight = 44;
         grid.EnableHeadersVisualStyles = false;
         grid.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { BackColor = Theme.Navy, ForeColor = Color.White, Font = new Font("Segoe UI Semibold", 9F) };
-        grid.DefaultCellStyle = new DataGridViewCellStyle { BackColor = Theme.Surface, ForeColor = Theme.Text, SelectionBackColor = Theme.Selection, SelectionForeColor = Theme.Text };
+        grid.DefaultCellStyle = new DataGridViewCellStyle { Font = grid.Font, BackColor = Theme.Surface, ForeColor = Theme.Text, SelectionBackColor = Theme.Selection, SelectionForeColor = Theme.Text };
         grid.AlternatingRowsDefaultCellStyle.BackColor = Theme.AlternateRow;
     }
 

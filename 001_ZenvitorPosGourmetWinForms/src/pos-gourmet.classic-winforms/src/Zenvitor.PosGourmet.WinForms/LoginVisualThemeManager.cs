@@ -56,7 +56,7 @@ internal sealed class LoginVisualThemeManager
                 break;
             case Label label:
                 label.BackColor = Color.Transparent;
-                label.ForeColor = Fore(role);
+                label.ForeColor = label.Parent is TextBoxBase ? Palette.TextMuted : Fore(role); // dica dentro da caixa de texto
                 break;
             default:
                 if (!hasRole) return;
