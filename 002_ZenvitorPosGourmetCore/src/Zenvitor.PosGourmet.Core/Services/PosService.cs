@@ -235,8 +235,9 @@ public sealed partial class PosService
         {
             throw new InvalidOperationException("A recuperação de mesas indisponíveis exige nível 3.");
         }
-        MutateAtomically(_ =>
+        MutateAtomically(state =>
         {
+            ReplaceState(state);
             var account = RequireOpenAccount(accountId);
             if (account.UpdatedAt != expectedUpdatedAt)
             {
@@ -253,7 +254,7 @@ public sealed partial class PosService
             account.RecoveredByName = operatorName.Trim();
             account.RecoveryAt = DateTime.Now;
             account.TableId = destinationTableId;
-            Touch(account);
+            Touch(account, false);
             return true;
         });
         return GetAccount(accountId);
