@@ -45,7 +45,7 @@ WITH grants (perfil, tipo, accao) AS (VALUES
   (1, '*', 'email'), (1, '*', 'devolucao'), (1, '*', 'Entregas'), (1, '*', 'SemStock'), (1, '*', 'quantidade'),
   (1, '*', 'preco'), (1, '*', 'desconto'), (1, '*', 'taxa'), (1, '*', 'designacao'), (1, '*', 'RemoverLinhas'),
   (1, '*', 'DividirConta'), (1, '*', 'JuntarContas'), (1, '*', 'TransferirItens'), (1, '*', 'TrocarMesa'),
-  (2, 'FR', 'add'), (2, 'FT', 'add'), (2, 'PC', 'add'), (2, 'NC', 'add'), (2, 'DV', 'add'), (2, 'RC', 'add'),
+  (2, 'FR', 'add'), (2, 'FT', 'add'), (2, 'PC', 'add'), (2, 'NC', 'add'), (2, 'DV', 'add'), (2, 'RC', 'add'), (2, 'PD', 'add'),
   (2, '*', 'view'), (2, '*', 'print'), (2, '*', 'reprint'), (2, '*', 'email'), (2, 'FR', 'edit'), (2, 'FT', 'edit'),
   (2, 'FR', 'devolucao'), (2, 'FT', 'devolucao'), (2, 'FR', 'Entregas'), (2, 'FT', 'Entregas'),
   (2, '*', 'quantidade'), (2, '*', 'preco'), (2, '*', 'desconto'), (2, '*', 'RemoverLinhas'), (2, '*', 'DividirConta'),
@@ -55,7 +55,7 @@ WITH grants (perfil, tipo, accao) AS (VALUES
 INSERT INTO Navegador_Permissoes (UTILIZADOR_PERFIL, Chave, Permite)
 SELECT g.perfil, 'DocTipo;' || ft.TIPO || ';' || g.accao || ';' || ft.ID, -1
 FROM grants AS g INNER JOIN FACTURAS_TIPO AS ft ON g.tipo IN ('*', ft.TIPO)
-WHERE ft.ID IN (5, 1, 3, -11, 55, -5);
+WHERE ft.ID IN (5, 1, 3, -11, 55, -5, -102);
 
 -- Navigation, customers, articles and warehouses (price lists).
 INSERT INTO Navegador_Permissoes (UTILIZADOR_PERFIL, Chave, Permite) VALUES

@@ -47,11 +47,11 @@ public enum OnlineOrderChannel
     Online = QrCode,
     Waiter = 2,
     WaiterApp = Waiter,
+    MobilePos = Waiter,
+    Mobile = Waiter,
     Backoffice = 3,
-    MobilePos = 4,
-    Mobile = MobilePos,
-    MinimalPos = 5,
-    Mini = MinimalPos
+    MinimalPos = Backoffice,
+    Mini = Backoffice
 }
 
 public enum OnlineOrderStatus
