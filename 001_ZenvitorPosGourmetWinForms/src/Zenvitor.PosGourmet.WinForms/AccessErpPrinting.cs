@@ -71,12 +71,15 @@ internal static class PosTextFilePrinter
             PrintController = new StandardPrintController(),
         };
 
+        var unknownPrinter = false;
         if (!string.IsNullOrWhiteSpace(printerName))
         {
-            document.PrinterSettings.PrinterName = printerName.Trim();
+            // Mono throws for a printer CUPS does not know, where .NET leaves the settings invalid.
+            try { document.PrinterSettings.PrinterName = printerName.Trim(); }
+            catch (NullReferenceException) { unknownPrinter = true; }
         }
 
-        if (!document.PrinterSettings.IsValid)
+        if (unknownPrinter || !document.PrinterSettings.IsValid)
         {
             throw new InvalidOperationException(
                 $"A impressora «{printerName ?? "predefinida"}» não está disponível.");

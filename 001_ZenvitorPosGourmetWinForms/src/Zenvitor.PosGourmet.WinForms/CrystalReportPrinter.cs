@@ -12,6 +12,13 @@ internal static class CrystalReportPrinter
         "CrystalRuntime.Application.10"
     };
 
+    // Mono has no COM activation: GetTypeFromProgID throws there where Windows returns null for an unregistered runtime.
+    private static Type? ProgIdType(string progId)
+    {
+        try { return Type.GetTypeFromProgID(progId); }
+        catch (NotImplementedException) { return null; }
+    }
+
     public static void Print(
         string reportFile,
         string reportsDirectory,
@@ -21,7 +28,7 @@ internal static class CrystalReportPrinter
         IReadOnlyDictionary<string, object?>? parameters = null)
     {
         var reportPath = ResolveReportPath(reportFile, reportsDirectory);
-        var type = ProgIds.Select(Type.GetTypeFromProgID).FirstOrDefault(type => type is not null)
+        var type = ProgIds.Select(ProgIdType).FirstOrDefault(type => type is not null)
             ?? throw new InvalidOperationException("O runtime do Crystal Reports usado pelo Zenvitor ERP não está instalado ou registado neste posto.");
 
         object? application = null;

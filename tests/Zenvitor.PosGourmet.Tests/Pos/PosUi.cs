@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.Windows.Forms;
+using Zenvitor.PosGourmet.Tests.Support;
 using Zenvitor.PosGourmet.WinForms;
 
 namespace Zenvitor.PosGourmet.Tests.Pos;
@@ -27,23 +28,11 @@ internal sealed class PosUi
 
     public List<string> Messages { get; } = new();
 
-    // Mono's WinForms keeps to the thread that first drove it: every script runs on this one STA thread.
-    private static readonly BlockingCollection<Action> Scripts = new();
-    private static readonly Thread UiThread = StartUiThread();
-
-    private static Thread StartUiThread()
-    {
-        var thread = new Thread(() => { foreach (var script in Scripts.GetConsumingEnumerable()) script(); }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return thread;
-    }
-
     public static void Run(Action<PosUi> script)
     {
         Exception? failure = null;
         using var done = new ManualResetEventSlim();
-        Scripts.Add(() =>
+        UiThread.Post(() =>
         {
             var ui = new PosUi();
             try
@@ -60,7 +49,7 @@ internal sealed class PosUi
                 done.Set();
             }
         });
-        Assert.True(UiThread.IsAlive && done.Wait(TimeSpan.FromSeconds(90)),
+        Assert.True(done.Wait(TimeSpan.FromSeconds(90)),
             "The POS script did not finish; open: " + string.Join(", ", Application.OpenForms.Cast<Form>().Select(x => x.GetType().Name + (x.Modal ? "(modal)" : ""))));
         if (failure is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
     }
