@@ -67,6 +67,22 @@ public sealed class PosServiceJobTests : IDisposable
     }
 
     [Fact]
+    public void Line_price_discount_and_tax_change_only_as_far_as_the_document_type_allows()
+    {
+        var account = _service.CreateAccountWithProduct(1, Water);
+        var line = account.Lines.Single();
+        _service.SetLineUnitPrice(account.Id, line.Id, 650m);
+        Assert.Equal(650m, _service.GetAccount(account.Id).Total);
+
+        var discount = Assert.Throws<InvalidOperationException>(() => _service.SetLineDiscount(account.Id, line.Id, 10m));
+        Assert.StartsWith("O desconto deve estar entre 0 e ", discount.Message);
+        var tax = Assert.Throws<InvalidOperationException>(() => _service.SetLineVatRate(account.Id, line.Id, 7m));
+        Assert.Equal("Não tem permissão para alterar a taxa de imposto deste documento.", tax.Message);
+        _service.SetLineVatRate(account.Id, line.Id, 7m, supervisorAuthorized: true);
+        Assert.Equal(7m, _service.GetAccount(account.Id).Lines.Single().VatRate);
+    }
+
+    [Fact]
     public void Split_transfer_merge_and_change_table()
     {
         var account = _service.CreateAccountWithProduct(1, Water);
