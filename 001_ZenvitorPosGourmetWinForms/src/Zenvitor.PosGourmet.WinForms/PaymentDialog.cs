@@ -931,6 +931,7 @@ internal sealed class PaymentDialog : Form
                         : payment.LedgerCode;
             rows.Add(new(payment.MethodName, payment.Amount, detail, payment));
         }
+        _paymentSource.Position = 0; // Mono rebinds at the old position: past the end of a shorter list it throws
         _paymentSource.DataSource = rows;
         _paymentList.ClearSelection();
     }

@@ -55,6 +55,13 @@ public sealed class PaymentDialogTests : IDisposable
         FormDriver.Click(dialog, "ADICIONAR");
         FormDriver.Click(dialog, "Numerário");
         Assert.Equal(3_400m, FormDriver.Find<NumericUpDown>(dialog, _ => true).Value);
+        Keys(dialog, "1000");
+        FormDriver.Click(dialog, "ADICIONAR");
+        var grid = FormDriver.Find<PosPaymentGrid>(dialog, _ => true);
+        grid.CurrentCell = grid.Rows[1].Cells[0];
+        FormDriver.Click(dialog, "REMOVER PAGAMENTO"); // the last row: the grid's current row goes with it
+        Assert.Empty(ui.Messages);
+        Assert.Equal($"POR PAGAR\n{3_400m:N2} Kz", FormDriver.Find<Label>(dialog, x => x.Text.StartsWith("POR PAGAR")).Text);
         Keys(dialog, "5000");
         FormDriver.Click(dialog, "ADICIONAR");
         Assert.Equal($"Documento saldado. Troco: {1_600m:N2} Kz", FormDriver.Find<Label>(dialog, x => x.Text.StartsWith("Documento saldado")).Text);
