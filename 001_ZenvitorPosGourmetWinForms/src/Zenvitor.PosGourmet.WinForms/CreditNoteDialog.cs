@@ -107,6 +107,8 @@ public sealed class CreditNoteDialog : Form
         _lines.Columns.Add(NumberColumn("Total", "Total disponível", 145, true, "#,##0.00 'Kz'"));
 
         _lines.CurrentCellDirtyStateChanged += (_, _) => { if (_lines.IsCurrentCellDirty) _lines.CommitEdit(DataGridViewDataErrorContexts.Commit); };
+        // Mono never raises CurrentCellDirtyStateChanged: a touch on the box ends its edit, a typed quantity ends with CRIAR.
+        _lines.CellContentClick += (_, e) => { if (e.ColumnIndex == 0) _lines.EndEdit(); };
         _lines.CellValueChanged += (_, e) => { if (e.RowIndex >= 0) { SyncRow(e.RowIndex, e.ColumnIndex); UpdateTotal(); } };
         _lines.CellEndEdit += (_, _) => UpdateTotal();
         _lines.DataError += (_, e) => e.ThrowException = false;
@@ -167,6 +169,7 @@ public sealed class CreditNoteDialog : Form
 
     private async Task CreateAsync()
     {
+        _lines.EndEdit();
         var selections = new List<ErpCreditNoteSelection>();
         foreach (DataGridViewRow row in _lines.Rows)
         {

@@ -43,9 +43,12 @@ public sealed class DocumentFollowUpTests : IDisposable
     {
         ui.On<CreditNoteDialog>(dialog =>
         {
-            FormDriver.Click(dialog, "SELECCIONAR TUDO");
-            FormDriver.Find<Label>(dialog, x => x.Text == $"{2_166m:N2} Kz");
+            var lines = FormDriver.Find<DataGridView>(dialog, _ => true);
+            FormDriver.Tick(lines, 0);
+            FormDriver.Find<Label>(dialog, x => x.Text == $"{1_824m:N2} Kz");
+            FormDriver.Type(lines, "Quantity", 0, "1");
             FormDriver.Click(dialog, "CRIAR NOTA DE CRÉDITO");
+            FormDriver.Find<Label>(dialog, x => x.Text == $"{912m:N2} Kz");
             ui.Until(() => ui.Messages.Contains(Refused), "the credit note's refusal");
             dialog.Close();
         }).On<CurrentAccountReceiptDialog>(dialog =>
@@ -76,7 +79,9 @@ public sealed class DocumentFollowUpTests : IDisposable
             ui.Answer = message => message.EndsWith("Imprimir a guia de entrega?") ? DialogResult.No : DialogResult.Yes;
             ui.On<DeliveryManagementForm>(form =>
             {
-                FormDriver.Click(form, "SELECCIONAR TUDO");
+                var lines = FormDriver.Find<DataGridView>(form, _ => true);
+                FormDriver.Tick(lines, 0);
+                FormDriver.Type(lines, "Quantity", 0, "1");
                 FormDriver.Click(form, "CONFIRMAR ENTREGA");
                 form.Close();
             }).On<CustomerSelectionDialog>(dialog =>
@@ -92,7 +97,7 @@ public sealed class DocumentFollowUpTests : IDisposable
                 ui.Until(() => ui.Messages.Any(x => x.StartsWith("Mensagem enviada para +244222100200.")), "the message sent");
         });
 
-        Assert.Equal(new[] { "2", "3", "0" }, _erp.Row("SELECT Count(*), Sum(Quantidade), Sum(Pendente) FROM Facturas_Itens_Entrega WHERE idFactura=9001"));
+        Assert.Equal(new[] { "1", "1", "1" }, _erp.Row("SELECT Count(*), Sum(Quantidade), Sum(Pendente) FROM Facturas_Itens_Entrega WHERE idFactura=9001"));
         Assert.Equal(new[] { "4", "Distribuidora Muxima, Lda", "5000123457" }, _erp.Row("SELECT CLIENTE_ID, C_Nome, C_NIF FROM FACTURAS WHERE ID=9001"));
         var sent = await _standIn.Get("whatsapp/messages?to=%2B244222100200");
         Assert.Contains($"Documento: FR FR1{DateTime.Today.Year}/1", sent);

@@ -69,6 +69,19 @@ internal sealed class FormDriver
     /// <summary>Clicks the button whose text is given, as a touch on it would.</summary>
     public static void Click(Control root, string text) => Find<Button>(root, x => x.Text == text && x.Visible).PerformClick();
 
+    /// <summary>Ticks a grid's check box as a touch on it would (the cell's own content click), or types into a cell.</summary>
+    public static void Tick(DataGridView grid, int row) => ContentClick.Invoke(grid, new object[] { new DataGridViewCellEventArgs(0, row) });
+
+    public static void Type(DataGridView grid, string column, int row, string text)
+    {
+        grid.CurrentCell = grid.Rows[row].Cells[column];
+        grid.BeginEdit(true);
+        grid.EditingControl.Text = text;
+    }
+
+    private static readonly System.Reflection.MethodInfo ContentClick = typeof(DataGridView).GetMethod("OnCellContentClick",
+        System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+
     private static IEnumerable<Control> All(Control root)
         => root.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
 

@@ -97,6 +97,8 @@ public sealed class DeliveryManagementForm : Form
         _lines.Columns.Add(Column("Quantity", "A entregar", 120, false, "N3"));
         _lines.Columns.Add(Column("Unit", "UN", 60, true));
         _lines.CurrentCellDirtyStateChanged += (_, _) => { if (_lines.IsCurrentCellDirty) _lines.CommitEdit(DataGridViewDataErrorContexts.Commit); };
+        // Mono never raises CurrentCellDirtyStateChanged: a touch on the box ends its edit, a typed quantity ends with CONFIRMAR.
+        _lines.CellContentClick += (_, e) => { if (e.ColumnIndex == 0) _lines.EndEdit(); };
         _lines.CellValueChanged += (_, e) => { if (e.RowIndex >= 0) SyncRow(e.RowIndex, e.ColumnIndex); };
         _lines.DataError += (_, e) => e.ThrowException = false;
     }
@@ -144,6 +146,7 @@ public sealed class DeliveryManagementForm : Form
 
     private void Deliver()
     {
+        _lines.EndEdit();
         var selections = new List<ErpDeliverySelection>();
         foreach (DataGridViewRow row in _lines.Rows)
         {
