@@ -11,6 +11,8 @@ internal static class TextBoxPlaceholder
     private static readonly ConditionalWeakTable<TextBox, Label> Hints = new();
     private static readonly System.Reflection.MethodInfo RaiseDoubleClick = typeof(Control).GetMethod("OnMouseDoubleClick",
         System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+    private static readonly System.Reflection.MethodInfo RaiseClick = typeof(Control).GetMethod("OnClick",
+        System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
 
     extension(TextBox textBox)
     {
@@ -32,8 +34,9 @@ internal static class TextBoxPlaceholder
                     };
                     var shown = hint;
                     void Sync() => shown.Visible = textBox.TextLength == 0;
-                    // The hint covers the box: a touch on it reaches the box (focus and the virtual keyboard's double click).
+                    // The hint covers the box: a touch on it reaches the box (focus, click and the virtual keyboard's double click).
                     shown.MouseDown += (_, _) => textBox.Focus();
+                    shown.Click += (_, e) => RaiseClick.Invoke(textBox, new object[] { e });
                     shown.MouseDoubleClick += (_, e) => RaiseDoubleClick.Invoke(textBox, new object[] { e });
                     textBox.TextChanged += (_, _) => Sync();
                     textBox.Controls.Add(shown);

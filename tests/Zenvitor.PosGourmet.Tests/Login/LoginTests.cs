@@ -40,6 +40,12 @@ public sealed class LoginTests : IDisposable
         using var login = new LoginForm(new[] { new ZenvitorErpCompany(CompanyId, "Restaurante de Teste") }, CompanyId);
         login.Show();
         ui.Until(() => All(login).OfType<PosLoginUserCard>().Count() == 5, "the sample company's POS operators");
+        ui.On<VirtualKeyboardForm>(keyboard => { foreach (var key in "joao") FormDriver.Click(keyboard, key.ToString()); FormDriver.Click(keyboard, "CONFIRMAR"); });
+        FormDriver.Click(login, "Outros");
+        var search = FormDriver.Find<TextBox>(login, x => x.AccessibleName == "Pesquisar operador");
+        Invoke(search.Controls.OfType<Label>().Single(), "OnClick", EventArgs.Empty); // a touch on the empty box lands on its hint
+        Assert.Equal("JOAO", All(login).OfType<PosLoginUserCard>().Single().User.LoginName);
+        FormDriver.Click(login, "Recentes");
 
         var admin = All(login).OfType<PosLoginUserCard>().Single(x => x.User.LoginName == "ADMIN");
         Invoke(admin, "OnClick", EventArgs.Empty);
