@@ -100,9 +100,13 @@ internal static class Program
                     onlineOrderManager.Menus = productMenuStore;
                     onlineOrderManager.MenuCatalogSource = catalogReader.ReadMenuProducts;
                     var onlineOrderStockReader = new AccessErpOnlineOrderStockReader(configuration);
+                    var kdsDatabasePath = LegacyKdsRepository.ResolveDatabasePath(configuration);
+                    // The reservations live in the KDS database: create its tables here too, not only at the KDS program's start.
+                    try { new LegacyKdsRepository(kdsDatabasePath).EnsureDatabase(LegacyKdsRepository.ResolveOperationalCompanyKey(configuration)); }
+                    catch (Exception exception) { AppDiagnostics.Log(exception, "Base KDS das reservas"); }
                     var tableReservationManager = new AccessTableReservationManager(
                         configuration,
-                        LegacyKdsRepository.ResolveDatabasePath(configuration));
+                        kdsDatabasePath);
                     var consumoDocumentType = posPermissionReader.ReadDocumentTypeCode(-102);
                     var customerManager = new AccessErpCustomerManager(configuration);
                     var whatsAppService = new ZenvitorWhatsAppService(configuration);
