@@ -190,7 +190,7 @@ internal sealed class ShiftManagementForm : Form
         var closed = _operations.CloseShift(_user, shift.Id, _physicalCash.Value, allowOpenAccounts);
         SearchShifts();
         ShowShift(closed.Id);
-        Info($"Turno {closed.Id} fechado.\n\nNumerário esperado: {closed.CashTotal:N2} Kz\nContado: {closed.PhysicalCash:N2} Kz\nDiferença: {closed.CashDifference:N2} Kz");
+        Info($"Turno {closed.Id} fechado.\n\nNumerário esperado: {closed.OpeningBalance + closed.CashTotal:N2} Kz\nContado: {closed.PhysicalCash:N2} Kz\nDiferença: {closed.CashDifference:N2} Kz");
     }
 
     private void AuditShift()

@@ -82,11 +82,12 @@ public sealed class DashboardAndShiftTests : IDisposable
         Assert.Contains("AUDITORIA FINANCEIRA DO TURNO 1", details);
         Assert.Contains($"{2_166m,12:N2}{2_166m,12:N2}", details);
 
-        amounts[1].Value = 2_000m;
+        amounts[1].Value = 7_000m;
         ui.Click(shifts, "FECHAR TURNO");
-        Assert.Equal($"Fechar o turno 1 com {2_000m:N2} Kz de numerário contado?", ui.Messages[^2].Split('\n').Last());
+        Assert.Equal($"Fechar o turno 1 com {7_000m:N2} Kz de numerário contado?", ui.Messages[^2].Split('\n').Last());
+        Assert.Contains($"Numerário esperado: {7_166m:N2} Kz", ui.Messages.Last()); // the 5 000 float and the 2 166 taken in cash
         Assert.Contains($"Diferença: {-166m:N2} Kz", ui.Messages.Last());
-        Assert.Equal(new[] { "True", "2000", "-166" }, _station.Erp.Row("SELECT FECHADO, NumerarioValor, NumerarioDiferenca FROM SUB_UNIDADES_CAIXAS WHERE ID=1"));
+        Assert.Equal(new[] { "True", "7000", "-166" }, _station.Erp.Row("SELECT FECHADO, NumerarioValor, NumerarioDiferenca FROM SUB_UNIDADES_CAIXAS WHERE ID=1"));
         Assert.Null(operations.ReadOpenShiftIdForSales());
     });
 }

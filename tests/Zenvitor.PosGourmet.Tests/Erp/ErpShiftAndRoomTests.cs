@@ -57,9 +57,9 @@ public sealed class ErpShiftAndRoomTests : IDisposable
 
         var closed = shifts.CloseShift(Manager, id, 2200m, allowOpenAccounts: true);
 
-        Assert.Equal((true, 920m, 1), (closed.Closed, closed.CashDifference, closed.OpenAccounts));
+        Assert.Equal((true, -80m, 1), (closed.Closed, closed.CashDifference, closed.OpenAccounts)); // 2200 counted - 1000 float - 1280 cash
         Assert.True(shifts.ReadShift(id).Closed);
-        Assert.Equal(new[] { "2280", "2200", "920" }, _erp.Row($"SELECT SALDO_FECHO, NumerarioValor, NumerarioDiferenca FROM SUB_UNIDADES_CAIXAS WHERE ID={id}"));
+        Assert.Equal(new[] { "2280", "2200", "-80" }, _erp.Row($"SELECT SALDO_FECHO, NumerarioValor, NumerarioDiferenca FROM SUB_UNIDADES_CAIXAS WHERE ID={id}"));
         Assert.Equal("1", _erp.Scalar("SELECT Count(*) FROM FACTURAS WHERE ID=2 AND bloqueada<>0"));
         Assert.Null(shifts.ReadOpenShiftIdForSales());
         Refused("Este turno já está fechado.", () => shifts.CloseShift(Manager, id, 0m, true));

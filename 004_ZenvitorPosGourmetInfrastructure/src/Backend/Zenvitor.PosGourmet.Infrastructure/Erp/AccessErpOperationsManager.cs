@@ -961,7 +961,7 @@ public sealed class AccessErpOperationsManager
         if (current.Closed) throw new InvalidOperationException("Este turno já está fechado.");
         if (!CanCloseShift(user, current))
             throw new InvalidOperationException("O seu nível não permite fechar este turno.");
-        var difference = physicalCash - current.CashTotal;
+        var difference = physicalCash - current.OpeningBalance - current.CashTotal;
         var now = DateTime.Now;
         using var c = OpenConnection(readOnly: false);
         using var transaction = c.BeginTransaction();
