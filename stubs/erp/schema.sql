@@ -187,8 +187,9 @@ CREATE TABLE PRODUTOS_STOCK (                    -- stock movements; stock = Sum
   DOCAssemblagem_ID INTEGER);
 
 -- lstArtigosPrecos / lstArtigosGeral are saved queries in the ERP; their text is not in the POS code, so these
--- views are built from what the POS reads in them. lstArtigosPrecos: one row per warehouse and product with a
--- price there (its own row in PRODUTOS_PRECOS, else its OrigemStock warehouse's), with the warehouse stock.
+-- views are built from what the POS reads in them. lstArtigosPrecos: one row per warehouse and product, with its
+-- price there (its own row in PRODUTOS_PRECOS, else its OrigemStock warehouse's; empty where it has none, as a raw
+-- material) and the warehouse stock.
 -- lstArtigosGeral: one row per product and warehouse where it has its own price row.
 CREATE VIEW lstArtigosPrecos AS
 SELECT P.ID, S.ID AS SUB_UNIDADE_ID, P.CODIGO AS ItemSKU, P.CODIGO AS Artigo, P.NOME AS DESIGNACAO,
@@ -198,7 +199,7 @@ SELECT P.ID, S.ID AS SUB_UNIDADE_ID, P.CODIGO AS ItemSKU, P.CODIGO AS Artigo, P.
   P.MOVIMENTA_STOCK, P.OPCAO_7 AS Opcao_7, P.CodigoBarrasRetalho AS ean, P.DESCONTINUADO
 FROM SUB_UNIDADES AS S
   INNER JOIN PRODUTOS AS P
-  INNER JOIN PRODUTOS_PRECOS AS R ON R.ID=IFNULL(
+  LEFT JOIN PRODUTOS_PRECOS AS R ON R.ID=IFNULL(
     (SELECT Max(X.ID) FROM PRODUTOS_PRECOS AS X WHERE X.PRODUTO_ID=P.ID AND X.SUB_UNIDADE_ID=S.ID),
     (SELECT Max(X.ID) FROM PRODUTOS_PRECOS AS X WHERE X.PRODUTO_ID=P.ID AND X.SUB_UNIDADE_ID=S.OrigemStock))
   LEFT JOIN PRODUTOS_GRUPOS AS G ON G.ID=P.GRUPO_ID

@@ -31,6 +31,7 @@ public sealed class ErpCatalogueTests : IDisposable
         Assert.Equal(("Cozinha Grelha", 9690m), (steak.ProductionDestination, steak.GrossPrice));
         Assert.Equal(new[] { ("ACO001", true, 912m, false), ("ACO002", true, 1140m, false), ("MP001", false, 0m, true) },
             steak.Modifiers.Select(x => (x.Code, x.IsOptional, x.GrossPrice, x.MovesStock)));
+        Assert.Equal(5m, steak.Modifiers.Single(x => x.Code == "MP001").Stock); // a raw material has no price row, but its stock
         Assert.Equal(new[] { 1, 3, 2 }, catalogue.PaymentMethods.Select(x => x.Id));
         Assert.True(catalogue.PaymentMethods[1].IsCurrentAccount);
         var onlyConfigured = Assert.Single(catalogue.SalesDocumentTypes);
