@@ -112,6 +112,7 @@ internal sealed class FormDriver
                 form.BeginInvoke(new Action(() => // outside the timer: Mono does not tick a timer again while its handler runs
                 {
                     if (Waiting(form)) { _seen.Remove(form); return; } // the dialog is still at work (loading on Shown): next tick
+                    Theme.Apply(form); // as the POS styles every open form once idle (Theme.PrepareApplication), before the operator acts
                     try { step(form); }
                     catch (Exception exception) { _failure ??= exception; form.Close(); } // left unhandled, it would stop the screen
                 }));
