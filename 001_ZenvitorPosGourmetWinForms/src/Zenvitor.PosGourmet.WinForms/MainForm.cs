@@ -216,6 +216,7 @@ public sealed partial class MainForm : Form, IMessageFilter
             using var form = new PosSettingsForm(_settingsManager, _customerDisplaySettingsManager, true, true, null, "OPÇÕES DO MÓDULO", _companyId, _dataFile);
             ModalMask.ShowDialog(form, this);
             _lineDisplayController?.Reload();
+            StartBarcodeScanner();
             RefreshCustomerDisplay();
             if (form.UiLayoutChanged) ReloadUiLayout(true);
             try

@@ -37,6 +37,7 @@ public sealed partial class MainForm : Form, IMessageFilter
     private readonly ProductMenuStore _menuStore;
     private readonly CustomerDisplaySettingsManager? _customerDisplaySettingsManager;
     private readonly LineDisplayController? _lineDisplayController;
+    private SerialBarcodeScanner? _barcodeScanner;
     private CustomerDisplayForm? _customerDisplay;
     private Label? _sidebarTitle;
     private ErpShiftSummary? _activeShift;
@@ -248,6 +249,7 @@ public sealed partial class MainForm : Form, IMessageFilter
             AppDiagnostics.LogLoginShift(_user.Id, _activeShift?.Id);
             StartOnlineOrderPolling();
             StartReservationPolling();
+            StartBarcodeScanner();
         };
         FormClosed += (_, _) =>
         {
@@ -274,6 +276,7 @@ public sealed partial class MainForm : Form, IMessageFilter
             _customerDisplay?.Close();
             _customerDisplay?.Dispose();
             _lineDisplayController?.Dispose();
+            _barcodeScanner?.Dispose();
             DisposeProductImages();
             DisposeProductImageCache();
             DisposeCartImages();

@@ -52,8 +52,6 @@ public sealed class DeviceTests : IDisposable
 
         Assert.Equal(1.25m, Weigh("ST,GS,+001.250kg\r\n"));
         Assert.Equal(0.75m, Weigh("ST,NT,  750 g\r\n"));
-        var silent = Assert.Throws<InvalidOperationException>(() => Weigh(""));
-        Assert.Equal("A balança não respondeu dentro do tempo configurado.", silent.Message);
     }
 
     [Fact]
@@ -72,24 +70,5 @@ public sealed class DeviceTests : IDisposable
         Assert.Equal(("04 a1:b2:c3 d4", "04A1B2C3D4"), (first.RawValue, first.SerialNumber));
         Assert.True(reads.TryTake(out var second, 5000) && second.SerialNumber == "0099887766");
         Assert.False(reads.TryTake(out _, 300));
-    }
-
-    [Fact]
-    public void The_barcode_scanner_reports_the_codes_between_terminators_without_their_prefix()
-    {
-        var codes = new BlockingCollection<string>();
-        using var scanner = new SerialBarcodeScanner(new ScannerSerialSetting
-        {
-            Enabled = true, PortName = _cable.Port, Terminator = "\\r\\n", PrefixToRemove = "]E0", MinimumLength = 8
-        });
-        scanner.CodeReceived += (_, code) => codes.Add(code);
-        scanner.Start();
-
-        _cable.Send("]E05601234567890\r\n12\r\n]E04006");
-        _cable.Send("381333931\r\n");
-
-        Assert.True(codes.TryTake(out var first, 5000) && first == "5601234567890", "the scanner reported no code");
-        Assert.True(codes.TryTake(out var second, 5000) && second == "4006381333931");
-        Assert.False(codes.TryTake(out _, 300));
     }
 }

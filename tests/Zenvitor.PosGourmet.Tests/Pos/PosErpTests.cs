@@ -69,6 +69,16 @@ public sealed class PosErpTests : IDisposable
         foreach (var product in products) ui.Touch(PosUi.Tile(form, "ProductCard", product));
     }
 
+    private void Devices(Action<ErpPosSettings> set)
+    {
+        var settings = new AccessErpPosSettingsManager(_erp.Configuration);
+        var values = settings.Read();
+        set(values);
+        settings.Save(values);
+    }
+
+    private PosGourmet.Core.Domain.OrderLine[] Lines() => new JsonPosRepository(_erp.File("pos.json"), seedDemoData: false).Load().Accounts.SelectMany(x => x.Lines).ToArray();
+
     private string Printed(string prefix) =>
         File.ReadAllText(Directory.GetFiles(_erp.File("Impressao"), prefix + "_*.txt", SearchOption.AllDirectories).Single());
 
@@ -93,6 +103,48 @@ public sealed class PosErpTests : IDisposable
         var consultation = Printed("Consulta_Mesa_1_Conta_0001");
         Assert.Contains("CONSULTA DE MESA", consultation);
         Assert.Contains((7_410m + 912m).ToString("N2", CultureInfo.GetCultureInfo("pt-PT")) + " Kz", consultation);
+    }
+
+    [Fact]
+    public void A_code_read_on_the_serial_scanner_is_a_tap_on_its_product_and_an_unknown_code_is_told()
+    {
+        using var scanner = new Online.SerialPair();
+        Devices(x => x.Scanner = new ScannerSerialSetting { Enabled = true, PortName = scanner.Port, Terminator = "\\r\\n", PrefixToRemove = "]E0", MinimumLength = 8 });
+        PosUi.Run(ui =>
+        {
+            var form = Start(ui);
+            Order(ui, form);
+            scanner.Send("]E02000000");
+            scanner.Send("000015\r\n12\r\n"); // Coca-Cola's retail barcode behind the symbology prefix, then a code too short
+            ui.Until(() => PosUi.Texts(form).Contains("1 × Coca-Cola 33cl"));
+            scanner.Send("5601234567890\r\n");
+            ui.Until(() => ui.Messages.Count == 1);
+            Assert.Contains("Nenhum artigo tem o código «5601234567890».", ui.Messages[0]);
+        });
+
+        Assert.Equal(new[] { (1, 1m) }, Lines().Select(x => (x.ProductId, x.Quantity)));
+    }
+
+    [Fact]
+    public void A_product_sold_by_weight_takes_the_scale_s_weight_and_nothing_is_added_when_the_scale_does_not_answer()
+    {
+        using var scale = new Online.SerialPair();
+        _erp.Execute("UPDATE PRODUTOS SET UN1='KG' WHERE ID=6");
+        Devices(x => x.Scale = new ScaleSerialSetting { Enabled = true, PortName = scale.Port, RequestCommand = "P\\r", TimeoutMilliseconds = 500 });
+        PosUi.Run(ui =>
+        {
+            var form = Start(ui);
+            Order(ui, form);
+            var weighing = Task.Run(() => { scale.Received(x => x.Length > 0); scale.Send("1.250\r\n"); });
+            ui.Touch(PosUi.Tile(form, "ProductCard", 6));
+            weighing.Wait();
+            Assert.Contains("1,25 × Calulu de Peixe", PosUi.Texts(form));
+            ui.Touch(PosUi.Tile(form, "ProductCard", 6));
+            ui.Until(() => ui.Messages.Count == 1);
+            Assert.Contains("A balança não respondeu dentro do tempo configurado.", ui.Messages[0]);
+        });
+
+        Assert.Equal(new[] { (6, 1.25m) }, Lines().Select(x => (x.ProductId, x.Quantity)));
     }
 
     [Fact]

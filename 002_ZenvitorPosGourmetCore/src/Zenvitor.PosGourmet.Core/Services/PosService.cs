@@ -164,13 +164,14 @@ public sealed partial class PosService
         return account;
     }
 
-    public Account CreateAccountWithProduct(int tableId, int productId, IReadOnlyCollection<int>? selectedModifierIds = null, bool separateLine = false, bool ignoreErpTableLock = false, bool allowOutOfStock = false, int documentTypeId = 0)
+    public Account CreateAccountWithProduct(int tableId, int productId, IReadOnlyCollection<int>? selectedModifierIds = null, bool separateLine = false, bool ignoreErpTableLock = false, bool allowOutOfStock = false, int documentTypeId = 0, decimal quantity = 1m)
     {
+        if (quantity <= 0) throw new InvalidOperationException("A quantidade deve ser superior a zero.");
         ValidateTableForNewAccount(tableId, ignoreErpTableLock);
 
         var account = new Account { Number = _state.NextAccountNumber, TableId = tableId, SalesDocumentTypeId = documentTypeId };
         if (documentTypeId != 0 && _state.SalesDocumentTypes.All(d => d.Id != documentTypeId)) { throw new InvalidOperationException("O tipo de documento não está autorizado para este perfil."); }
-        AddProductToAccount(account, productId, 1m, selectedModifierIds, separateLine);
+        AddProductToAccount(account, productId, quantity, selectedModifierIds, separateLine);
         _state.NextAccountNumber++;
         _state.Accounts.Add(account);
         Touch(account, true);

@@ -106,6 +106,33 @@ namespace Zenvitor.PosGourmet.WinForms
 
         private void AddProductFromTile(Product product) => Execute(() => AddProductToOrder(product));
 
+        // The serial barcode scanner (CONFIG. → LEITOR): a code read is a tap on the product with that code or barcode.
+        private void StartBarcodeScanner()
+        {
+            _barcodeScanner?.Dispose();
+            _barcodeScanner = null;
+            if (_settingsManager == null) return;
+            try
+            {
+                var setting = _settingsManager.Read().Scanner;
+                if (!setting.Enabled) return;
+                _barcodeScanner = new SerialBarcodeScanner(setting);
+                _barcodeScanner.CodeReceived += (_, code) => AddScannedProduct(code);
+                _barcodeScanner.Start();
+            }
+            catch (Exception ex) { AppDiagnostics.Log(ex, "Leitor de códigos de barras série"); }
+        }
+
+        private void AddScannedProduct(string code)
+        {
+            var product = _service.Products.FirstOrDefault(p => new[] { p.Code, p.EanBarcode, p.StockBarcode, p.RetailBarcode, p.WholesaleBarcode }
+                .Contains(code, StringComparer.OrdinalIgnoreCase));
+            if (product == null)
+                PosMessageBox.Show(this, $"Nenhum artigo tem o código «{code}».", "Leitor de códigos de barras", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            else
+                AddProductFromTile(product);
+        }
+
         private void AddProductToOrder(Product product)
         {
             if (_catalogReader?.SnapshotClient != null)
@@ -127,17 +154,20 @@ namespace Zenvitor.PosGourmet.WinForms
             var snapshot = _catalogReader?.SnapshotClient;
             if (snapshot != null && snapshot.IsStale && current.ControlsStock && !ignoreStock)
                 throw new InvalidOperationException("O stock publicado pelo Sync está desactualizado. Verifique a ligação ao servidor antes de lançar este artigo.");
+            // Sold by weight with the scale on (CONFIG. → BALANÇA): the quantity is the weight read; its errors stop the sale.
+            var scale = current.Unit.Equals("KG", StringComparison.OrdinalIgnoreCase) ? _settingsManager?.Read().Scale : null;
+            var quantity = scale is { Enabled: true } ? _settingsManager!.ReadScaleWeight(scale) : 1m;
 
             if (_accountId.HasValue)
             {
-                _service.AddProduct(_accountId.Value, product.Id, modifierIds, false, ignoreStock);
+                _service.AddProductQuantity(_accountId.Value, product.Id, quantity, modifierIds, false, ignoreStock);
                 RenderCart();
                 return;
             }
 
             var tableId = _pendingTableId ?? throw new InvalidOperationException("Seleccione uma mesa antes de lançar o artigo.");
             var account = _service.CreateAccountWithProduct(tableId, product.Id, modifierIds, false, false, ignoreStock,
-                CurrentOrderStockDocument()?.Id ?? 0);
+                CurrentOrderStockDocument()?.Id ?? 0, quantity);
             SetAccountAccessMetadata(account.Id, shift);
             ShowAccount(account.Id, false, shift, true);
         }
