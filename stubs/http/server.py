@@ -32,7 +32,6 @@ Tax-id services (AccessErpCustomerManager; SERVICOS\\URL_NIF, URL_VIES, URL_PONT
   POST /vies/check-vat-number        {countryCode, vatNumber} -> VIES answer: 400 INVALID_INPUT when a PT number
                                       fails its check digit; valid true (name, address) only for VAT_REGISTER entries
   GET  /pontos/cliente/{nif}         loyalty portal page with the card's points in a 68pt figure; 404 without card
-  POST /pontos/cliente/{nif}         {pontos: n} credits (or, negative, debits) a card, opening it when new
 Portal link (PosPortalLinkClient; SERVICOS\\URL_PORTAL = /portal/api/):
   POST /portal/api/pos-link/start    {publicKey (PEM SPKI, RSA), deviceId, deviceName} -> {id, pollSecret,
                                       expiresAt (+10 min), verificationUrl}. The address is https, as the client
@@ -308,10 +307,6 @@ class Handler(BaseHTTPRequestHandler):
 
     def points(self, method, body, query, nif):
         nif = nif.strip().upper()
-        if method == "POST":
-            if not isinstance(body.get("pontos"), (int, Decimal)):
-                return self.send(400, {"message": "Indique os pontos."})
-            POINTS[nif] = POINTS.get(nif, Decimal(0)) + body["pontos"]
         if nif not in POINTS:
             return self.send(404, f"<html><body><p>O NIF {nif} não tem cartão de pontos.</p></body></html>", "text/html; charset=utf-8")
         figure = format(POINTS[nif].normalize(), "f").replace(".", ",")
@@ -364,7 +359,7 @@ ROUTES = [
     (r"/whatsapp/messages", ("GET", "POST"), Handler.messages),
     (r"/empresas/api/get-empresa/([^/]+)", ("GET",), Handler.company),
     (r"/vies/check-vat-number", ("POST",), Handler.vies),
-    (r"/pontos/cliente/([^/]+)", ("GET", "POST"), Handler.points),
+    (r"/pontos/cliente/([^/]+)", ("GET",), Handler.points),
     (r"/portal/api/pos-link/start", ("POST",), Handler.link_start),
     (r"/portal/ligar/([^/]+)", ("GET", "POST"), Handler.link_approve),
     (r"/portal/api/pos-link/([^/]+)/status", ("GET",), Handler.link_status),

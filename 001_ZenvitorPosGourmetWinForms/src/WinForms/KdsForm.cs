@@ -119,7 +119,7 @@ internal sealed class KdsForm : Form
         var actions = new FlowLayoutPanel
         {
             Dock = DockStyle.Right,
-            Width = 510,
+            Width = 440,
             FlowDirection = FlowDirection.LeftToRight,
             WrapContents = false,
             BackColor = Surface,

@@ -120,8 +120,9 @@ public class StockPolicyTests
     {
         var state = State(out var first, out _);
         first.Lines.Add(Line(50m));
-        PosStockPolicy.Validate(state, first, new SalesDocumentType { Id = 2, StockMovementId = 1, CanIgnoreStock = true });
-        PosStockPolicy.Validate(state, first, new SalesDocumentType { Id = 3, StockMovementId = 0 });
+        Assert.Throws<InvalidOperationException>(() => PosStockPolicy.Validate(state, first, state.SalesDocumentTypes[0]));
+        Assert.Null(Record.Exception(() => PosStockPolicy.Validate(state, first, new SalesDocumentType { Id = 2, StockMovementId = 1, CanIgnoreStock = true })));
+        Assert.Null(Record.Exception(() => PosStockPolicy.Validate(state, first, new SalesDocumentType { Id = 3, StockMovementId = 0 })));
     }
 }
 

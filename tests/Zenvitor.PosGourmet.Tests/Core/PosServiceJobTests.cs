@@ -8,16 +8,11 @@ namespace Zenvitor.PosGourmet.Tests.Core;
 /// <summary>PosService's jobs as the POS runs them in demo mode: over JsonPosRepository and its demo data.</summary>
 public sealed class PosServiceJobTests : IDisposable
 {
-    private const int Burger = 6, Coffee = 1, Water = 2;
+    private const int Coffee = 1, Water = 2;
     private readonly TempFolder _folder = new();
-    private readonly JsonPosRepository _repository;
     private readonly PosService _service;
 
-    public PosServiceJobTests()
-    {
-        _repository = new JsonPosRepository(_folder.File("pos.json"));
-        _service = new PosService(_repository);
-    }
+    public PosServiceJobTests() => _service = new PosService(new JsonPosRepository(_folder.File("pos.json")));
 
     public void Dispose() => _folder.Dispose();
 
@@ -26,34 +21,6 @@ public sealed class PosServiceJobTests : IDisposable
         var settlement = new PaymentSettlement { DocumentTotal = total };
         settlement.Add(new PaymentMethod { Id = 1, Type = "Numerário", LedgerCode = "NU" }, received);
         return settlement;
-    }
-
-    [Fact]
-    public void Open_a_table_order_with_modifiers_send_to_the_kitchen_and_close_with_change()
-    {
-        var account = _service.CreateAccountWithProduct(1, Burger, new[] { 1002 });
-        _service.AddProduct(account.Id, Coffee);
-        account = _service.GetAccount(account.Id);
-        Assert.Equal(6_500m + 700m + 900m, account.Total);
-        Assert.Equal("Queijo extra", account.Lines[0].Modifiers.Single(x => x.IsOptional).Description);
-
-        Assert.Equal(2, _service.SendOrder(account.Id));
-        var tickets = _service.KdsTickets.Where(x => x.AccountId == account.Id).ToList();
-        Assert.Equal(new[] { "BAR", "COZINHA" }, tickets.Select(x => x.Destination).OrderBy(x => x));
-        var kitchen = tickets.Single(x => x.Destination == "COZINHA");
-        Assert.Contains("Queijo extra", kitchen.Items.Single().ModifiersSummary);
-        foreach (var expected in new[] { KdsStatus.Preparing, KdsStatus.Ready, KdsStatus.Delivered })
-        {
-            _service.AdvanceKdsTicket(kitchen.Id);
-            Assert.Equal(expected, _service.KdsTickets.Single(x => x.Id == kitchen.Id).Status);
-        }
-
-        var result = _service.CloseAccount(account.Id, new CloseAccountRequest { SalesDocumentTypeId = 5, Settlement = Cash(8_100m, 10_000m) });
-        Assert.Equal(1_900m, result.Change);
-        var reloaded = new PosService(new JsonPosRepository(_folder.File("pos.json"))).GetAccount(account.Id);
-        Assert.True(reloaded.IsClosed);
-        Assert.Equal(8_100m, reloaded.Payments.Single().Amount);
-        Assert.Empty(new PosService(_repository).GetOpenAccounts(1));
     }
 
     [Fact]

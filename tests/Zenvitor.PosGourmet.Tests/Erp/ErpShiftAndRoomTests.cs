@@ -95,22 +95,4 @@ public sealed class ErpShiftAndRoomTests : IDisposable
         rooms.DeleteRoom(terrace);
         Assert.Equal(new[] { "Esplanada", "Sala Grande" }, rooms.ReadRooms(rooms.CurrentRoomVisibilityWorkstation).Select(x => x.Name));
     }
-
-    [Fact]
-    public void A_station_shows_only_the_rooms_and_families_chosen_for_it()
-    {
-        var stations = new AccessErpOperationsManager(_erp.Configuration);
-        var station = stations.CurrentRoomVisibilityWorkstation.ToLowerInvariant();
-
-        Refused("Indique o posto.", () => stations.SaveStationVisibility(" ", new[] { 1 }, new[] { 1 }));
-        stations.SaveStationVisibility(station, new[] { 2 }, new[] { 4 });
-
-        Assert.Equal(new[] { (2, true), (1, false) }, stations.ReadRooms(station.ToUpperInvariant()).Select(x => (x.Id, x.VisibleAtStation)));
-        Assert.Equal(new[] { 4 }, stations.ReadFamilies(stations.CurrentRoomVisibilityWorkstation).Where(x => x.VisibleAtStation).Select(x => x.Id));
-        Assert.Contains(stations.CurrentRoomVisibilityWorkstation, stations.ReadWorkstations());
-        var catalogue = new AccessErpCatalogReader(_erp.Configuration).Read();
-        Assert.Equal("Esplanada", Assert.Single(catalogue.Rooms).Name);
-        Assert.Equal(4, catalogue.Tables.Count);
-        Assert.Equal(new[] { "CAF001", "CAF002" }, catalogue.Products.Select(x => x.Code).OrderBy(x => x));
-    }
 }

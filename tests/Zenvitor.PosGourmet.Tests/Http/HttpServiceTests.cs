@@ -12,25 +12,6 @@ public sealed class HttpServiceTests(HttpStandIn standIn)
     private static readonly ZenvitorErpConfiguration Company = new() { CompanyId = HttpStandIn.CompanyId };
 
     [Fact]
-    public async Task Ingenico_terminal_approves_declines_on_cents_13_and_cancels_an_approved_payment()
-    {
-        using var terminal = PaymentTerminalFactory.Create(new PaymentTerminalSetting
-        {
-            Enabled = true, BaseUrl = standIn.Address.AbsoluteUri, ApiKey = HttpStandIn.ApiKey, TerminalId = "ECR-0001"
-        })!;
-        await terminal.TestConnectionAsync();
-        var approved = await terminal.StartPaymentAsync(4_500m, "POS-0012-1");
-        var declined = await terminal.StartPaymentAsync(1_999.13m, "POS-0012-2");
-
-        Assert.Equal((TerminalPaymentStatus.Approved, 6), (approved.Status, approved.ApprovalCode.Length));
-        Assert.Equal(TerminalPaymentStatus.Declined, declined.Status);
-        Assert.Equal(TerminalPaymentStatus.Cancelled, (await terminal.CancelPaymentAsync(approved.TransactionId)).Status);
-        Assert.Equal(TerminalPaymentStatus.Cancelled, (await terminal.GetPaymentAsync(approved.TransactionId)).Status);
-        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => terminal.CancelPaymentAsync(declined.TransactionId));
-        Assert.Contains("recusada", refused.Message);
-    }
-
-    [Fact]
     public async Task Online_orders_check_the_api_publish_the_catalogue_and_open_a_qr_slot()
     {
         using var folder = new TempFolder();

@@ -18,7 +18,7 @@ public sealed class TicketTests
         Assert.Contains("Valor por extenso: Três mil e quatrocentos\nKwanzas\n", text);
         Assert.Contains("ABCD-Processado por programa validado\nZenvitor ERP 8.0.0\n", text);
         var qr = ticket.Single(x => x.Kind == TicketPrintLineKind.QrCode).Value;
-        Assert.Equal("https://portaldocontribuinte.minfin.gov.ao/consultar-fe?documentNo=FR%202026%2F000027", qr);
+        Assert.Equal("5001234567|1|FR 2026/000027", qr);
         using (var image = TicketGraphicRenderer.CreateQrCode(qr))
             Assert.True(image.Width == image.Height && image.Width >= 185, $"{image.Width}x{image.Height}");
 

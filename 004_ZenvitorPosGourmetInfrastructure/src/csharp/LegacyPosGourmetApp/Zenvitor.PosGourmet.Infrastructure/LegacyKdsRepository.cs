@@ -228,7 +228,10 @@ public sealed class LegacyKdsRepository : ILegacyKdsRepository, ITableReservatio
         var folder = Path.GetDirectoryName(_databasePath);
         if (string.IsNullOrWhiteSpace(folder)) throw new InvalidOperationException("A pasta da base KDS não é válida.");
         Directory.CreateDirectory(folder);
-        var catalogType = Type.GetTypeFromProgID("ADOX.Catalog") ?? throw new InvalidOperationException("O componente Microsoft Data Access (ADOX) não está instalado.");
+        Type? adox = null;
+        try { adox = Type.GetTypeFromProgID("ADOX.Catalog"); }
+        catch (NotImplementedException) { } // Mono has no COM activation: ADOX is as absent there as where it is not installed
+        var catalogType = adox ?? throw new InvalidOperationException("O componente Microsoft Data Access (ADOX) não está instalado.");
         var providers = Path.GetExtension(_databasePath).Equals(".mdb", StringComparison.OrdinalIgnoreCase)
             ? new[] { "Microsoft.Jet.OLEDB.4.0", "Microsoft.ACE.OLEDB.12.0" }
             : new[] { "Microsoft.ACE.OLEDB.12.0" };
