@@ -112,9 +112,7 @@ public sealed class CreditNoteDialog : Form
         _lines.CellValueChanged += (_, e) => { if (e.RowIndex >= 0) { SyncRow(e.RowIndex, e.ColumnIndex); UpdateTotal(); } };
         _lines.CellEndEdit += (_, _) => UpdateTotal();
         _lines.DataError += (_, e) => e.ThrowException = false;
-        PosFormVisualSystem.ApplyGrid(_lines, new DashboardVisualTheme(Theme.IsDark)); // styled as the theme observer styles every grid,
-        Theme.Ignore(_lines); // which would also make it read-only again
-        _lines.ReadOnly = false;
+        PosFormVisualSystem.ApplyEditableGrid(_lines);
     }
 
     private void LoadLines()

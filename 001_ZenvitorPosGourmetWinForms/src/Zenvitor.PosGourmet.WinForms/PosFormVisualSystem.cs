@@ -151,6 +151,15 @@ internal static class PosFormVisualSystem
         button.TextImageRelation = TextImageRelation.ImageBeforeText;
     }
 
+    /// <summary>Styles a grid the operator edits as the theme observer styles every grid, and keeps the observer, which
+    /// would make it read-only again, away from it.</summary>
+    internal static void ApplyEditableGrid(DataGridView grid)
+    {
+        ApplyGrid(grid, new DashboardVisualTheme(Theme.IsDark));
+        Theme.Ignore(grid);
+        grid.ReadOnly = false;
+    }
+
     internal static void ApplyGrid(DataGridView grid, DashboardVisualTheme theme)
     {
         grid.ReadOnly = true;

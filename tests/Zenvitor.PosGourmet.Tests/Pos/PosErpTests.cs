@@ -29,13 +29,13 @@ public sealed class PosErpTests : IDisposable
         // A company number of its own keeps these settings (Mono's registry) apart from the user's stand-in company.
         _erp.Configuration.CompanyId = 9108;
         Environment.SetEnvironmentVariable(PosUi.SettingsRoot, _erp.File("config"));
-        var settings = new AccessErpPosSettingsManager(_erp.Configuration);
-        var values = settings.Read();
-        values.Commands.ForEach(x => x.Printer = Printer);
-        values.ConsultationPrinter = Printer;
-        values.Printing.Format = PosPrintFormat.Crystal;
-        values.Printing.TextOutputDirectory = _erp.File("Impressao");
-        settings.Save(values);
+        Settings(values =>
+        {
+            values.Commands.ForEach(x => x.Printer = Printer);
+            values.ConsultationPrinter = Printer;
+            values.Printing.Format = PosPrintFormat.Crystal;
+            values.Printing.TextOutputDirectory = _erp.File("Impressao");
+        });
         new AccessErpOperationsManager(_erp.Configuration).OpenShift(_admin, 1, 0m);
     }
 
@@ -69,7 +69,7 @@ public sealed class PosErpTests : IDisposable
         foreach (var product in products) ui.Touch(PosUi.Tile(form, "ProductCard", product));
     }
 
-    private void Devices(Action<ErpPosSettings> set)
+    private void Settings(Action<ErpPosSettings> set)
     {
         var settings = new AccessErpPosSettingsManager(_erp.Configuration);
         var values = settings.Read();
@@ -109,7 +109,7 @@ public sealed class PosErpTests : IDisposable
     public void A_code_read_on_the_serial_scanner_is_a_tap_on_its_product_and_an_unknown_code_is_told()
     {
         using var scanner = new Online.SerialPair();
-        Devices(x => x.Scanner = new ScannerSerialSetting { Enabled = true, PortName = scanner.Port, Terminator = "\\r\\n", PrefixToRemove = "]E0", MinimumLength = 8 });
+        Settings(x => x.Scanner = new ScannerSerialSetting { Enabled = true, PortName = scanner.Port, Terminator = "\\r\\n", PrefixToRemove = "]E0", MinimumLength = 8 });
         PosUi.Run(ui =>
         {
             var form = Start(ui);
@@ -130,7 +130,7 @@ public sealed class PosErpTests : IDisposable
     {
         using var scale = new Online.SerialPair();
         _erp.Execute("UPDATE PRODUTOS SET UN1='KG' WHERE ID=6");
-        Devices(x => x.Scale = new ScaleSerialSetting { Enabled = true, PortName = scale.Port, RequestCommand = "P\\r", TimeoutMilliseconds = 500 });
+        Settings(x => x.Scale = new ScaleSerialSetting { Enabled = true, PortName = scale.Port, RequestCommand = "P\\r", TimeoutMilliseconds = 500 });
         PosUi.Run(ui =>
         {
             var form = Start(ui);

@@ -101,9 +101,7 @@ public sealed class DeliveryManagementForm : Form
         _lines.CellContentClick += (_, e) => { if (e.ColumnIndex == 0) _lines.EndEdit(); };
         _lines.CellValueChanged += (_, e) => { if (e.RowIndex >= 0) SyncRow(e.RowIndex, e.ColumnIndex); };
         _lines.DataError += (_, e) => e.ThrowException = false;
-        PosFormVisualSystem.ApplyGrid(_lines, new DashboardVisualTheme(Theme.IsDark)); // styled as the theme observer styles every grid,
-        Theme.Ignore(_lines); // which would also make it read-only again
-        _lines.ReadOnly = false;
+        PosFormVisualSystem.ApplyEditableGrid(_lines);
     }
 
     private void LoadLines()

@@ -66,8 +66,7 @@ internal sealed class OnlineOrdersForm : Form
         BuildLayout();
         ConfigureGrids();
         PosFormVisualSystem.Apply(this);
-        Theme.Ignore(_lines); // the theme observer would make the decision check boxes read-only again
-        _lines.ReadOnly = false;
+        PosFormVisualSystem.ApplyEditableGrid(_lines); // the decision check boxes
         Shown += async (_, _) =>
         {
             Bounds = Screen.FromControl(this).Bounds;
