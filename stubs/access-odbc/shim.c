@@ -345,10 +345,12 @@ SQLRETURN SQLDriverConnect(SQLHANDLE dbc, SQLHANDLE hwnd, SQLCHAR *in, SQLSMALLI
     typedef SQLRETURN (*alloc_fn)(SQLSMALLINT, SQLHANDLE, SQLHANDLE *);
     alloc_fn alloc = (alloc_fn) real("SQLAllocHandle");
     exec_fn exec = (exec_fn) real("SQLExecDirect");
-    if ((r == SQL_SUCCESS || r == 1) && ro && (ro[10] == '1' || !strncasecmp(ro + 10, "true", 4)) && alloc && exec
+    typedef SQLRETURN (*free_fn)(SQLSMALLINT, SQLHANDLE);    /* the driver's own: SQLFreeHandle here is libodbc's */
+    free_fn release = (free_fn) real("SQLFreeHandle");
+    if ((r == SQL_SUCCESS || r == 1) && ro && (ro[10] == '1' || !strncasecmp(ro + 10, "true", 4)) && alloc && exec && release
         && alloc(3 /* SQL_HANDLE_STMT */, dbc, &stmt) == SQL_SUCCESS) {
         exec(stmt, (SQLCHAR *) "PRAGMA query_only=1", SQL_NTS);
-        SQLFreeHandle(3, stmt);
+        release(3, stmt);
     }
     free(b.p);
     return r;

@@ -119,7 +119,7 @@ internal sealed class KdsForm : Form
         var actions = new FlowLayoutPanel
         {
             Dock = DockStyle.Right,
-            Width = 440,
+            Width = 510,
             FlowDirection = FlowDirection.LeftToRight,
             WrapContents = false,
             BackColor = Surface,

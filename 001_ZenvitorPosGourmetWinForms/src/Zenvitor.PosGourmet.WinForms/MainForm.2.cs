@@ -115,7 +115,7 @@ public sealed partial class MainForm : Form, IMessageFilter
     private void ResizeRoomButtons()
     {
         var scrollbarWidth = _roomList.VerticalScroll.Visible ? SystemInformation.VerticalScrollBarWidth : 0;
-        var width = _roomList.ClientSize.Width - _roomList.Padding.Horizontal - scrollbarWidth - 4;
+        var width = _roomList.ClientSize.Width - _roomList.Padding.Horizontal - scrollbarWidth - 10;
         if (width < 110) return;
         foreach (Control control in _roomList.Controls)
             if (control is Button && control.Width != width)

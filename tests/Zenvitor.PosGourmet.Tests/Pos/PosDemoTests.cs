@@ -102,6 +102,8 @@ public sealed class PosDemoTests : IDisposable
         PosUi.Run(ui =>
         {
             var (form, _) = Start(ui);
+            var room = PosUi.Find<Button>(form, x => x.Text == "SALA PRINCIPAL");
+            Assert.True(room.Parent!.ClientRectangle.Contains(room.Bounds), $"The room button is cut off: {room.Bounds} in {room.Parent.ClientRectangle}.");
             OpenTable(ui, form, "SALA PRINCIPAL", Table01);
             ui.Touch(PosUi.Tile(form, "ProductCard", Coffee));
             ui.Click(form, "NOVA CONTA");
@@ -245,6 +247,8 @@ public sealed class PosDemoTests : IDisposable
             {
                 Assert.Contains("Pedido #0001", PosUi.Texts(kds));
                 ui.Click(kds, "→");
+                var back = PosUi.Find<Button>(kds, x => x.Text == "VOLTAR");
+                Assert.True(back.Parent!.ClientRectangle.Contains(back.Bounds), $"VOLTAR is cut off: {back.Bounds} in {back.Parent.ClientRectangle}.");
                 ui.Click(kds, "VOLTAR");
             });
             ui.Click(form, "KDS");
