@@ -50,6 +50,10 @@ public sealed class PosDemoTests : IDisposable
         ui.Key(PosUi.Tile(form, "TableCard", tableId), Keys.Enter);
     }
 
+    /// <summary>The button lies whole inside its panel, as the operator sees it.</summary>
+    private static void AssertWhole(Button button) =>
+        Assert.True(button.Parent!.ClientRectangle.Contains(button.Bounds), $"«{button.Text}» is cut off: {button.Bounds} in {button.Parent.ClientRectangle}.");
+
     private static PosState Saved(string file) => new JsonPosRepository(file, seedDemoData: false).Load();
 
     [Fact]
@@ -102,8 +106,7 @@ public sealed class PosDemoTests : IDisposable
         PosUi.Run(ui =>
         {
             var (form, _) = Start(ui);
-            var room = PosUi.Find<Button>(form, x => x.Text == "SALA PRINCIPAL");
-            Assert.True(room.Parent!.ClientRectangle.Contains(room.Bounds), $"The room button is cut off: {room.Bounds} in {room.Parent.ClientRectangle}.");
+            AssertWhole(PosUi.Find<Button>(form, x => x.Text == "SALA PRINCIPAL"));
             OpenTable(ui, form, "SALA PRINCIPAL", Table01);
             ui.Touch(PosUi.Tile(form, "ProductCard", Coffee));
             ui.Click(form, "NOVA CONTA");
@@ -247,8 +250,7 @@ public sealed class PosDemoTests : IDisposable
             {
                 Assert.Contains("Pedido #0001", PosUi.Texts(kds));
                 ui.Click(kds, "→");
-                var back = PosUi.Find<Button>(kds, x => x.Text == "VOLTAR");
-                Assert.True(back.Parent!.ClientRectangle.Contains(back.Bounds), $"VOLTAR is cut off: {back.Bounds} in {back.Parent.ClientRectangle}.");
+                AssertWhole(PosUi.Find<Button>(kds, x => x.Text == "VOLTAR"));
                 ui.Click(kds, "VOLTAR");
             });
             ui.Click(form, "KDS");
