@@ -88,7 +88,12 @@ internal sealed class OnlineOrdersForm : Form
         var reprint = Theme.Button("REIMPRIMIR QR", Theme.NavySoft, 50);
         reprint.Dock = DockStyle.Right;
         reprint.Width = 160;
-        reprint.Click += async (_, _) => await ReprintSlotAsync();
+        reprint.Click += async (_, _) =>
+        {
+            try { await ReprintSlotAsync(); }
+            catch (Exception exception)
+            { PosMessageBox.Show(this, exception.Message, "Pedidos online", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
+        };
         var employeeQr = Theme.Button(_tableless ? "LINK EMPREGADO" : "QR EMPREGADO", Theme.Green, 50);
         employeeQr.Dock = DockStyle.Right;
         employeeQr.Width = 170;
