@@ -91,7 +91,8 @@ public sealed partial class MainForm : Form, IMessageFilter
     private void RenderRooms()
     {
         _roomList.SuspendLayout();
-        _roomList.Controls.Clear();
+        while (_roomList.Controls.Count > 0)
+            _roomList.Controls[0].Dispose();
         foreach (var room in _service.Rooms)
         {
             var selected = room.Id == _roomId;
@@ -163,7 +164,8 @@ public sealed partial class MainForm : Form, IMessageFilter
         _syncWorkspaceToolbar?.Invoke();
         _content.SuspendLayout();
         DisposeProductImages();
-        _content.Controls.Clear();
+        while (_content.Controls.Count > 0)
+            _content.Controls[0].Dispose();
         foreach (var status in _service.GetTables(_roomId, _accountVisibilityScope))
             _content.Controls.Add(CreateTableCard(status));
         if (room == null)
