@@ -282,6 +282,10 @@ public sealed partial class MainForm : Form, IMessageFilter
             _onlineOrderTimer.Interval = _onlineOrderManager.PollSeconds * 1000;
             if (_onlineOrderManager.Enabled) _onlineOrderTimer.Start();
         }
+        else if (_onlineOrderManager.Enabled)
+        {
+            StartOnlineOrderPolling();
+        }
         if (_onlineOrderManager.Enabled) await RefreshOnlineOrderBadgeAsync();
     }
 
