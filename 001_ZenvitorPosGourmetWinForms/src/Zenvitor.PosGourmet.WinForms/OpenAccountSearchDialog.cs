@@ -92,7 +92,9 @@ internal sealed class OpenAccountSearchDialog : Form
             .ToList();
         RenderZones(accounts);
         _results.SuspendLayout();
+        var previous = _results.Controls.Cast<Control>().ToArray();
         _results.Controls.Clear();
+        foreach (var control in previous) control.Dispose();
         if (_allowNew)
         {
             var create = Theme.Button("＋  NOVA CONTA PARA DIVISÃO", Theme.Green, 60);
@@ -151,6 +153,7 @@ internal sealed class OpenAccountSearchDialog : Form
 
             b.Click += (_, _) => { SelectedAccount = a; DialogResult = DialogResult.OK; };
             total.Click += (_, _) => { SelectedAccount = a; DialogResult = DialogResult.OK; };
+            total.Disposed += (_, _) => total.Font.Dispose();
             b.Controls.Add(total);
             _results.Controls.Add(b);
         }
