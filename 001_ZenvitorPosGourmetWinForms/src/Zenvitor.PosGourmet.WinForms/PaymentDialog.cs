@@ -896,7 +896,18 @@ internal sealed class PaymentDialog : Form
             foreach (var line in pending)
             {
                 if (_paymentTerminal is not null && !string.IsNullOrWhiteSpace(line.TerminalTransactionId))
-                    await _paymentTerminal.CancelPaymentAsync(line.TerminalTransactionId!, _terminalCancellation.Token);
+                {
+                    try
+                    {
+                        var cancellation = await _paymentTerminal.CancelPaymentAsync(line.TerminalTransactionId!, _terminalCancellation.Token);
+                        if (cancellation.Status != TerminalPaymentStatus.Canceled) throw new InvalidOperationException("O terminal não confirmou o cancelamento do pagamento.");
+                    }
+                    catch (Exception exception)
+                    {
+                        PosMessageBox.Show(this, exception.Message, "Terminal de pagamento", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        return;
+                    }
+                }
                 line.TerminalStatus = TerminalPaymentStatus.Canceled;
                 _settlement.Payments.Remove(line);
             }
