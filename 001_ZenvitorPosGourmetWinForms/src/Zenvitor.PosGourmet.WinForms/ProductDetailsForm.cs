@@ -189,6 +189,7 @@ internal sealed class ProductDetailsForm : Form
             Quantity = _modifierQuantity.Value, ExtraPrice = _modifierPrice.Value, Optional = _modifierFlags[0].Checked,
             ShowOnDocument = _modifierFlags[1].Checked, ShowValue = _modifierFlags[2].Checked, MovesStock = _modifierFlags[3].Checked
         };
+        if (_modifiers.DataSource is List<ErpManagedModifier> rows) rows[index] = _modifierList[index];
         _modifiers.InvalidateRow(index);
     }
 
