@@ -160,7 +160,7 @@ internal sealed class ShiftManagementForm : Form
         _open.Enabled = _permissions?.CanOpenShift != false && _operations.ReadOpenShiftIdForSales() is null;
         _close.Enabled = open && _permissions?.CanCloseShift != false && _operations.CanCloseShift(_user, _selected!);
         _use.Enabled = open;
-        _audit.Enabled = _selected is not null && _auditor is not null;
+        _audit.Enabled = _selected is not null && _auditor is not null && (_selected.Closed || _permissions?.RequiresBlindShiftClose != true);
         _whatsApp.Enabled = _selected is not null && _whatsAppService is not null && (_selected.Closed || _permissions?.RequiresBlindShiftClose != true);
     }
 
