@@ -70,7 +70,9 @@ internal sealed class PosLoginBrandPanel : Control, ILoginVisualControl
         var resource = assembly.GetManifestResourceNames().FirstOrDefault(name => name.EndsWith(".Assets.Login.zenvitor-login-brand.png", StringComparison.OrdinalIgnoreCase));
         if (resource is null) return null;
         using var stream = assembly.GetManifestResourceStream(resource);
-        return stream is null ? null : new Bitmap(stream);
+        if (stream is null) return null;
+        using var source = new Bitmap(stream);
+        return new Bitmap(source);
     }
 
     private static Bitmap? LoadLogo(string fileName)
@@ -79,6 +81,8 @@ internal sealed class PosLoginBrandPanel : Control, ILoginVisualControl
         var resource = assembly.GetManifestResourceNames().FirstOrDefault(name => name.EndsWith(".Assets.Login." + fileName, StringComparison.OrdinalIgnoreCase));
         if (resource is null) return null;
         using var stream = assembly.GetManifestResourceStream(resource);
-        return stream is null ? null : new Bitmap(stream);
+        if (stream is null) return null;
+        using var source = new Bitmap(stream);
+        return new Bitmap(source);
     }
 }
