@@ -109,6 +109,15 @@ public sealed class PosServiceJobTests : IDisposable
         Assert.Equal(7, moved.Audits.Single().SourceShiftId);
         Assert.Equal(8, other.TransferAccountsToShift(request).Accounts.Single().ShiftId);
         Assert.Single(other.AccountShiftTransferAudits);
+
+        var kept = other.GetAccount(account.Id); // already in shift 8: nothing moves, but the lock is taken and saved
+        request.OperationId = Guid.NewGuid();
+        request.KeepOperationLock = true;
+        request.Accounts[0] = new AccountShiftTransferItem(account.Id, kept.UpdatedAt);
+        other.TransferAccountsToShift(request);
+        var held = Assert.Throws<InvalidOperationException>(() =>
+            _service.AcquireAccountOperationLock(account.Id, kept.UpdatedAt, owner, "POSTO1", 1, "Ana", "Pagamento"));
+        Assert.Equal("A conta está em pagamento por Rui. Aguarde a conclusão da operação.", held.Message);
     }
 
     [Fact]

@@ -392,7 +392,7 @@ public sealed partial class PosService
                     value => accounts.Any(account => account.Id == value.AccountId) && value.OwnerId == request.OperationId);
             }
 
-            return auditIds.Count > 0;
+            return true;
         });
 
         IReadOnlyList<Account> updated = request.Accounts
