@@ -172,7 +172,7 @@ public sealed partial class PosService
 	public void AddProduct(Guid accountId, int productId, IReadOnlyCollection<int>? selectedModifierIds = null, bool separateLine = false, bool allowOutOfStock = false)
 	{
 		var account = RequireOpenAccount(accountId);
-		AddProductToAccount(account, productId, 1, selectedModifierIds, separateLine);
+		AddProductToAccount(account, productId, 1, selectedModifierIds, separateLine, allowOutOfStock);
 		Touch(account, true);
 	}
 
@@ -180,19 +180,19 @@ public sealed partial class PosService
 	{
 		if (quantity <= 0) throw new InvalidOperationException("A quantidade deve ser superior a zero.");
 		var account = RequireOpenAccount(accountId);
-		AddProductToAccount(account, productId, quantity, selectedModifierIds, separateLine);
+		AddProductToAccount(account, productId, quantity, selectedModifierIds, separateLine, allowOutOfStock);
 		Touch(account, true);
 	}
 
-	private void AddProductToAccount(Account account, int productId, decimal quantity, IReadOnlyCollection<int>? selectedModifierIds, bool separateLine)
+	private void AddProductToAccount(Account account, int productId, decimal quantity, IReadOnlyCollection<int>? selectedModifierIds, bool separateLine, bool allowOutOfStock = false)
 	{
 		RequireSelectedMenuProduct(productId);
 		var product = _state.Products.FirstOrDefault(x => x.Id == productId) ?? throw new InvalidOperationException("Artigo não encontrado.");
 		if (!product.IsAvailable)
 			throw new InvalidOperationException("O artigo não está disponível para venda.");
 		var documentType = ResolveStockDocumentType(account);
-		var selectedModifiers = ResolveModifiers(product, selectedModifierIds, documentType.CanIgnoreStock || documentType.StockMovementId == 0);
-		PosStockPolicy.Validate(_state, account, documentType, account.Lines.Concat(new[]
+		var selectedModifiers = ResolveModifiers(product, selectedModifierIds, allowOutOfStock || documentType.CanIgnoreStock || documentType.StockMovementId == 0);
+		if (!allowOutOfStock) PosStockPolicy.Validate(_state, account, documentType, account.Lines.Concat(new[]
 		{
 			new OrderLine
 			{

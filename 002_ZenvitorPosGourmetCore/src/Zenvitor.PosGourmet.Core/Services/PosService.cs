@@ -171,7 +171,7 @@ public sealed partial class PosService
 
         var account = new Account { Number = _state.NextAccountNumber, TableId = tableId, SalesDocumentTypeId = documentTypeId };
         if (documentTypeId != 0 && _state.SalesDocumentTypes.All(d => d.Id != documentTypeId)) { throw new InvalidOperationException("O tipo de documento não está autorizado para este perfil."); }
-        AddProductToAccount(account, productId, quantity, selectedModifierIds, separateLine);
+        AddProductToAccount(account, productId, quantity, selectedModifierIds, separateLine, allowOutOfStock);
         _state.NextAccountNumber++;
         _state.Accounts.Add(account);
         Touch(account, true);
