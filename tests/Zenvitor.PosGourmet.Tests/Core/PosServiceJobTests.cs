@@ -129,6 +129,7 @@ public sealed class PosServiceJobTests : IDisposable
         Assert.Equal(1, accepted.ImportedLines);
         Assert.Equal(2m * (6_500m + 900m), accepted.Account.Total);
         Assert.Equal(0, _service.ImportOnlineOrder(account.Id, lines).ImportedLines);
+        Assert.Equal(0, _service.ImportOnlineOrder(account.Id, new[] { new OnlineOrderImportLine("P1 ", " L1", "HAM001", 2m, "") }).ImportedLines);
 
         var unknown = Assert.Throws<InvalidOperationException>(() =>
             _service.ImportOnlineOrder(account.Id, new[] { new OnlineOrderImportLine("P1", "L2", "XPTO", 1m, "") }));

@@ -28,15 +28,15 @@ public sealed partial class PosService
                 throw new InvalidOperationException(
                     "A quantidade do pedido online deve ser superior a zero.");
             if (!sourceKeys.Add(
-                source.OnlineOrderId + "\u001F" + source.OnlineOrderLineId))
+                source.OnlineOrderId.Trim() + "\u001F" + source.OnlineOrderLineId.Trim()))
                 throw new InvalidOperationException(
                     "O pedido online contém a mesma linha mais de uma vez.");
             if (account.Lines.Any(line =>
                 line.OnlineOrderId.Equals(
-                    source.OnlineOrderId,
+                    source.OnlineOrderId.Trim(),
                     StringComparison.OrdinalIgnoreCase) &&
                 line.OnlineOrderLineId.Equals(
-                    source.OnlineOrderLineId,
+                    source.OnlineOrderLineId.Trim(),
                     StringComparison.OrdinalIgnoreCase)))
                 continue;
 
