@@ -131,6 +131,7 @@ public class TextAndDisplayTests
     [Theory]
     [InlineData(1, "Um Kwanza")]
     [InlineData(100, "Cem Kwanzas")]
+    [InlineData(1234, "Mil duzentos e trinta e quatro Kwanzas")]
     [InlineData(2.5, "Dois Kwanzas e cinquenta Cêntimos")]
     [InlineData(-21, "Menos vinte e um Kwanzas")]
     [InlineData(2000000, "Dois milhões Kwanzas")]

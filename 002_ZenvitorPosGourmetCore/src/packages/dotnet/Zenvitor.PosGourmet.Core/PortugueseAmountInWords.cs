@@ -106,7 +106,7 @@ public static class PortugueseAmountInWords
 
     private static string Joiner(int nextGroup, int scale)
     {
-        return (scale != 0 && nextGroup >= 100 && nextGroup % 100 != 0) ? ", " : " e ";
+        return (nextGroup >= 100 && nextGroup % 100 != 0) ? (scale != 0 ? ", " : " ") : " e ";
     }
 
     private static string UnderOneThousand(int value)
