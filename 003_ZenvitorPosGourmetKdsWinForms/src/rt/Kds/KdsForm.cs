@@ -285,9 +285,15 @@ internal sealed class KdsForm : Form {
     private void LoadDestinations() {
         ClearAndDispose(_destinations);
         AddDestinationButton("Todas as Estações", string.Empty, 128);
-        foreach (var destination in _repository.ReadDestinations()) {
-            var label = destination.Name;
-            AddDestinationButton(label, destination.Code, Math.Clamp(70 + label.Length * 4, 86, 130));
+        try {
+            foreach (var destination in _repository.ReadDestinations()) {
+                var label = destination.Name;
+                AddDestinationButton(label, destination.Code, Math.Clamp(70 + label.Length * 4, 86, 130));
+            }
+        }
+        catch (Exception) {
+            _summary.Text = "●  Ligação interrompida";
+            _summary.ForeColor = KdsTheme.Red;
         }
         ApplyFilterSelection();
     }
