@@ -7,7 +7,8 @@
  *                               locked database fails within seconds, as with Access); LoadExt=<this .so>;
  *                               ReadOnly=1 -> PRAGMA query_only (writes refused, as with Access)
  *   SQLExecDirect, SQLPrepare   Access SQL -> SQLite SQL: SELECT TOP n, @@IDENTITY, & (Null-safe), IsNull(,
- *                               True/False, LIKE '*' and '?', Access DDL types (COUNTER, LONG, YESNO, MEMO, TEXT(n)...)
+ *                               True/False, Access DDL types (COUNTER, LONG, YESNO, MEMO, TEXT(n)...); LIKE keeps
+ *                               ODBC's % and _ (a * is literal, as through the Access ODBC driver)
  *   SQLBindParameter, SQLExecute, SQLSetDescField, SQLGetFunctions, SQLFreeStmt, SQLFreeHandle
  *                               System.Decimal parameters (SQL_C_NUMERIC) rebound as SQL_C_DOUBLE
  *   SQLGetData                  SQL_C_BIT: Access True (-1) reads as true
@@ -68,7 +69,6 @@ typedef struct {
     const char *p; size_t n;
     char kind;            /* w word/number, q 'literal', b [name] or "name", s space, p punctuation */
     const char *rep;      /* replacement text (static) or NULL */
-    char *own;            /* replacement text owned (LIKE pattern) */
     char pre[48];         /* inserted before the token */
     int close;            /* ")" appended after the token */
     int chain;            /* token ends an acc_cat(...): index of its first token + 1 */
@@ -94,7 +94,7 @@ static size_t tokenize(const char *s, size_t n, tok_t *t)
             while (j < n && isspace((unsigned char) s[j])) j++;
             kind = 's';
         }
-        if (t) t[k] = (tok_t) {s + i, j - i, kind, NULL, NULL, "", 0, 0};
+        if (t) t[k] = (tok_t) {s + i, j - i, kind, NULL, "", 0, 0};
         k++; i = j;
     }
     return k;
@@ -168,9 +168,6 @@ static char *rewrite(const char *s, size_t len)
             }
             if (e < n) snprintf(t[e].pre, sizeof t[e].pre, " LIMIT %ld", limit);
             else end_limit = limit;
-        } else if (w->kind == 'q' && prev >= 0 && is(&t[prev], "LIKE")) {   /* Jet wildcards * ? -> % _ */
-            w->own = strndup(w->p, w->n);
-            for (char *c = w->own + 1; c[1]; c++) *c = *c == '*' ? '%' : *c == '?' ? '_' : *c;
         } else if (w->kind != 'w' || dotted) {
             continue;
         } else if (is(w, "@@IDENTITY")) w->rep = "last_insert_rowid()";
@@ -192,9 +189,8 @@ static char *rewrite(const char *s, size_t len)
     put(&b, "", 0);
     for (long i = 0; i < n; i++) {
         puts_(&b, t[i].pre);
-        if (t[i].own) puts_(&b, t[i].own); else if (t[i].rep) puts_(&b, t[i].rep); else put(&b, t[i].p, t[i].n);
+        if (t[i].rep) puts_(&b, t[i].rep); else put(&b, t[i].p, t[i].n);
         for (int k = 0; k < t[i].close; k++) put(&b, ")", 1);
-        free(t[i].own);
     }
     free(t);
     if (end_limit) {

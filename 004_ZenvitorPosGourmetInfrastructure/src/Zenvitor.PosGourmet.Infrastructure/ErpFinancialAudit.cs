@@ -63,13 +63,13 @@ public sealed class AccessErpFinancialAuditor
             " INNER JOIN CONTAS_MOVIMENTOS AS CM ON R.ID=CM.RECIBO_ID\n" +
             " WHERE R.CAIXAPAG_ID=? AND (R.ANULADO=0 OR R.ANULADO Is Null)\n" +
             " AND (CM.anulado=0 OR CM.anulado Is Null)\n" +
-            " AND (PM.Rubrica='NU' OR PM.TIPO Like 'Numer*')", shiftId);
+            " AND (PM.Rubrica='NU' OR PM.TIPO Like 'Numer%')", shiftId);
         invoiceNumerary += Decimal(connection,
             "SELECT Sum(R.VALOR*IIf(IsNull(R.TAXA_CONVERSAO) OR R.TAXA_CONVERSAO=0,1,R.TAXA_CONVERSAO))\n" +
             " FROM (PAGAMENTOS_MODO AS PM INNER JOIN RECIBOS AS R ON PM.ID=R.PAGAMENTO_ID)\n" +
             " LEFT JOIN CONTAS_MOVIMENTOS AS CM ON R.ID=CM.RECIBO_ID\n" +
             " WHERE R.CAIXAPAG_ID=? AND CM.ID Is Null AND (R.ANULADO=0 OR R.ANULADO Is Null)\n" +
-            " AND (PM.Rubrica='NU' OR PM.TIPO Like 'Numer*')", shiftId);
+            " AND (PM.Rubrica='NU' OR PM.TIPO Like 'Numer%')", shiftId);
 
         var pending = ReadPending(connection, shiftId);
 

@@ -51,6 +51,8 @@ public sealed class ErpShiftAndRoomTests : IDisposable
         var open = shifts.ReadShift(id);
         Assert.Equal((2280m, 2280m, 1280m, 1, 1), (open.SalesTotal, open.ReceivedTotal, open.CashTotal, open.Documents, open.OpenAccounts));
         Assert.Equal(new[] { 1000m, 1280m }, shifts.ReadShiftPayments(id).Select(x => x.Total).OrderBy(x => x));
+        _erp.Execute("UPDATE PAGAMENTOS_MODO SET Rubrica='NUM' WHERE ID=1"); // cash by its type Numerário alone
+        Assert.Equal(1280m, shifts.ReadShift(id).CashTotal);
         shifts.SaveWorkstationCashRegisterType(Manager, 2);
         Refused("O seu nível não permite fechar este turno.", () => shifts.CloseShift(Waiter, id, 0m, true));
         Refused("Existem pedidos ou contas por finalizar. É necessária autorização para fechar o turno.", () => shifts.CloseShift(Manager, id, 2200m, false));

@@ -786,14 +786,14 @@ public sealed class AccessErpOperationsManager
              INNER JOIN CONTAS_MOVIMENTOS AS CM ON R.ID=CM.RECIBO_ID
              WHERE R.CAIXAPAG_ID=? AND (R.ANULADO=0 OR R.ANULADO Is Null)
              AND (CM.anulado=0 OR CM.anulado Is Null)
-             AND (PM.Rubrica='NU' OR PM.TIPO Like 'Numer*')
+             AND (PM.Rubrica='NU' OR PM.TIPO Like 'Numer%')
             """, id);
         numerary += ScalarDecimal(c, """
             SELECT Sum(R.VALOR*IIf(IsNull(R.TAXA_CONVERSAO) OR R.TAXA_CONVERSAO=0,1,R.TAXA_CONVERSAO))
              FROM (PAGAMENTOS_MODO AS PM INNER JOIN RECIBOS AS R ON PM.ID=R.PAGAMENTO_ID)
              LEFT JOIN CONTAS_MOVIMENTOS AS CM ON R.ID=CM.RECIBO_ID
              WHERE R.CAIXAPAG_ID=? AND CM.ID Is Null AND (R.ANULADO=0 OR R.ANULADO Is Null)
-             AND (PM.Rubrica='NU' OR PM.TIPO Like 'Numer*')
+             AND (PM.Rubrica='NU' OR PM.TIPO Like 'Numer%')
             """, id);
         var documentCount = ScalarInt(c, """
             SELECT Count(F.ID)
