@@ -24,7 +24,7 @@ public sealed record PosTableReservation(
         get
         {
             var status = NormalizeStatus(Status);
-            return status is not ("CANCELLED" or "CANCELED" or "CANCELADA" or "NO_SHOW" or "ANULADA"
+            return status is not ("CANCELLED" or "CANCELED" or "CANCELADA" or "NO_SHOW" or "FALTOU" or "ANULADA"
                 or "COMPLETED" or "COMPLETE" or "CONCLUIDA" or "CONCLUÍDA" or "CONCLUIDO" or "CONCLUÍDO" or "FINISHED");
         }
     }
