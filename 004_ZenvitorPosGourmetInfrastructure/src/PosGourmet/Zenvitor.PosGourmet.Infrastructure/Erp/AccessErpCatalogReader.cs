@@ -778,10 +778,11 @@ SELECT ID, TIPO, DESCRICAO, LiquidacaoObrigatoria, Financeiro, ContaCorrente,
     private bool HasSemStockPermission(OdbcConnection connection)
     {
         if (user is null) return false;
-        const string sql = "SELECT Count(*) FROM Navegador_Permissoes WHERE UTILIZADOR_PERFIL=? AND Chave Like ? AND (Permite<>0 OR Permite Is Null)";
+        const string sql = "SELECT Count(*) FROM Navegador_Permissoes WHERE UTILIZADOR_PERFIL=? AND (Chave Like ? OR Chave Like ?) AND (Permite<>0 OR Permite Is Null)";
         using var command = new OdbcCommand(sql, connection) { CommandTimeout = 20 };
         command.Parameters.Add("@profile", OdbcType.Int).Value = user.ProfileId;
         command.Parameters.Add("@key", OdbcType.VarChar, 255).Value = "DocTipo;%;SemStock;%";
+        command.Parameters.Add("@exactKey", OdbcType.VarChar, 255).Value = "DocTipo;%;SemStock";
         return Convert.ToInt32(command.ExecuteScalar() ?? 0) > 0;
     }
 
