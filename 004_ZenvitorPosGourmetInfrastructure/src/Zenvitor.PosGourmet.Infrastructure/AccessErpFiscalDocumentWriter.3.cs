@@ -281,7 +281,7 @@ public sealed partial class AccessErpFiscalDocumentWriter
         }
         using var command = Command(
             "SELECT Count(*) FROM Navegador_Permissoes\n" +
-            " WHERE UTILIZADOR_PERFIL=? AND Chave Like ?",
+            " WHERE UTILIZADOR_PERFIL=? AND Chave Like ? AND (Permite<>0 OR Permite Is Null)",
             connection, transaction, user.ProfileId,
             $"DocTipo;{creditType.Code};add;%");
         var count = Convert.ToInt32(command.ExecuteScalar() ?? 0);

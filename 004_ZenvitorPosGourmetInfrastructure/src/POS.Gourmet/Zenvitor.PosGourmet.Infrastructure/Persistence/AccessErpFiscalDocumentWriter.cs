@@ -319,7 +319,7 @@ public sealed partial class AccessErpFiscalDocumentWriter
         foreach (var type in candidates)
         {
             using var permission = Command(
-                "SELECT Count(*) FROM Navegador_Permissoes WHERE UTILIZADOR_PERFIL=? AND Chave Like ?",
+                "SELECT Count(*) FROM Navegador_Permissoes WHERE UTILIZADOR_PERFIL=? AND Chave Like ? AND (Permite<>0 OR Permite Is Null)",
                 connection, transaction, user.ProfileId, "DocTipo;" + type.Abbreviation + ";add;%");
             if (Convert.ToInt32(permission.ExecuteScalar() ?? 0, CultureInfo.InvariantCulture) > 0)
                 permitted.Add(type);
