@@ -486,7 +486,7 @@ public sealed class AccessErpDocumentOperationsManager
 
         using var permissionCommand = Command(
             @"SELECT Count(*) FROM Navegador_Permissoes
- WHERE UTILIZADOR_PERFIL=? AND Chave Like ?", connection, transaction, profileId,
+ WHERE UTILIZADOR_PERFIL=? AND Chave Like ? AND (Permite<>0 OR Permite Is Null)", connection, transaction, profileId,
             $"DocTipo;{documentType};{action};%");
         if (Convert.ToInt32(permissionCommand.ExecuteScalar() ?? 0) == 0)
         {

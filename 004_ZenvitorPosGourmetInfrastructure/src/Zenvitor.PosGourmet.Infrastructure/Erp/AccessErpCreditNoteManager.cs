@@ -114,7 +114,7 @@ private static void RequireCreditNotePermission(OdbcConnection connection,OdbcTr
     if(required>level)throw new InvalidOperationException($"A Nota de Crédito {destination} exige nível {required}.");
     using var perm=Command("SELECT Count(*) FROM Navegador_Permissoes\n WHERE UTILIZADOR_PERFIL=? AND Chave Like ? AND (Permite<>0 OR Permite Is Null)",connection,transaction,profileId,"DocTipo;"+origin+";devolucao;%");
     if(Convert.ToInt32(perm.ExecuteScalar()??0)==0)throw new InvalidOperationException("O perfil não tem a permissão devolucao no documento "+origin+".");
-    using var add=Command("SELECT Count(*) FROM Navegador_Permissoes\n WHERE UTILIZADOR_PERFIL=? AND Chave Like ?",connection,transaction,profileId,"DocTipo;"+destination+";add;%");
+    using var add=Command("SELECT Count(*) FROM Navegador_Permissoes\n WHERE UTILIZADOR_PERFIL=? AND Chave Like ? AND (Permite<>0 OR Permite Is Null)",connection,transaction,profileId,"DocTipo;"+destination+";add;%");
     if(Convert.ToInt32(add.ExecuteScalar()??0)==0)throw new InvalidOperationException("O perfil não permite criar a Nota de Crédito "+destination+".");
 }
 private static DocumentType ReadDocumentType(OdbcConnection connection,OdbcTransaction? transaction,int id)
