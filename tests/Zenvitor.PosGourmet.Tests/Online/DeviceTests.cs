@@ -51,6 +51,7 @@ public sealed class DeviceTests : IDisposable
         }
 
         Assert.Equal(1.25m, Weigh("ST,GS,+001.250kg\r\n"));
+        Assert.Equal(1.25m, Weigh("ST,GS,+001.250\r\n")); // GS is the gross status, not grams
         Assert.Equal(0.75m, Weigh("ST,NT,  750 g\r\n"));
     }
 

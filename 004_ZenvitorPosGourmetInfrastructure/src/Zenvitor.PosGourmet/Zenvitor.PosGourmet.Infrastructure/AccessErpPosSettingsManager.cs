@@ -227,7 +227,7 @@ public sealed class AccessErpPosSettingsManager
         if (!match.Success || !decimal.TryParse(match.Value.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal weight))
             throw new InvalidOperationException("A resposta da balança não contém um peso válido: " + raw);
         string upper = raw.ToUpperInvariant();
-        if (upper.Contains('G') && !upper.Contains("KG")) weight /= 1000m;
+        if (Regex.IsMatch(upper, @"\d\s*G(?![A-Z])")) weight /= 1000m;
         return Math.Round(weight, 3, MidpointRounding.AwayFromZero);
     }
 
