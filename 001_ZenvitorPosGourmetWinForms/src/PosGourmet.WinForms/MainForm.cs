@@ -357,7 +357,7 @@ public sealed partial class MainForm : Form, IMessageFilter
 
         var deltaX = current.X - _productGestureStart.X;
         var deltaY = current.Y - _productGestureStart.Y;
-        if (!_productGestureDragged && Math.Abs(deltaX) <= OnlineTableAlertFlashTicks && Math.Abs(deltaY) <= OnlineTableAlertFlashTicks)
+        if (!_productGestureDragged && Math.Abs(deltaX) <= 12 && Math.Abs(deltaY) <= 12)
             return;
 
         if (!_productGestureDragged)

@@ -32,9 +32,9 @@ void ReloadUiLayout(bool reloadSettings=true)
         }
         if(_workspacePanel!=null)_workspacePanel.Padding=new Padding(_uiLayout.WorkspacePadding);
         _subFamilyList.Height=_uiLayout.SubFamilyStripHeight;
-        if(_cartPanel!=null)_cartPanel.Padding=new Padding(_uiLayout.ScaleWidth(18,OnlineTableAlertFlashTicks));
+        if(_cartPanel!=null)_cartPanel.Padding=new Padding(_uiLayout.ScaleWidth(18,12));
         if(_cartHead!=null)_cartHead.Height=_uiLayout.ScaleHeight(80,66);
-        if(_cartFooter!=null){_cartFooter.Height=212;_cartFooter.Padding=new Padding(0,OnlineTableAlertFlashTicks,0,0);}
+        if(_cartFooter!=null){_cartFooter.Height=212;_cartFooter.Padding=new Padding(0,12,0,0);}
         _syncWorkspaceToolbar?.Invoke();
     }
     finally{ResumeLayout(true);}
