@@ -222,8 +222,8 @@ public sealed class AccessErpPosSettingsManager
         }
         string raw = text.ToString().Trim();
         if (raw.Length == 0) throw new InvalidOperationException("A balança não respondeu dentro do tempo configurado.");
-        string value2 = NormalizeScaleResponse(raw, settings.Protocol);
-        var match = Regex.Match(value2, @"[-+]?\d+(?:[\.,]\d+)?");
+        string normalized = NormalizeScaleResponse(raw, settings.Protocol);
+        var match = Regex.Match(normalized, @"[-+]?\d+(?:[\.,]\d+)?");
         if (!match.Success || !decimal.TryParse(match.Value.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal weight))
             throw new InvalidOperationException("A resposta da balança não contém um peso válido: " + raw);
         string upper = raw.ToUpperInvariant();

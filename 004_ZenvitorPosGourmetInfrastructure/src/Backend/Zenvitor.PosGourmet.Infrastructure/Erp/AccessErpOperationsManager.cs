@@ -259,12 +259,12 @@ public sealed class AccessErpOperationsManager
             SELECT ID, NOME, DESCRICAO FROM PRODUTOS_GRUPOS
              WHERE UtilizaPOS<>0 ORDER BY IIf(IsNull(DESCRICAO) Or Len(Trim(DESCRICAO))=0,NOME,DESCRICAO),NOME
             """, c);
-        using var reader2 = families.ExecuteReader();
+        using var familyReader = families.ExecuteReader();
         var items = new List<ErpFamilyVisibilityItem>();
-        while (reader2.Read())
+        while (familyReader.Read())
         {
-            var id = Integer(reader2, 0);
-            items.Add(new ErpFamilyVisibilityItem(id, Text(reader2, 1), Text(reader2, 2),
+            var id = Integer(familyReader, 0);
+            items.Add(new ErpFamilyVisibilityItem(id, Text(familyReader, 1), Text(familyReader, 2),
                 !hasSavedConfiguration || visible.Contains(id)));
         }
         return items;
