@@ -1,392 +1,321 @@
-using Zenvitor.PosGourmet.Core.Contracts;
 using Zenvitor.PosGourmet.Core.Domain;
 using Zenvitor.PosGourmet.Core.Services;
+using Zenvitor.PosGourmet.Core.Contracts;
 using Zenvitor.PosGourmet.Infrastructure;
+using System.IO;
 
 namespace Zenvitor.PosGourmet.WinForms;
 
 public sealed partial class MainForm : Form, IMessageFilter
 {
-    private Control BuildHeader()
-    {
-        _headerPanel = new Panel
-        {
-            Dock = DockStyle.Top,
-            Height = _uiLayout.HeaderHeight,
-            BackColor = Theme.Navy,
-            Padding = new Padding(0, 6, ProductCardHorizontalMargin, 6)
-        };
-        var shell = new TableLayoutPanel
-        {
-            Dock = DockStyle.Fill,
-            ColumnCount = 1,
-            RowCount = 2,
-            Margin = Padding.Empty,
-            Padding = Padding.Empty,
-            BackColor = Theme.Navy
-        };
-        shell.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        shell.RowStyles.Add(new RowStyle(SizeType.Absolute, 44));
-        shell.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-        var identityRow = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Navy };
-        _brandLabel.Text = "ZENVITOR";
-        _brandLabel.Dock = DockStyle.Left;
-        _brandLabel.Width = SidebarWidth();
-        _brandLabel.Padding = new Padding(28, 0, 0, 0);
-        _brandLabel.TextAlign = ContentAlignment.MiddleLeft;
-        _brandLabel.Font = new Font("Segoe UI", 18, FontStyle.Bold);
-        _brandLabel.ForeColor = Theme.IsDark ? Color.White : Theme.Text;
-        _operationalContextLabel.Dock = DockStyle.Fill;
-        _operationalContextLabel.TextAlign = ContentAlignment.MiddleCenter;
-        _operationalContextLabel.Font = new Font("Segoe UI Semibold", 8.5f);
-        _operationalContextLabel.ForeColor = Theme.IsDark
-            ? Color.FromArgb(207, 219, 231)
-            : Theme.Text;
-        _operationalContextLabel.AutoEllipsis = true;
-        _operationalContextLabel.AutoSize = false;
-        identityRow.ClientSizeChanged += (_, _) => RefreshOperationalHeader();
-        var clock = new Label
-        {
-            Dock = DockStyle.Right,
-            Width = 145,
-            TextAlign = ContentAlignment.MiddleRight,
-            Font = new Font("Segoe UI Semibold", 9),
-            Name = "HeaderClock",
-            ForeColor = Theme.IsDark ? Color.White : Theme.Text
-        };
-        var timer = new System.Windows.Forms.Timer { Interval = 1000 };
-        timer.Tick += (_, _) => clock.Text = DateTime.Now.ToString("dd MMM yyyy  •  HH:mm");
-        timer.Start();
-        clock.Text = DateTime.Now.ToString("dd MMM yyyy  •  HH:mm");
-        var person = new Label {
-            Dock = DockStyle.Right,
-            Width = 140,
-            Text = $"{_user.DisplayName}\n{_user.DisplayRole}",
-            TextAlign = ContentAlignment.MiddleRight,
-            Font = new Font("Segoe UI Semibold", 8.5f),
-            Name = "HeaderOperator",
-            ForeColor = Theme.IsDark ? Color.White : Theme.Text};
-        var kdsButton = HeaderButton("KDS", Theme.Orange, 74);
-        kdsButton.Click += (_, _) => { using var view = new KdsForm(_service); ModalMask.ShowDialog(view, this); };
-        _onlineOrdersButton = HeaderButton("ONLINE", Theme.Green, 104);
-        _onlineOrdersButton.Enabled = true;
-        _onlineOrdersButton.AccessibleName = "ONLINE";
-        _onlineOrdersButton.AccessibleDescription = "Abrir a gestão de pedidos online e consultar o diagnóstico de configuração.";
-        _onlineOrdersButton.Click += (_, _) =>
-        {
-            try
-            {
-                if (_permissions?.Allows(GourmetPosFunction.AcceptOnlineOrder, _onlineOrderDocumentType) != true)
-                {
-                    throw new InvalidOperationException($"O perfil «{_user.ProfileName}» não tem a permissão de aceitar pedidos online (DocTipo;{(string.IsNullOrWhiteSpace(_onlineOrderDocumentType) ? "não determinado" : _onlineOrderDocumentType)};add;%).");
-                }
-                if (_onlineOrderManager is null || _operationsManager is null || _settingsManager is null || _onlineOrderStockReader is null)
-                {
-                    throw new InvalidOperationException("A configuração dos pedidos online não foi carregada neste posto.");
-                }
-                using var view = new OnlineOrdersForm(
-                    _onlineOrderManager,
-                    _service,
-                    _operationsManager,
-                    _settingsManager,
-                    _user,
-                    _onlineOrderStockReader,
-                    _whatsAppService);
-                ModalMask.ShowDialog(view, this);
-                RenderRooms();
-                if (view.AcceptedAccountId is { } acceptedAccountId)
-                {
-                    ShowAccount(acceptedAccountId);
-                }
-                else if (HasOrderContext)
-                {
-                    RenderCart();
-                }
-                else
-                {
-                    ShowTables();
-                }
-                RefreshOnlineOrderBadgeAsync();
-            }
-            catch (Exception exception)
-            {
-                var detail = AppDiagnostics.Log(exception, "Abrir pedidos online");
-                var suffix = string.IsNullOrWhiteSpace(detail) ? string.Empty : $"\n\nDetalhes técnicos: {detail}";
-                PosMessageBox.Show(this, $"Não foi possível abrir os pedidos online.\n\n{exception.Message}{suffix}", "Pedidos online", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            }
-        };
-        var dashboardButton = HeaderButton("DASHBOARD", Theme.Blue, 128);
-        dashboardButton.Enabled = _user.CanAccessReports && _permissions?.CanViewShiftMovements != false;
-        dashboardButton.Click += (_, _) =>
-        {
-            if (_reportReader is null) { PosMessageBox.Show(this, "Os relatórios ERP não estão disponíveis no modo de demonstração.", "Dashboard", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
-            using var view = new DashboardForm(_reportReader, _user, _whatsAppService, _creditNoteManager, _settingsManager, _operationsManager, _documentOperationsManager, _customerManager, _fiscalDocumentWriter, _permissionReader, _permissions, _service);
-            ModalMask.ShowDialog(view, this);
-        };
-        var productsButton = HeaderButton("ARTIGOS", Theme.Green, 94);
-        var menusButton = HeaderButton("MENUS", Theme.NavySoft, 82);
-        menusButton.Name = "ProductMenusButton";
-        menusButton.Enabled = _user.CanManageCatalog;
-        menusButton.Click += async (_, _) => await OpenMenuManagementAsync();
-        productsButton.Enabled = _productManager is not null
-            && (_permissions?.AllowsArticle("view") ?? _user.CanManageCatalog);
-        productsButton.Click += (_, _) =>
-        {
-            if (_productManager is null || _catalogReader is null) return;
-            using var form = new ProductManagementForm(_productManager, _user, _permissions);
-            ModalMask.ShowDialog(form, this);
-            if (!form.Changed) return;
-            using var wait = PosWaitOverlay.Show(this, "A actualizar o catálogo de artigos…");
-            UseWaitCursor = true;
-            try
-            {
-                _service.ReplaceProducts(_catalogReader.Read().Products);
-                RefreshCustomerDisplay();
-                _productSelectorFilter = ProductSelectorFilter.All;
-                _familyId = null;
-                _subFamilyId = null;
-                if (HasOrderContext)
-                {
-                    RenderFamilies();
-                    RenderSubFamilies();
-                    RenderProducts();
-                }
-            }
-            finally
-            {
-                UseWaitCursor = false;
-            }
-        };
-        var roomsButton = HeaderButton("SALAS", Theme.NavySoft, 82);
-        roomsButton.Enabled = _user.CanManageCatalog
-            && _operationsManager is not null;
-        roomsButton.Click += (_, _) =>
-        {
-            if (_operationsManager is null || _catalogReader is null) return;
-            using var form = new RoomTableManagementForm(
-                _operationsManager,
-                tableId =>
-                {
-                    _service.RefreshOperationalState();
-                    return _service.GetOpenAccounts(tableId).Count > 0;
-                });
-            ModalMask.ShowDialog(form, this);
-            if (!form.Changed) return;
-            using var wait = PosWaitOverlay.Show(this, "A actualizar salas e mesas…");
-            UseWaitCursor = true;
-            try
-            {
-                var catalog = _catalogReader.Read();
-                _service.ReplaceRoomsAndTables(catalog.Rooms, catalog.Tables);
-                _service.ReplaceProducts(catalog.Products);
-                _roomId = _service.Rooms.FirstOrDefault()?.Id ?? 0;
-                _accountId = null; _productSelectorFilter = ProductSelectorFilter.All; _familyId = null; _subFamilyId = null;
-                RefreshCustomerDisplay();
-                RenderRooms(); ShowTables();
-            }
-            finally
-            {
-                UseWaitCursor = false;
-            }
-        };
-        var shiftButton = HeaderButton("TURNO", Theme.Orange, 88);
-        shiftButton.Enabled = _operationsManager is not null
-            && (_permissions is null
-                || _permissions.CanOpenShift
-                || _permissions.CanCloseShift
-                || _permissions.CanViewShiftMovements);
-        shiftButton.Click += (_, _) =>
-        {
-            if (_operationsManager is null) return;
-            using var form = new ShiftManagementForm(_operationsManager, _user, _whatsAppService, _settingsManager, _onlineOrderManager, _permissions, _service);
-            ModalMask.ShowDialog(form, this);
-            RefreshAccountVisibilityContext();
-            if (_accountId is not null && !_service.CanViewAccount(_service.GetAccount(_accountId.Value), _accountVisibilityScope))
-            {
-                ShowTables();
-                return;
-            }
-            if (!HasOrderContext) ShowTables();
-        };
-        var configButton = HeaderButton("CONFIG.", Theme.NavySoft, 92);
-        configButton.Enabled = _user.CanManageCatalog && _settingsManager is not null;
-        configButton.Click += async (_, _) =>
-        {
-            if (_settingsManager is null) return;
-            using var form = new PosSettingsForm(_settingsManager, _customerDisplaySettingsManager, true, true, null, "OPÇÕES DO MÓDULO", _companyId, _dataFile);
-            ModalMask.ShowDialog(form, this);
-            _lineDisplayController?.Reload();
-            StartBarcodeScanner();
-            RefreshCustomerDisplay();
-            if (form.UiLayoutChanged) ReloadUiLayout(true);
-            try
-            {
-                await ReloadOnlineConnectionAsync();
-            }
-            catch (Exception exception)
-            {
-                PosMessageBox.Show(this, exception.Message, "Ligação dos pedidos online", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            }
-        };
-        var themeButton = HeaderButton(Theme.IsDark ? "☀" : "☾", Theme.NavySoft, 54);
-        themeButton.AccessibleName = $"Activar modo {Theme.ModeLabel.ToLowerInvariant()}";
-        themeButton.Click += (_, _) => Theme.ToggleAndRestart(this);
+    private const int WmMouseMove = 0x0200;
+    private const int WmLeftButtonUp = 0x0202;
+    private const int WmPointerUpdate = 0x0245;
+    private const int WmPointerUp = 0x0247;
+    private readonly PosService _service;
+    private readonly int _companyId;
+    private readonly string _dataFile;
+    private readonly string _dataSourceLabel;
+    private readonly ErpUserSession _user;
+    private readonly AccessErpReportReader _reportReader;
+    private readonly AccessErpProductManager? _productManager;
+    private readonly AccessErpCatalogReader? _catalogReader;
+    private readonly AccessErpOperationsManager? _operationsManager;
+    private readonly AccessErpPosSettingsManager? _settingsManager;
+    private readonly AccessErpCustomerManager? _customerManager;
+    private readonly ZenvitorWhatsAppService _whatsAppService;
+    private readonly AccessErpCreditNoteManager? _creditNoteManager;
+    private readonly AccessErpDocumentOperationsManager? _documentOperationsManager;
+    private readonly AccessErpHotelReader? _hotelReader;
+    private readonly AccessErpFiscalDocumentWriter? _fiscalDocumentWriter;
+    private readonly AccessErpPosPermissionReader? _permissionReader;
+    private readonly ErpPosPermissionMap _permissions;
+    private OnlineOrderManager? _onlineOrderManager;
+    private readonly ITableReservationReader? _reservationReader;
+    private readonly IOnlineOrderStockReader? _onlineOrderStockReader;
+    private readonly string _onlineOrderDocumentType;
+    private readonly ProductMenuStore _menuStore;
+    private readonly CustomerDisplaySettingsManager? _customerDisplaySettingsManager;
+    private readonly LineDisplayController? _lineDisplayController;
+    private SerialBarcodeScanner? _barcodeScanner;
+    private CustomerDisplayForm? _customerDisplay;
+    private Label? _sidebarTitle;
+    private ErpShiftSummary? _activeShift;
+    private int _roomId;
+    private ProductSelectorFilter _productSelectorFilter;
+    private int? _familyId;
+    private int? _subFamilyId;
+    private Guid? _accountId;
+    private int? _pendingTableId;
+    private bool _resizingProductCards;
+    private bool _productGesturePressed;
+    private bool _productGestureDragged;
+    private bool _productDetailsOpened;
+    private Point _productGestureStart;
+    private int _productGestureScrollStartX;
+    private int _productGestureScrollStartY;
+    private ScrollableControl? _productGestureScrollHost;
+    private bool _familyGestureCaptured;
+    private Action? _productGestureActivate;
+    private Action? _productGestureOpenDetails;
+    private Action? _syncWorkspaceToolbar;
+    private int _productRenderGeneration;
+    private Panel? _headerPanel;
+    private TableLayoutPanel? _bodyLayout;
+    private Panel? _roomsPanel;
+    private TableLayoutPanel? _roomsSession;
+    private bool _resizingFamilyButtons;
+    private Panel? _workspacePanel;
+    private Panel? _cartPanel;
+    private Panel? _cartHead;
+    private Panel? _cartFooter;
+    private const int ProductCardHorizontalMargin = 14;
+    private const int OnlineTableAlertFlashTicks = 12;
+    private const string ProductCardControlName = "ProductCard";
+    private const string TableCardControlName = "TableCard";
+    private const string TableCardAccentControlName = "TableCardAccent";
+    private bool _refreshingMenus;
+    private bool _menuReadWarning;
+    private DateTime _nextMenuPublicationAt;
+    private Guid? _selectedMenuId;
+    private bool HasOrderContext => _accountId.HasValue || _pendingTableId.HasValue;
+    private AccountVisibilityScope _accountVisibilityScope = AccountVisibilityScope.Unrestricted;
+    private string _currentZoneName = string.Empty;
+    private readonly FlowLayoutPanel _roomList = new();
+    private readonly FlowLayoutPanel _familyList = new();
+    private readonly FlowLayoutPanel _subFamilyList = new();
+    private readonly FlowLayoutPanel _content = new();
+    private readonly FlowLayoutPanel _cartList = new();
+    private readonly Label _pageTitle = Theme.Label("Mesas", 17, FontStyle.Bold);
+    private readonly Label _pageSubtitle = Theme.Label("Seleccione uma mesa para iniciar", 9, color: Theme.Muted);
+    private readonly Label _cartTitle = Theme.Label("CONTA", 11, FontStyle.Bold);
+    private readonly Label _cartSubtitle = Theme.Label("Nenhuma mesa seleccionada", 9, color: Theme.Muted);
+    private readonly Button _accountOptionsButton = CartActionVisuals.Create("OPÇÕES DA CONTA", 70);
+    private readonly Label _totalLabel = Theme.Label("0,00 Kz", 22, FontStyle.Bold, Theme.Text);
+    private readonly TextBox _search = new();
+    private readonly Button _backButton = Theme.Button("←  MESAS", Theme.NavySoft, 44);
+    private readonly Button _openAccountsButton = Theme.Button("CONTAS ABERTAS", Theme.Blue, 44);
+    private readonly Button _newAccountButton = Theme.Button("NOVA CONTA", Theme.NavySoft, 44);
+    private readonly Button _sendButton = CartActionVisuals.Create("ENVIAR PEDIDO", 52);
+    private readonly Button _closeButton = CartActionVisuals.Create("FECHAR CONTA", 52);
+    private Button? _onlineOrdersButton;
+    private readonly Button _reservationsButton = Theme.Button("Reservas", Theme.Blue, 48);
+    private readonly Panel _cartEmpty = new();
+    private readonly Label _cartEmptyLabel = new();
+    private readonly Label _brandLabel = new();
+    private readonly Label _operationalContextLabel = new();
+    private string _currentCashRegisterType = string.Empty;
+    private readonly List<Image> _loadedProductImages = [];
+    private readonly List<Image> _loadedCartImages = [];
+    private readonly object _productImageCacheGate = new();
+    private readonly Dictionary<string, Image> _productImageCache = new(StringComparer.OrdinalIgnoreCase);
+    private readonly SemaphoreSlim _productImageSlots = new(6, 6);
+    private readonly CancellationTokenSource _productImageCancellation = new();
+    private readonly System.Windows.Forms.Timer _productLongPressTimer = new() { Interval = 700 };
+    private readonly System.Windows.Forms.Timer _productSearchTimer = new() { Interval = 180 };
+    private System.Windows.Forms.Timer? _onlineOrderTimer;
+    private System.Windows.Forms.Timer? _onlineTableAlertTimer;
+    private System.Windows.Forms.Timer? _reservationTimer;
+    private readonly System.Windows.Forms.Timer _catalogCacheTimer = new() { Interval = 2000 };
+    private IReadOnlyList<Product>? _appliedCatalogProducts;
+    private string _catalogVisualSignature = string.Empty;
+    private bool _refreshingOnlineOrders;
+    private bool _refreshingReservations;
+    private bool _reservationReadFailureLogged;
+    private bool _onlineTableAlertPhase;
+    private readonly Dictionary<int, int> _onlineTableAlertTicks = [];
+    private PosUiLayoutSettings _uiLayoutSettings = new();
+    private readonly System.Windows.Forms.Timer _uiLayoutResizeTimer = new() { Interval = 200 };
+    private PosUiLayoutMetrics _uiLayout = PosUiLayout.Resolve(new PosUiLayoutSettings(), new Size(1366, 768));
+    private readonly Dictionary<Button, int> _headerButtonBaseWidths = [];
+    private readonly System.Windows.Forms.Timer _menuTimer = new() { Interval = 10000 };
+    private string _menuSignature = string.Empty;
 
-        identityRow.Controls.Add(_operationalContextLabel);
-        identityRow.Controls.Add(clock);
-        identityRow.Controls.Add(person);
-        identityRow.Controls.Add(_brandLabel);
-        var functionsRow = new FlowLayoutPanel
+    public MainForm(
+        PosService service,
+        string dataFile,
+        string dataSourceLabel,
+        ErpUserSession user,
+        AccessErpReportReader? reportReader = null,
+        AccessErpProductManager? productManager = null,
+        AccessErpCatalogReader? catalogReader = null,
+        AccessErpOperationsManager? operationsManager = null,
+        AccessErpPosSettingsManager? settingsManager = null,
+        AccessErpCustomerManager? customerManager = null,
+        ZenvitorWhatsAppService? whatsAppService = null,
+        AccessErpCreditNoteManager? creditNoteManager = null,
+        AccessErpHotelReader? hotelReader = null,
+        CustomerDisplaySettingsManager? customerDisplaySettingsManager = null,
+        AccessErpFiscalDocumentWriter? fiscalDocumentWriter = null,
+        AccessErpDocumentOperationsManager? documentOperationsManager = null,
+        AccessErpPosPermissionReader? permissionReader = null,
+        ErpPosPermissionMap? permissions = null,
+        OnlineOrderManager? onlineOrderManager = null,
+        string onlineOrderDocumentType = "",
+        ITableReservationReader? reservationReader = null,
+        IOnlineOrderStockReader? onlineOrderStockReader = null,
+        int companyId = 0,
+        ProductMenuStore? menuStore = null)
+    {
+        _service = service;
+        _companyId = companyId;
+        _menuStore = menuStore ?? new ProductMenuStore(
+            Path.Combine(Path.GetDirectoryName(Path.GetFullPath(dataFile))!, "Menus"), "DEMO-" + companyId);
+        _dataFile = dataFile;
+        _dataSourceLabel = dataSourceLabel;
+        _user = user;
+        _reportReader = reportReader;
+        _productManager = productManager;
+        _catalogReader = catalogReader;
+        _operationsManager = operationsManager;
+        _settingsManager = settingsManager;
+        _customerManager = customerManager;
+        _whatsAppService = whatsAppService!;
+        _creditNoteManager = creditNoteManager;
+        _documentOperationsManager = documentOperationsManager;
+        _hotelReader = hotelReader;
+        _fiscalDocumentWriter = fiscalDocumentWriter;
+        _permissionReader = permissionReader;
+        _permissions = permissions!;
+        _onlineOrderManager = onlineOrderManager;
+        _reservationReader = reservationReader;
+        _onlineOrderStockReader = onlineOrderStockReader;
+        _onlineOrderDocumentType = onlineOrderDocumentType;
+        _customerDisplaySettingsManager = customerDisplaySettingsManager;
+        _lineDisplayController = settingsManager is null ? null : new LineDisplayController(
+            settingsManager,
+            "POS GOURMET");
+        RefreshAccountVisibilityContext();
+        Text = "Zenvitor POS Gourmet";
+        BackColor = Theme.Background;
+        ForeColor = Theme.Text;
+        Font = new Font("Segoe UI", 10);
+        FormBorderStyle = FormBorderStyle.None;
+        StartPosition = FormStartPosition.Manual;
+        WindowState = FormWindowState.Normal;
+        MinimumSize = new Size(1024, 768);
+        Bounds = Screen.PrimaryScreen?.Bounds ?? new Rectangle(0, 0, 1366, 768);
+        _uiLayoutSettings = new PosUiLayoutSettingsStore(_companyId)
+            .Read();
+        _uiLayout = PosUiLayout.Resolve(_uiLayoutSettings, Bounds.Size);
+        KeyPreview = true;
+        _productLongPressTimer.Tick += ProductLongPressTimerTick;
+        _productSearchTimer.Tick += (_, _) => { _productSearchTimer.Stop(); if (HasOrderContext) RenderProducts(); };
+        Application.AddMessageFilter(this);
+        BuildLayout();
+        BindEvents();
+        ClientSizeChanged += (_, _) =>
         {
-            Dock = DockStyle.Fill,
-            FlowDirection = FlowDirection.RightToLeft,
-            WrapContents = false,
-            AutoScroll = false,
-            BackColor = Theme.Navy,
-            Padding = Padding.Empty,
-            Margin = Padding.Empty
+            if (Visible)
+            {
+                _uiLayoutResizeTimer.Stop();
+                _uiLayoutResizeTimer.Start();
+            }
         };
-        functionsRow.Controls.AddRange(new Control[] { dashboardButton, productsButton, menusButton, roomsButton, shiftButton, configButton, themeButton, kdsButton, _onlineOrdersButton! });
-        shell.Controls.Add(identityRow, 0, 0);
-        shell.Controls.Add(functionsRow, 0, 1);
-        _headerPanel.Controls.Add(shell);
-        RefreshOperationalHeader();
-        return _headerPanel;
-    }
-
-    private void StartOnlineOrderPolling()
-    {
-        if (_onlineOrderManager?.Enabled != true || _onlineOrdersButton is null) return;
-        _onlineOrderTimer = new System.Windows.Forms.Timer { Interval = _onlineOrderManager.PollSeconds * 1000 };
-        _onlineOrderTimer.Tick += async (_, _) => await RefreshOnlineOrderBadgeAsync();
-        _onlineOrderTimer.Start();
-        RefreshOnlineOrderBadgeAsync();
-    }
-
-    private async Task ReloadOnlineConnectionAsync()
-    {
-        if (_settingsManager is null || _onlineOrderManager is null) return;
-        var settings = _settingsManager.ReadOnlineOrderingSetting();
-        if (_onlineOrderManager.UsesSettings(settings)) return;
-        _onlineOrderTimer?.Stop();
-        using var wait = PosWaitOverlay.Show(this, "A aplicar a nova ligação dos pedidos online…");
-        var deadline = DateTime.UtcNow.AddSeconds(35);
-        while (_refreshingOnlineOrders && DateTime.UtcNow < deadline) await Task.Delay(100);
-        if (_refreshingOnlineOrders)
-            throw new InvalidOperationException("A autorização foi guardada, mas ainda há uma operação online em curso. Feche e volte a abrir o POS para carregar a ligação nova. A consulta automática antiga foi suspensa.");
-        var previous = _onlineOrderManager;
-        _onlineOrderManager = previous.WithSettings(settings);
-        previous.Dispose();
-        if (_onlineOrderTimer is not null)
+        _uiLayoutResizeTimer.Tick += (_, _) =>
         {
-            _onlineOrderTimer.Interval = _onlineOrderManager.PollSeconds * 1000;
-            if (_onlineOrderManager.Enabled) _onlineOrderTimer.Start();
+            _uiLayoutResizeTimer.Stop();
+            if (!IsDisposed && _uiLayout != PosUiLayout.Resolve(_uiLayoutSettings, ClientSize))
+            {
+                ReloadUiLayout(false);
+            }
+        };
+        FormClosed += (_, _) =>
+        {
+            _uiLayoutResizeTimer.Stop();
+            _uiLayoutResizeTimer.Dispose();
+        };
+        if (_catalogReader?.SnapshotClient is not null)
+        {
+            _appliedCatalogProducts = _catalogReader.Read().Products;
+            _catalogVisualSignature = CatalogVisualSignature(_appliedCatalogProducts);
+            _catalogCacheTimer.Tick += (_, _) => ApplyPublishedCatalog();
+            _catalogCacheTimer.Start();
         }
-        else if (_onlineOrderManager.Enabled)
+        FormClosed += (_, _) =>
         {
-            StartOnlineOrderPolling();
-        }
-        if (_onlineOrderManager.Enabled) await RefreshOnlineOrderBadgeAsync();
-    }
-
-    private void StartReservationPolling()
-    {
-        if (_reservationReader is null || _reservationTimer is not null) return;
-        _reservationTimer = new System.Windows.Forms.Timer { Interval = 30_000 };
-        _reservationTimer.Tick += async (_, _) => await RefreshReservationButtonAsync();
-        _reservationTimer.Start();
-        RefreshReservationButtonAsync();
-    }
-
-    private async Task RefreshReservationButtonAsync()
-    {
-        if (_refreshingReservations || _reservationReader is null || IsDisposed) return;
-        _refreshingReservations = true;
-        try
+            _catalogCacheTimer.Stop();
+            _catalogCacheTimer.Dispose();
+        };
+        Shown += async (_, _) =>
         {
-            var now = DateTime.Now;
-            var reservations = await Task.Run(() => _reservationReader.ReadReservations());
+            Bounds = Screen.FromControl(this).Bounds;
+            await InitializeMenusAsync();
             if (IsDisposed) return;
-            var count = reservations.Count(reservation => reservation.RequiresFutureAttention(now));
-            _reservationsButton.Text = count > 0 ? $"Reservas ({count:N0})" : "Reservas";
-            _reservationsButton.BackColor = count > 0 ? Theme.Orange : Theme.Blue;
-            _reservationsButton.ForeColor = Color.White;
-            _reservationsButton.AccessibleName = _reservationsButton.Text;
-            _reservationsButton.AccessibleDescription = count > 0
-                ? $"Existem {count:N0} reservas futuras pendentes ou confirmadas. Abre a gestão geral de reservas."
-                : "Não existem reservas futuras pendentes ou confirmadas. Abre a gestão geral de reservas.";
-            _reservationReadFailureLogged = false;
-        }
-        catch (Exception exception)
+            RefreshCustomerDisplay();
+            PromptForOpenShift();
+            RefreshAccountVisibilityContext();
+            ShowTables();
+            AppDiagnostics.LogLoginShift(_user.Id, _activeShift?.Id);
+            StartOnlineOrderPolling();
+            StartReservationPolling();
+            StartBarcodeScanner();
+        };
+        FormClosed += (_, _) =>
         {
-            _reservationsButton.Text = "Reservas";
-            _reservationsButton.BackColor = Theme.Blue;
-            _reservationsButton.ForeColor = Color.White;
-            _reservationsButton.AccessibleName = "Reservas";
-            _reservationsButton.AccessibleDescription = "O contador de reservas não está disponível. Abre a gestão para consultar o erro.";
-            if (!_reservationReadFailureLogged)
-            {
-                AppDiagnostics.Log(exception, "Actualização do indicador de reservas");
-                _reservationReadFailureLogged = true;
-            }
-        }
-        finally
+            _menuTimer.Stop();
+            _menuTimer.Dispose();
+        };
+        FormClosed += (_, _) =>
         {
-            _refreshingReservations = false;
-        }
+            Application.RemoveMessageFilter(this);
+            _productLongPressTimer.Stop();
+            _productLongPressTimer.Dispose();
+            _productSearchTimer.Stop();
+            _productSearchTimer.Dispose();
+            _productImageCancellation.Cancel();
+            _productImageCancellation.Dispose();
+            _productImageSlots.Dispose();
+            _onlineOrderTimer?.Stop();
+            _onlineOrderTimer?.Dispose();
+            _onlineTableAlertTimer?.Stop();
+            _onlineTableAlertTimer?.Dispose();
+            _reservationTimer?.Stop();
+            _reservationTimer?.Dispose();
+            _onlineOrderManager?.Dispose();
+            _customerDisplay?.Close();
+            _customerDisplay?.Dispose();
+            _lineDisplayController?.Dispose();
+            _barcodeScanner?.Dispose();
+            DisposeProductImages();
+            DisposeProductImageCache();
+            DisposeCartImages();
+        };
+        _roomId = _service.Rooms.FirstOrDefault()?.Id ?? 0;
+        RenderRooms();
+        ShowTables();
     }
 
-    private async Task RefreshOnlineOrderBadgeAsync()
+    public bool LogoutRequested { get; private set; }
+
+    private void ApplyPublishedCatalog()
     {
-        if (_refreshingOnlineOrders || _onlineOrderManager is null || _onlineOrdersButton is null || _operationsManager is null) return;
-        _refreshingOnlineOrders = true;
-        try
-        {
-            var shift = await ReadOnlineShiftAsync(_operationsManager);
-            var orders = await _onlineOrderManager.RefreshAsync(shift?.Id);
-            var waiterImport = shift is null
-                ? WaiterOrderImportResult.Empty
-                : await ImportWaiterOrdersAsync(orders.Where(order => order.Channel == OnlineOrderChannel.WaiterApp).ToList(), shift);
-            var pendingCount = _onlineOrderManager.ReadPendingOrders(shift?.Id).Count(order => order.Channel == OnlineOrderChannel.Online);
-            _onlineOrdersButton.Text = waiterImport.Failures > 0
-                ? $"ONLINE (!{waiterImport.Failures})"
-                : pendingCount == 0 ? "ONLINE" : $"ONLINE ({pendingCount})";
-            _onlineOrdersButton.BackColor = pendingCount == 0 && waiterImport.Failures == 0 ? Theme.Green : Theme.Orange;
-            if (!string.IsNullOrWhiteSpace(_onlineOrderManager.ApiDiagnostic))
-            {
-                _onlineOrdersButton.Text = "ONLINE (!)";
-                _onlineOrdersButton.BackColor = Theme.Orange;
-                _onlineOrdersButton.AccessibleDescription = _onlineOrderManager.ApiDiagnostic;
-            }
-            else
-            {
-                _onlineOrdersButton.AccessibleDescription = "Abrir a gestão de pedidos online.";
-            }
-            RegisterOnlineTableChanges(waiterImport.ChangedTableIds);
-        }
-        catch (Exception exception)
-        {
-            AppDiagnostics.Log(exception, "Actualização automática do indicador de pedidos online");
-        }
-        finally
-        {
-            _refreshingOnlineOrders = false;
-        }
+        if (_catalogReader?.SnapshotClient is null || _productGesturePressed
+            || !Enabled || !ContainsFocus) return;
+        var catalog = _catalogReader.Read();
+        RefreshOperationalHeader();
+        if (ReferenceEquals(catalog.Products, _appliedCatalogProducts)) return;
+        var signature = CatalogVisualSignature(catalog.Products);
+        _service.ReplaceProducts(catalog.Products, false);
+        _appliedCatalogProducts = catalog.Products;
+        if (signature == _catalogVisualSignature) return;
+        _catalogVisualSignature = signature;
+        if (!HasOrderContext) return;
+        RenderFamilies();
+        RenderSubFamilies();
+        RenderProducts();
     }
 
-    private static async Task<ErpShiftSummary?> ReadOnlineShiftAsync(AccessErpOperationsManager operations)
+    private static string CatalogVisualSignature(
+        IReadOnlyList<Product> products) => string.Join(
+            "|",
+            products.Select(p => $"{p.Id}:{p.Name}:{p.FamilyId}:{p.FamilyName}:" +
+                                 $"{p.SubFamilyId}:{p.SubFamilyName}:{p.GrossPrice}:" +
+                                 $"{p.ImagePath}:{p.IsFavorite}:{p.IsHighlighted}"));
+
+    private void BuildLayout()
     {
-        var read = Task.Run(() => operations.ReadOpenShiftForSales());
-        var completed = await Task.WhenAny(read, Task.Delay(TimeSpan.FromSeconds(12)));
-        if (completed != read)
-        {
-            // Observa o trabalho interrompido para que uma excepção tardia não
-            // fique sem observador caso o ficheiro ERP voltar a responder depois.
-            _ = read.ContinueWith(
-                static task => task.Exception,
-                TaskContinuationOptions.NotOnRanToCompletion | TaskContinuationOptions.NotOnCanceled | TaskContinuationOptions.ExecuteSynchronously);
-            throw new TimeoutException("A leitura do turno no ERP demorou demasiado. Verifique o caminho da base e se ela está disponível em modo partilhado.");
-        }
-        return await read;
+        Controls.Add(BuildBody());
+        Controls.Add(BuildHeader());
     }
 }
