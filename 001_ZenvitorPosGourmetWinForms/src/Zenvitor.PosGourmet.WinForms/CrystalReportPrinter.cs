@@ -139,7 +139,7 @@ internal static class CrystalReportPrinter
                 try
                 {
                     dynamic dynamicField = dynamicFields.Item(index);
-                    field = (object)dynamicField;
+                    field = dynamicField;
                     string name;
                     try
                     {

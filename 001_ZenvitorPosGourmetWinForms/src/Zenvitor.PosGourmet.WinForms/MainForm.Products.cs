@@ -459,7 +459,7 @@ public sealed partial class MainForm : Form, IMessageFilter
     private static Point GetMessageScreenPoint(Message message)
     {
         var lParam = message.LParam.ToInt64();
-        var clientPoint = new Point((int)(short)(lParam & 0xFFFF), (int)(short)((lParam >> 16) & 0xFFFF));
+        var clientPoint = new Point((short)(lParam & 0xFFFF), (short)((lParam >> 16) & 0xFFFF));
         return message.Msg is WmPointerUpdate or WmPointerUp
             ? clientPoint
             : MousePosition; // the cursor itself: Mono gives a captured window's messages another control's client point

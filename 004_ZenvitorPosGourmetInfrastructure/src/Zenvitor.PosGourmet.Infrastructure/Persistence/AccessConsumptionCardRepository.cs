@@ -355,7 +355,7 @@ public sealed class AccessConsumptionCardRepository : IConsumptionCardRepository
             value.FinancialBalanceBefore, value.FinancialBalanceAfter,
             value.ShiftId, value.OperatorId, value.OperatorName, value.Workstation, value.CreatedAt,
             value.ReceiptId, value.DocumentId,
-            value.ReversalOfMovementId?.ToString("D") is { } parent ? (object)parent : DBNull.Value,
+            value.ReversalOfMovementId?.ToString("D") is { } parent ? parent : DBNull.Value,
             value.Description);
         command.ExecuteNonQuery();
     }
