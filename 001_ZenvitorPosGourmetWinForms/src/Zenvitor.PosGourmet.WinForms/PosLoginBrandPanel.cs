@@ -64,16 +64,7 @@ internal sealed class PosLoginBrandPanel : Control, ILoginVisualControl
         TextRenderer.DrawText(e.Graphics, "ao melhor preço.", title, new Point(left, textTop + (ClientSize.Height < 800 ? 58 : 75)), _palette.Brand);
     }
 
-    private static Bitmap? LoadBackground()
-    {
-        var assembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
-        var resource = assembly.GetManifestResourceNames().FirstOrDefault(name => name.EndsWith(".Assets.Login.zenvitor-login-brand.png", StringComparison.OrdinalIgnoreCase));
-        if (resource is null) return null;
-        using var stream = assembly.GetManifestResourceStream(resource);
-        if (stream is null) return null;
-        using var source = new Bitmap(stream);
-        return new Bitmap(source);
-    }
+    private static Bitmap? LoadBackground() => LoadLogo("zenvitor-login-brand.png");
 
     private static Bitmap? LoadLogo(string fileName)
     {
