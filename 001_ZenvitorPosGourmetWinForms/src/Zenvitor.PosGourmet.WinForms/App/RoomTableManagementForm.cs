@@ -411,8 +411,8 @@ internal sealed class RoomTableManagementForm : Form
         foreach (DataGridViewRow row in grid.Rows)
         {
             if (Convert.ToInt32(row.Cells[property].Value) != value) continue;
-            row.Selected = true;
             grid.CurrentCell = row.Cells.Cast<DataGridViewCell>().First(cell => cell.Visible);
+            row.Selected = true;
             return;
         }
     }
