@@ -70,8 +70,10 @@ public sealed class PosDemoTests : IDisposable
                 dialog.AcceptButton!.PerformClick();
             });
             ui.Touch(PosUi.Tile(form, "ProductCard", Burger));
+            var burgerRow = PosUi.Find<Button>(form, x => x.Text == "REMOVER").Parent!;
             ui.Touch(PosUi.Tile(form, "ProductCard", Coffee));
             Assert.Contains($"{8_100m:N2} Kz", PosUi.Texts(form));
+            Assert.True(burgerRow.IsDisposed); // the cart's old rows are released when it is drawn again
             ui.Click(form, "ENVIAR PEDIDO");
             Assert.Equal("2 linha(s) enviada(s) à produção.", ui.Messages.Last().Split('\n').Last());
             // Another station holds the account for its payment: the level-3 operator is told who, and takes it over.
